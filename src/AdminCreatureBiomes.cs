@@ -143,3 +143,5 @@ internal sealed class AdminCreatureInfo
     public AdminCreatureBiome Biome { get; }
     public bool CanSpawnTamed { get; }
 }
+
+internal enum AdminCreatureBiome { All, Meadows, BlackForest, Ocean, Swamp, Mountain, Plains, Mistlands, Ashlands, DeepNorth, Other }

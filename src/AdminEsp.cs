@@ -393,4 +393,6 @@ namespace ValheimAdminTool
             internal bool MatchesSearch(string query) => query.Length == 0 || AdminEspNames.Contains(searchLabel, query) || AdminEspNames.Contains(searchPrefab, query) || AdminEspNames.Contains(searchName, query);
         }
     }
+
+    internal enum AdminEspCategory { Players, Creatures, DroppedItems, Resources, Pickables, Dungeons }
 }

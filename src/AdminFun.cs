@@ -152,3 +152,5 @@ internal static class AdminFun
 
 	internal static void Reset() { jumpPercent = sizePercent = 100; ResetBounce(); RestoreSize(); }
 }
+
+internal enum AdminFunSlider { SuperJump, Size }

@@ -65,4 +65,17 @@ namespace ValheimAdminTool
             finally { module = null; }
         }
     }
+
+    // Contract of the optional VAT.Invisibility module.
+    public interface IAdminInvisibilityModule
+    {
+        int ContractVersion { get; }
+        bool Available { get; }
+        bool Active { get; }
+        string Status { get; }
+        void Initialize();
+        void Set(bool enabled);
+        void Update();
+        void Dispose();
+    }
 }

@@ -26,4 +26,6 @@ namespace ValheimAdminTool
         /// </summary>
         public int ClampQuality(int quality) { return Math.Max(1, Math.Min(MaxQuality, quality)); }
     }
+
+    internal enum AdminItemCategory { Ammo, Weapons, Bows, Armor, Shields, Tools, Food, Materials, Trophies, Accessories, Other }
 }

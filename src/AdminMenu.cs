@@ -3051,4 +3051,6 @@ namespace ValheimAdminTool
             return button;
         }
     }
+
+    internal enum AdminTab { Cheats, Skills, Speeds, Time, Weather, Tools, Workbenches, Inventory, Items, Creatures, ESP, About }
 }

@@ -55,4 +55,6 @@ namespace ValheimAdminTool
     private static float ApplyPercent(float speed,int percent){return percent==DefaultPercent?speed:speed*(percent/100f);}
     private static bool Valid(AdminSpeedKind kind){return (int)kind>=0&&(int)kind<Percentages.Length;}
   }
+
+  internal enum AdminSpeedKind { Walking, Running, Swimming, Flying, Mounted }
 }

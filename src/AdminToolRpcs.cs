@@ -1415,7 +1415,7 @@ namespace ValheimAdminTool
             if (action == ServerToolAction.ResetTerrain) { StartTerrainReset(requester, target); return; }
             // This relies on the first action values matching WorldResetKind, so they can be cast
             // directly.
-            if (action <= ServerToolAction.ResetNature)
+            if (action <= ServerToolAction.RegenerateNature)
             {
                 if (!TryStartWorldReset((WorldResetKind)action, "Admin request", requester)) Reply(requester, "A reset is already running or world data is not ready.");
                 return;
@@ -1480,4 +1480,7 @@ namespace ValheimAdminTool
             else rpc.Invoke("VAT_Message_v1", message);
         }
     }
+
+    // The first three values match AdminToolRpcs.WorldResetKind, which is cast to this type.
+    internal enum ServerToolAction { ResetDungeons, ResetResources, RegenerateNature, RemoveDrops, ResetTerrain, TeleportToPlayer, TeleportPlayerHere, KickPlayer, BanPlayer }
 }

@@ -12,12 +12,13 @@ using UnityEngine.UI;
 using TMPro;
 namespace ValheimAdminTool
 {
-    [BepInPlugin("com.dorbetro.valheimadmintool", "Valheim Admin Tool", "0.5.8")]
+    [BepInPlugin("com.dorbetro.valheimadmintool", "Valheim Admin Tool", PluginVersion)]
     [BepInDependency("randyknapp.mods.auga", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("randyknapp.mods.equipmentandquickslots",
         BepInDependency.DependencyFlags.SoftDependency)]
     internal sealed class Plugin : BaseUnityPlugin
     {
+        internal const string PluginVersion = "0.5.8";
         private readonly Harmony harmony = new Harmony("com.dorbetro.valheimadmintool");
         internal static Plugin Instance { get; private set; } = null!;
         internal AdminLog MessageLog { get; } = new AdminLog();

@@ -1,0 +1,7 @@
+namespace ValheimAdminTool.Patches
+{
+    internal static class PlayerOnDeathPatch
+    {
+        internal static void ClearSnapshots() { }
+    }
+}

@@ -1,0 +1,108 @@
+// Stand-in for the game's creature spawning data: SpawnSystem, SpawnSystemList, CreatureSpawner, SpawnArea, AltBiome(List); plus namespace Splatform.
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+namespace Splatform
+{
+    // Stand-in for the game's platform layer: only the name of the running platform.
+    public static class PlatformManager { public static string Name = "StandIn"; }
+}
+
+public class SpawnSystemList : MonoBehaviour
+{
+    public List<SpawnSystem.SpawnData> m_spawners = new List<SpawnSystem.SpawnData>();
+}
+
+// The zone controller's spawner: lists of creatures per biome; the zone owner keeps up to m_maxSpawned of each near the zone centre.
+public class SpawnSystem : MonoBehaviour
+{
+    public class SpawnData
+    {
+        public string m_name = "";
+        public bool m_enabled = true, m_devDisabled;
+        public GameObject m_prefab;
+        public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
+        public int m_maxSpawned = 1;
+        public float m_spawnInterval = 60f, m_spawnChance = 100f, m_spawnDistance = 20f;
+        public SpawnData Clone() => (SpawnData)MemberwiseClone();
+    }
+
+    public List<SpawnSystemList> m_spawnLists = new List<SpawnSystemList>();
+    public float m_lastSpawn;
+    ZNetView m_nview;
+
+    void Awake() { m_nview = GetComponent<ZNetView>(); }
+
+    void Update()
+    {
+        if (m_nview == null || m_nview.GetZDO() == null || !m_nview.IsOwner() || Time.time - m_lastSpawn < 10f) return;
+        m_lastSpawn = Time.time;
+        var biome = Heightmap.FindBiome(transform.position);
+        foreach (var data in m_spawnLists.Where(l => l != null).SelectMany(l => l.m_spawners))
+        {
+            if (!data.m_enabled || data.m_devDisabled || data.m_prefab == null || (data.m_biome & biome) == 0) continue;
+            int near = Character.GetAllCharacters().Count(c => c != null && c.gameObject.name.StartsWith(data.m_prefab.name) &&
+                (c.transform.position - transform.position).magnitude < ZoneSystem.c_ZoneSize);
+            if (near >= data.m_maxSpawned || Random.Range(0f, 100f) > data.m_spawnChance) continue;
+            var p = transform.position + new Vector3(Random.Range(-1f, 1f), 0f, Random.Range(-1f, 1f)) * data.m_spawnDistance;
+            p.y = Heightmap.GetBaseHeight(p.x, p.z);
+            Instantiate(data.m_prefab, p, Quaternion.identity);
+        }
+    }
+}
+
+// Spawns its creature once; the ZDO remembers that it did.
+public class CreatureSpawner : MonoBehaviour
+{
+    public static readonly int s_spawnedHash = "spawned".GetStableHashCode();
+    public GameObject m_creaturePrefab;
+    public float m_respawnTimeMinuts = 20f;
+    ZNetView m_nview;
+
+    void Awake() { m_nview = GetComponent<ZNetView>(); }
+
+    void Update()
+    {
+        var zdo = m_nview != null ? m_nview.GetZDO() : null;
+        if (zdo == null || !m_nview.IsOwner() || zdo.GetBool(s_spawnedHash, false) || m_creaturePrefab == null) return;
+        zdo.Set(s_spawnedHash, true);
+        Spawn();
+    }
+
+    public GameObject Spawn() => m_creaturePrefab != null ? Instantiate(m_creaturePrefab, transform.position, transform.rotation) : null;
+}
+
+// A spawner nest (e.g. a greydwarf nest): weighted prefabs spawned around it.
+public class SpawnArea : MonoBehaviour
+{
+    public class SpawnData { public GameObject m_prefab; public float m_weight = 1f; public int m_minLevel = 1, m_maxLevel = 1; }
+    public List<SpawnData> m_prefabs = new List<SpawnData>();
+    public int m_maxNear = 3;
+    public float m_spawnRadius = 2f;
+
+    public SpawnData SelectWeightedPrefab()
+    {
+        float total = m_prefabs.Sum(p => p.m_weight), pick = Random.Range(0f, total);
+        foreach (var p in m_prefabs) { if (pick <= p.m_weight && p.m_weight > 0f) return p; pick -= p.m_weight; }
+        return null;
+    }
+
+    public GameObject SpawnOne()
+    {
+        var data = SelectWeightedPrefab();
+        return data?.m_prefab != null ? Instantiate(data.m_prefab, transform.position + new Vector3(Random.Range(-1f, 1f), 0f, Random.Range(-1f, 1f)) * m_spawnRadius, Quaternion.identity) : null;
+    }
+}
+
+public class AltBiome
+{
+    public Heightmap.Biome m_biome;
+    public bool m_enabled;
+    public List<SpawnSystem.SpawnData> m_spawn = new List<SpawnSystem.SpawnData>();
+}
+
+public static class AltBiomeList
+{
+    public static List<AltBiome> m_altBiomes = new List<AltBiome>();
+}
