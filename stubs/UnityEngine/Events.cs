@@ -1,7 +1,6 @@
 // Stand-in for Unity's UnityEvents and the EventSystems pointer/handler types (events are sent by Host).
 using System;
 using System.Collections.Generic;
-using UnityEngine.UI;
 
 namespace UnityEngine.Events
 {

@@ -39,7 +39,6 @@ namespace UnityEngine
         public Color[] GetPixels() => (Color[])pixels.Clone();
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
-        public static Texture2D whiteTexture { get { var t = new Texture2D(4, 4); t.SetPixels(Enumerable.Repeat(Color.white, 16).ToArray()); return t; } }
     }
 
     public sealed class Sprite : Object

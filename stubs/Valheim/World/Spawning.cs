@@ -14,7 +14,8 @@ public class SpawnSystemList : MonoBehaviour
     public List<SpawnSystem.SpawnData> m_spawners = new List<SpawnSystem.SpawnData>();
 }
 
-// The zone controller's spawner: lists of creatures per biome; the zone owner keeps up to m_maxSpawned of each near the zone centre.
+// The zone controller's spawner: lists of creatures per biome; while a player is in its zone, the owner keeps up to
+// m_maxSpawned of each in the zone (checked every 10 s).
 public class SpawnSystem : MonoBehaviour
 {
     public class SpawnData
@@ -38,12 +39,13 @@ public class SpawnSystem : MonoBehaviour
     {
         if (m_nview == null || m_nview.GetZDO() == null || !m_nview.IsOwner() || Time.time - m_lastSpawn < 10f) return;
         m_lastSpawn = Time.time;
+        var zone = ZoneSystem.GetZone(transform.position);
+        if (!Player.GetAllPlayers().Any(p => p != null && ZoneSystem.GetZone(p.transform.position) == zone)) return;
         var biome = Heightmap.FindBiome(transform.position);
         foreach (var data in m_spawnLists.Where(l => l != null).SelectMany(l => l.m_spawners))
         {
             if (!data.m_enabled || data.m_devDisabled || data.m_prefab == null || (data.m_biome & biome) == 0) continue;
-            int near = Character.GetAllCharacters().Count(c => c != null && c.gameObject.name.StartsWith(data.m_prefab.name) &&
-                (c.transform.position - transform.position).magnitude < ZoneSystem.c_ZoneSize);
+            int near = Character.GetAllCharacters().Count(c => c != null && c.gameObject.name.StartsWith(data.m_prefab.name) && ZoneSystem.GetZone(c.transform.position) == zone);
             if (near >= data.m_maxSpawned || Random.Range(0f, 100f) > data.m_spawnChance) continue;
             var p = transform.position + new Vector3(Random.Range(-1f, 1f), 0f, Random.Range(-1f, 1f)) * data.m_spawnDistance;
             p.y = Heightmap.GetBaseHeight(p.x, p.z);

@@ -1,0 +1,65 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using UnityEngine;
+using ValheimAdminTool;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ValheimAdminTool.Tests;
+
+/// <summary>Starts the stand-in world and the plug-in the way the example does, and drives frames and input.</summary>
+internal sealed class TestGame : IDisposable, ILogListener
+{
+    internal readonly List<string> Log = new();
+    internal readonly string ConfigDir = Path.Combine(Path.GetTempPath(), "vat-tests-" + Guid.NewGuid().ToString("N"));
+    internal Plugin Plugin => Plugin.Instance;
+
+    internal TestGame(string playerName = "Player", bool dedicated = false, Action<string> beforeLoad = null)
+    {
+        Host.Reset();
+        Chainloader.Reset();
+        BepInEx.Logging.Logger.Listeners.Add(this);
+        Directory.CreateDirectory(ConfigDir);
+        beforeLoad?.Invoke(ConfigDir);
+        StandInWorld.Create(playerName, dedicated);
+        // The plug-in assembly is already loaded by this test assembly; the Chainloader reuses it.
+        _ = typeof(Plugin).Assembly;
+        Chainloader.Initialize(Path.Combine(AppContext.BaseDirectory, "plugins"), ConfigDir);
+        Chainloader.Start();
+        Frames(2);
+    }
+
+    internal void Frames(int count = 1, float deltaTime = 1f / 60f)
+    {
+        for (int i = 0; i < count; i++) Host.Frame(deltaTime);
+    }
+
+    internal void Seconds(float seconds) => Frames(Mathf.CeilToInt(seconds * 60f));
+
+    /// <summary>Holds the keys for one frame, then releases them.</summary>
+    internal void Press(params KeyCode[] keys)
+    {
+        foreach (KeyCode key in keys) Input.SetKey(key, true);
+        Frames();
+        foreach (KeyCode key in keys) Input.SetKey(key, false);
+        Frames();
+    }
+
+    public void LogEvent(object sender, LogEventArgs e) => Log.Add($"[{e.Level}] {e.Data}");
+
+    public void Dispose()
+    {
+        StandInWorld.Destroy();
+        if (Chainloader.ManagerObject != null) UnityEngine.Object.Destroy(Chainloader.ManagerObject);
+        Frames();
+        BepInEx.Logging.Logger.Listeners.Remove(this);
+        Host.Reset();
+        Chainloader.Reset();
+        try { Directory.Delete(ConfigDir, true); } catch (IOException) { }
+    }
+}
