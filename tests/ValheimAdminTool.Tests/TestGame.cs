@@ -16,11 +16,15 @@ namespace ValheimAdminTool.Tests;
 internal sealed class TestGame : IDisposable, ILogListener
 {
     internal readonly List<string> Log = new();
+    // What the stand-ins print: HUD messages and exceptions thrown inside Unity messages.
+    internal readonly StringWriter Output = new();
+    private readonly TextWriter console = System.Console.Out;
     internal readonly string ConfigDir = Path.Combine(Path.GetTempPath(), "vat-tests-" + Guid.NewGuid().ToString("N"));
     internal Plugin Plugin => Plugin.Instance;
 
     internal TestGame(string playerName = "Player", bool dedicated = false, Action<string> beforeLoad = null)
     {
+        System.Console.SetOut(Output);
         Host.Reset();
         Chainloader.Reset();
         BepInEx.Logging.Logger.Listeners.Add(this);
@@ -50,6 +54,13 @@ internal sealed class TestGame : IDisposable, ILogListener
         Frames();
     }
 
+    /// <summary>The log and the stand-ins' output hold no error and no exception.</summary>
+    internal void AssertNoErrors()
+    {
+        Assert.DoesNotContain(Log, line => line.StartsWith("[Error") || line.StartsWith("[Fatal"));
+        Assert.DoesNotContain("exception", Output.ToString());
+    }
+
     public void LogEvent(object sender, LogEventArgs e) => Log.Add($"[{e.Level}] {e.Data}");
 
     public void Dispose()
@@ -60,6 +71,7 @@ internal sealed class TestGame : IDisposable, ILogListener
         BepInEx.Logging.Logger.Listeners.Remove(this);
         Host.Reset();
         Chainloader.Reset();
+        System.Console.SetOut(console);
         try { Directory.Delete(ConfigDir, true); } catch (IOException) { }
     }
 }

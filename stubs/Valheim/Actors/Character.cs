@@ -155,6 +155,11 @@ public class Character : MonoBehaviour, IWaterInteractable
     }
 
     public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
+    public void SetVelocity(Vector3 velocity)
+    {
+        m_velocity = velocity;
+        if (m_body != null) m_body.velocity = velocity;
+    }
     public void SetRun(bool run) => m_run = run;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -166,10 +171,9 @@ public class Character : MonoBehaviour, IWaterInteractable
         float jumpForce = m_jumpForce;
         Vector3 normal = m_lastGroundNormal;
         Vector3 dir = (normal + Vector3.up).normalized;
-        m_velocity = new Vector3(m_velocity.x, 0f, m_velocity.z) + dir * jumpForce;
+        SetVelocity(new Vector3(m_velocity.x, 0f, m_velocity.z) + dir * jumpForce);
         m_groundContact = false;
         transform.position = transform.position + Vector3.up * 0.06f;
-        if (m_body != null) m_body.velocity = m_velocity;
         UseStamina(10f);
     }
 

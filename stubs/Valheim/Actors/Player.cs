@@ -151,7 +151,7 @@ public class Player : Humanoid
     public bool ToggleDebugFly()
     {
         m_debugFly = !m_debugFly;
-        m_velocity = Vector3.zero;
+        SetVelocity(Vector3.zero);
         Message(MessageHud.MessageType.TopLeft, "Debugfly:" + m_debugFly);
         return m_debugFly;
     }
@@ -365,7 +365,7 @@ public class Player : Humanoid
         if (IsAttached()) AttachStop();
         transform.position = pos;
         transform.rotation = rot;
-        m_velocity = Vector3.zero;
+        SetVelocity(Vector3.zero);
         m_maxAirAltitude = float.MinValue;
         m_teleporting = true;
         m_teleportTimer = 0f;
@@ -398,7 +398,7 @@ public class Player : Humanoid
     {
         m_dead = false;
         transform.position = position;
-        m_velocity = Vector3.zero;
+        SetVelocity(Vector3.zero);
         m_maxAirAltitude = float.MinValue;
         m_currentHealth = GetMaxHealth();
         m_stamina = m_maxStamina;

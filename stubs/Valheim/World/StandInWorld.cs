@@ -44,6 +44,7 @@ public static class StandInWorld
             hud.AddComponent<Hud>();
             hud.AddComponent<MessageHud>();
             hud.AddComponent<InventoryGui>();
+            Child("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
             var cam = Child("Main Camera");
             cam.tag = "MainCamera";
             cam.AddComponent<Camera>();

@@ -1,0 +1,106 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Example;
+
+/// <summary>Reads the visible uGUI as text and finds controls by their label, as a person looking at the screen would.</summary>
+public static class ScreenText
+{
+    /// <summary>A visible control with the text a person reads beside it.</summary>
+    public sealed record Control(Component Component, string Label, string Line);
+
+    public static List<Control> Controls()
+    {
+        var controls = new List<Control>();
+        var roots = Host.Objects.Where(go => go.transform.parent == null && go.activeInHierarchy && go.GetComponent<Canvas>() != null);
+        foreach (GameObject root in roots)
+        {
+            var all = root.GetComponentsInChildren<Transform>().Select(t => t.gameObject).ToList();
+            var selectables = all.Select(go => go.GetComponent<Selectable>()).Where(s => s != null).ToList();
+            // Texts inside a control are its own; the others are plain texts or labels beside a control.
+            var free = all.Select(go => go.GetComponent<Text>())
+                .Where(t => t != null && t.enabled && !string.IsNullOrEmpty(t.text) && t.GetComponentInParent<Selectable>() == null).ToList();
+            var used = new HashSet<Text>();
+            var labels = new Dictionary<Selectable, string>();
+            foreach (Selectable control in selectables)
+            {
+                Text own = control is Button ? control.GetComponentInChildren<Text>() : null;
+                Text beside = own == null ? Nearest(control, free) : null;
+                if (beside != null) used.Add(beside);
+                labels[control] = (own ?? beside)?.text ?? control.name;
+            }
+            foreach (GameObject go in all)
+            {
+                Selectable control = go.GetComponent<Selectable>();
+                Text text = go.GetComponent<Text>();
+                if (control != null) controls.Add(new Control(control, labels[control], Describe(control, labels[control])));
+                else if (text != null && free.Contains(text) && !used.Contains(text)) controls.Add(new Control(text, text.text, text.text));
+            }
+        }
+        return controls;
+    }
+
+    private static string Describe(Selectable control, string label)
+    {
+        string state = control.IsInteractable() ? "" : " (disabled)";
+        return control switch
+        {
+            Button => $"[{label}]{state}",
+            Toggle toggle => $"[{(toggle.isOn ? "x" : " ")}] {label}{state}",
+            Slider slider => $"{label}: <{slider.value.ToString(CultureInfo.InvariantCulture)}>{state}",
+            Dropdown dropdown => $"{label}: {{{(dropdown.options.Count > dropdown.value ? dropdown.options[dropdown.value].text : "")}}}{state}",
+            InputField input => $"{label}: \"{input.text}\"{state}",
+            TMPro.TMP_InputField input => $"{label}: \"{input.text}\"{state}",
+            _ => $"{label}{state}",
+        };
+    }
+
+    // The label of a toggle is the plain text nearest to it on its row; that of a slider, dropdown or field is
+    // the nearest one on its left.
+    private static Text Nearest(Selectable control, List<Text> texts)
+    {
+        Vector3 at = Center(control.transform);
+        return texts.Where(t => t.transform.parent == control.transform.parent).Select(t => (text: t, d: Center(t.transform) - at))
+            .Where(p => Mathf.Abs(p.d.y) < 30f && (control is Toggle || p.d.x < 0f))
+            .OrderBy(p => Mathf.Abs(p.d.y) * 3f + Mathf.Abs(p.d.x)).Select(p => p.text).FirstOrDefault();
+    }
+
+    private static Vector3 Center(Transform transform) =>
+        transform is RectTransform rect ? rect.TransformPoint(rect.rect.center) : transform.position;
+
+    public static Control Find(string label) =>
+        Controls().FirstOrDefault(c => c.Component is Selectable s && s.IsInteractable() && Matches(c, label))
+        ?? Controls().FirstOrDefault(c => c.Component is Selectable && Matches(c, label));
+
+    private static bool Matches(Control control, string label) =>
+        string.Equals(control.Label, label, StringComparison.OrdinalIgnoreCase) || string.Equals(control.Component.name, label, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>Clicks the button or toggle with that label: a pointer press and release on it.</summary>
+    public static bool Click(string label)
+    {
+        if (Find(label)?.Component is not Selectable control || !control.IsInteractable()) return false;
+        Vector2 at = Center(control.transform);
+        Host.PointerDown(control.gameObject, at);
+        Host.PointerUp(control.gameObject, at);
+        return true;
+    }
+
+    /// <summary>Sets a slider, dropdown or input field by its label.</summary>
+    public static bool Set(string label, string value)
+    {
+        switch (Find(label)?.Component)
+        {
+            case Slider slider: slider.value = float.Parse(value, CultureInfo.InvariantCulture); return true;
+            case Dropdown dropdown:
+                int index = dropdown.options.FindIndex(o => string.Equals(o.text, value, StringComparison.OrdinalIgnoreCase));
+                dropdown.value = index >= 0 ? index : int.Parse(value, CultureInfo.InvariantCulture); return true;
+            case InputField input: input.isFocused = true; input.text = value; input.isFocused = false; return true;
+            case TMPro.TMP_InputField input: input.isFocused = true; input.text = value; input.isFocused = false; return true;
+            default: return false;
+        }
+    }
+}

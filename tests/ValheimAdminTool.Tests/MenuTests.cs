@@ -1,0 +1,38 @@
+using System;
+using System.Linq;
+using Example;
+using UnityEngine;
+using Xunit;
+
+namespace ValheimAdminTool.Tests;
+
+public class MenuTests
+{
+    private static GameObject Panel() => Host.Objects.FirstOrDefault(go => go.name == "AdminPanel" && go.activeInHierarchy);
+
+    [Fact]
+    public void F7OpensThePanelEveryTabRendersAndEscapeClosesIt()
+    {
+        using var game = new TestGame();
+        var controller = Player.m_localPlayer.GetComponent<PlayerController>();
+        Assert.True(controller.TakeInput());
+        game.Press(KeyCode.F7);
+        Assert.NotNull(Panel());
+        Assert.Equal(2500, Host.Objects.First(go => go.name == "ValheimAdminToolUI").GetComponent<Canvas>().sortingOrder);
+        // While the panel is open the game gets no input, no scroll wheel and a free cursor.
+        Assert.False(controller.TakeInput());
+        Input.mouseScrollDelta = new Vector2(0f, 1f);
+        Assert.Equal(0f, ZInput.GetMouseScrollWheel());
+        Assert.True(ZCursor.Visible);
+        foreach (string tab in Enum.GetNames(typeof(AdminTab)))
+        {
+            Assert.True(ScreenText.Click(tab), tab);
+            game.Frames();
+        }
+        Assert.NotNull(ScreenText.Find("Show version"));
+        game.AssertNoErrors();
+        game.Press(KeyCode.Escape);
+        Assert.Null(Panel());
+        Assert.True(controller.TakeInput());
+    }
+}
