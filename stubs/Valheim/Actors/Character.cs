@@ -297,6 +297,7 @@ public class Humanoid : Character
     public Inventory GetInventory() => m_inventory;
 
     // Items left outside the grid (after a resize) are dropped at the character's feet.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void DropInvalidItems()
     {
         foreach (ItemDrop.ItemData item in m_inventory.GetAllItems().ToArray())

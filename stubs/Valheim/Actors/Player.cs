@@ -85,7 +85,7 @@ public class Player : Humanoid
             m_playerID = m_nview.GetZDO().GetLong(ZDOVars.s_playerID, 0L);
             m_playerName = m_nview.GetZDO().GetString(ZDOVars.s_playerName, m_playerName);
         }
-        else if (m_playerID == 0) m_playerID = new System.Random().NextInt64(1, long.MaxValue);
+        else SetPlayerID(m_playerID != 0 ? m_playerID : new System.Random().NextInt64(1, long.MaxValue));
         if (!s_players.Contains(this)) s_players.Add(this);
         if (m_nview != null && m_nview.IsValid())
             m_nview.Register<Vector3, Quaternion, bool>("RPC_TeleportTo", RPC_TeleportTo);
@@ -157,7 +157,7 @@ public class Player : Humanoid
     }
     public bool InDebugFlyMode() => m_debugFly;
     public override bool IsDebugFlying() => m_debugFly;
-    public void SetNoPlacementCost(bool value) { if (value != m_noPlacementCost) ToggleNoPlacementCost(); }
+    public void SetNoPlacementCost(bool value) => m_noPlacementCost = value;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool ToggleNoPlacementCost()
     {
@@ -203,7 +203,8 @@ public class Player : Humanoid
         m_eitrRegenTimer = 0f;
     }
     public float GetMaxCarryWeight() => m_maxCarryWeight;
-    public void SetInventorySize(int rows) => m_inventory.SetSize(m_inventory.GetWidth(), rows);
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetInventorySize(int rows) { m_inventory.SetSize(m_inventory.GetWidth(), rows); DropInvalidItems(); }
 
     // Food: each eaten food lasts m_time seconds and adds to max health, stamina and eitr.
     public bool EatFood(ItemDrop.ItemData item)

@@ -109,7 +109,10 @@ public class Localization
         ["enemy_boar"] = "Boar", ["enemy_deer"] = "Deer", ["enemy_greyling"] = "Greyling", ["enemy_neck"] = "Neck", ["enemy_lox"] = "Lox",
         ["msg_nobuildzone"] = "A mystical force stops you", ["msg_privatezone"] = "This area is protected", ["msg_youdied"] = "You died",
         ["msg_missingrequirement"] = "Missing requirements", ["msg_added"] = "Added", ["msg_crafted"] = "Crafted", ["msg_upgradefailed"] = "Upgrade failed",
-        ["se_rested_name"] = "Rested",
+        ["se_rested_name"] = "Rested", ["enemy_troll"] = "Troll", ["item_beltstrength"] = "Megingjord", ["item_chest_bronze"] = "Bronze plate cuirass",
+        ["item_copperore"] = "Copper ore", ["item_mushroomcommon"] = "Mushroom", ["item_pickaxe_antler"] = "Antler pickaxe", ["item_resin"] = "Resin",
+        ["item_shield_wood"] = "Wood shield", ["item_sword_iron"] = "Iron sword", ["piece_deposit_copper"] = "Copper deposit", ["piece_mudpile"] = "Muddy scrap pile",
+        ["piece_rock"] = "Rock", ["prop_beech"] = "Beech", ["prop_bush"] = "Bush",
     };
 
     public string Localize(string text)
