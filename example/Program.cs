@@ -24,6 +24,7 @@ public static class Program
         string mode = "host", connect = null, name = "Player", config = Path.Combine(Environment.CurrentDirectory, "BepInEx", "config");
         int port = 2456;
         var admins = new System.Collections.Generic.List<string>();
+        var optional = new System.Collections.Generic.List<Type>();
         for (int i = 0; i < args.Length; i++)
         {
             switch (args[i])
@@ -35,6 +36,8 @@ public static class Program
                 case "--name": name = args[++i]; break;
                 case "--admin": admins.Add(args[++i]); break;
                 case "--config": config = Path.GetFullPath(args[++i]); break;
+                case "--auga": optional.Add(typeof(Auga.AugaPlugin)); break;
+                case "--eaqs": optional.Add(typeof(EquipmentAndQuickSlots.EquipmentAndQuickSlotsPlugin)); break;
                 default: System.Console.Error.WriteLine("Unknown option " + args[i]); return 2;
             }
         }
@@ -51,6 +54,7 @@ public static class Program
         foreach (string admin in admins) net.AddAdmin(admin);
         if (mode != "client") System.Console.WriteLine($"Listening on 127.0.0.1:{net.GetListenPort()}");
         Chainloader.Initialize(Path.Combine(AppContext.BaseDirectory, "plugins"), config);
+        optional.ForEach(type => Chainloader.AddPlugin(type));
         Chainloader.Start();
         Run();
         StandInWorld.Destroy();

@@ -46,7 +46,7 @@ public static class ScreenText
 
     private static string Describe(Selectable control, string label)
     {
-        string state = control.IsInteractable() ? "" : " (disabled)";
+        string state = control.IsInteractable() && control.enabled ? "" : " (disabled)";
         return control switch
         {
             Button => $"[{label}]{state}",

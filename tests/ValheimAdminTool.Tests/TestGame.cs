@@ -22,7 +22,7 @@ internal sealed class TestGame : IDisposable, ILogListener
     internal readonly string ConfigDir = Path.Combine(Path.GetTempPath(), "vat-tests-" + Guid.NewGuid().ToString("N"));
     internal Plugin Plugin => Plugin.Instance;
 
-    internal TestGame(string playerName = "Player", bool dedicated = false, Action<string> beforeLoad = null)
+    internal TestGame(string playerName = "Player", bool dedicated = false, Action<string> beforeLoad = null, params Type[] plugins)
     {
         System.Console.SetOut(Output);
         Host.Reset();
@@ -34,6 +34,7 @@ internal sealed class TestGame : IDisposable, ILogListener
         // The plug-in assembly is already loaded by this test assembly; the Chainloader reuses it.
         _ = typeof(Plugin).Assembly;
         Chainloader.Initialize(Path.Combine(AppContext.BaseDirectory, "plugins"), ConfigDir);
+        foreach (Type plugin in plugins) Chainloader.AddPlugin(plugin);
         Chainloader.Start();
         Frames(2);
     }
