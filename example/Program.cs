@@ -117,6 +117,7 @@ public static class Program
             case "screen":
                 System.Console.WriteLine("--- screen ---");
                 foreach (ScreenText.Control control in ScreenText.Controls()) System.Console.WriteLine(control.Line);
+                if (InventoryGui.IsVisible()) System.Console.WriteLine($"(inventory open, tab {InventoryGui.instance.m_activeGroup}, station {Player.m_localPlayer?.GetCurrentCraftingStation()?.m_name ?? "none"})");
                 System.Console.WriteLine("--- drawn ---");
                 foreach (string line in Host.GuiDrawn) System.Console.WriteLine(line);
                 System.Console.WriteLine("--- end ---");

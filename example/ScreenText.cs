@@ -72,12 +72,15 @@ public static class ScreenText
     private static Vector3 Center(Transform transform) =>
         transform is RectTransform rect ? rect.TransformPoint(rect.rect.center) : transform.position;
 
+    // An interactable control first, and one whose visible label matches before one matched by its object name.
     public static Control Find(string label) =>
-        Controls().FirstOrDefault(c => c.Component is Selectable s && s.IsInteractable() && Matches(c, label))
-        ?? Controls().FirstOrDefault(c => c.Component is Selectable && Matches(c, label));
+        Controls().Where(c => c.Component is Selectable && Matches(c, label))
+            .OrderBy(c => ((Selectable)c.Component).IsInteractable() ? 0 : 1).ThenBy(c => string.Equals(c.Label, label, StringComparison.OrdinalIgnoreCase) ? 0 : 1).FirstOrDefault();
 
+    // By label, by object name, or by the line `screen` prints for it (e.g. "[ ] Creatures" is the toggle, not the tab).
     private static bool Matches(Control control, string label) =>
-        string.Equals(control.Label, label, StringComparison.OrdinalIgnoreCase) || string.Equals(control.Component.name, label, StringComparison.OrdinalIgnoreCase);
+        string.Equals(control.Label, label, StringComparison.OrdinalIgnoreCase) || string.Equals(control.Component.name, label, StringComparison.OrdinalIgnoreCase)
+        || string.Equals(control.Line, label, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Clicks the button or toggle with that label: a pointer press and release on it.</summary>
     public static bool Click(string label)

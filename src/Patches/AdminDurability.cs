@@ -94,4 +94,26 @@ namespace ValheimAdminTool.Patches
             return code;
         }
     }
+
+    // The three places that lower an item's durability, each with its one write.
+    [HarmonyPatch(typeof(Humanoid), "DrainEquippedItems")]
+    internal static class AdminEquipmentDurabilityPatch
+    {
+        internal static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions) =>
+            AdminDurability.Transpile(instructions, expectedWrites: 1);
+    }
+
+    [HarmonyPatch(typeof(Attack), "WearWeapon")]
+    internal static class AdminWeaponDurabilityPatch
+    {
+        internal static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions) =>
+            AdminDurability.Transpile(instructions, attack: true, expectedWrites: 1);
+    }
+
+    [HarmonyPatch(typeof(Player), "WearBuildTool")]
+    internal static class AdminBuildToolDurabilityPatch
+    {
+        internal static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions) =>
+            AdminDurability.Transpile(instructions, expectedWrites: 1);
+    }
 }

@@ -68,6 +68,31 @@ namespace ValheimAdminTool.Patches
         }
     }
 
+    [HarmonyPatch(typeof(Player), nameof(Player.PlacePiece))]
+    internal static class AdminBuildEverywherePlacementPatch
+    {
+        /// <summary>
+        /// The placing side of Build Everywhere: this (ldarg.0) and a call to the removal patch's
+        /// CheckNoBuildZone follow the one no-build check; another count throws.
+        /// </summary>
+        internal static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
+        {
+            MethodInfo check = AccessTools.Method(typeof(Location), nameof(Location.IsInsideNoBuildLocation));
+            MethodInfo bypass = AccessTools.Method(typeof(AdminBuildEverywhereRemovalPatch), nameof(AdminBuildEverywhereRemovalPatch.CheckNoBuildZone));
+            int count = 0;
+            foreach (CodeInstruction instruction in instructions)
+            {
+                yield return instruction;
+                if (!instruction.Calls(check)) continue;
+                count++;
+                yield return new CodeInstruction(OpCodes.Ldarg_0);
+                yield return new CodeInstruction(OpCodes.Call, bypass);
+            }
+            if (count != 1)
+                throw new System.InvalidOperationException($"VAT: expected one no-build-zone check in Player.PlacePiece; found {count}.");
+        }
+    }
+
     [HarmonyPatch(typeof(Player), nameof(Player.ToggleDebugFly))]
     internal static class AdminDebugFlyPatch
     {

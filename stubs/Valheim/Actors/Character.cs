@@ -120,7 +120,7 @@ public class Character : MonoBehaviour, IWaterInteractable
         {
             float speed = m_run && HaveStamina() ? m_runSpeed : m_speed;
             m_velocity = new Vector3(m_moveDir.x * speed, m_velocity.y, m_moveDir.z * speed);
-            if (!m_groundContact && (m_body == null || m_body.useGravity)) m_velocity += Physics.gravity * dt;
+            if (m_body == null || m_body.useGravity) m_velocity += Physics.gravity * dt;
         }
         pos += m_velocity * dt;
         if (!IsDebugFlying() && pos.y <= ground)
@@ -196,10 +196,11 @@ public class Character : MonoBehaviour, IWaterInteractable
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
     public Vector3 GetEyePoint() => transform.position + Vector3.up * (GetHeight() * 0.9f);
 
+    // The body's own collider size, not scaled with the transform (as the game reads it).
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public float GetHeight() => 1.8f * transform.localScale.y;
+    public float GetHeight() => 1.8f;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public float GetRadius() => 0.5f * transform.localScale.x;
+    public float GetRadius() => 0.5f;
 
     public int GetLevel() => m_level;
     public void SetLevel(int level)
@@ -295,6 +296,16 @@ public class Humanoid : Character
     }
 
     public Inventory GetInventory() => m_inventory;
+    public ItemDrop.ItemData GetEquipped(ItemDrop.ItemData.ItemType type) => m_inventory.GetAllItems().Find(i => i.m_equipped && i.m_shared.m_itemType == type);
+
+    // Equipped items that wear with time (a burning torch) lose durability.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DrainEquippedItems(float dt)
+    {
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems())
+            if (item.m_equipped && item.m_shared.m_useDurability && item.m_shared.m_durabilityDrain > 0f)
+                item.m_durability = Mathf.Max(0f, item.m_durability - item.m_shared.m_durabilityDrain * dt);
+    }
 
     // Items left outside the grid (after a resize) are dropped at the character's feet.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -312,6 +323,14 @@ public class Humanoid : Character
 public class Attack
 {
     public Humanoid m_character;
+    public ItemDrop.ItemData m_weapon;
+
+    // Each swing wears the weapon.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void WearWeapon()
+    {
+        if (m_weapon != null && m_weapon.m_shared.m_useDurability) m_weapon.m_durability = Mathf.Max(0f, m_weapon.m_durability - m_weapon.m_shared.m_useDurabilityDrain);
+    }
 }
 
 public interface IDoodadController

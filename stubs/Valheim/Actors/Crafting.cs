@@ -28,6 +28,7 @@ public class CraftingStation : MonoBehaviour
     public float m_extensionRange = 5f;
 
     // Level 1 plus one per distinct extension of this station standing within range.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public int GetLevel()
     {
         var names = new HashSet<string>();
@@ -37,6 +38,10 @@ public class CraftingStation : MonoBehaviour
                 names.Add(ext.GetComponent<Piece>() != null ? ext.GetComponent<Piece>().m_name : ext.name);
         return 1 + names.Count;
     }
+
+    // A station whose object data is marked cheated (built with cheats).
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool IsCheated() => CheatUtils.IsCheated(GetComponent<ZNetView>()?.GetZDO());
 }
 
 public class StationExtension : MonoBehaviour
@@ -44,7 +49,7 @@ public class StationExtension : MonoBehaviour
     public CraftingStation m_craftingStation;
 }
 
-// The inventory/crafting window: Show/Hide, a craft timer advanced by UpdateRecipe, DoCrafting at the end.
+// The inventory/crafting window: Show/Hide (Tab or Escape closes it), a craft timer advanced by UpdateRecipe, DoCrafting at the end.
 public class InventoryGui : MonoBehaviour
 {
     public static InventoryGui instance;
@@ -93,7 +98,7 @@ public class InventoryGui : MonoBehaviour
     {
         if (!m_visible) return;
         Player player = Player.m_localPlayer;
-        if (player == null || player.IsDead()) { Hide(); return; }
+        if (player == null || player.IsDead() || Input.GetKeyDown(KeyCode.Tab) || Input.GetKeyDown(KeyCode.Escape)) { Hide(); return; }
         UpdateRecipe(player, Time.deltaTime);
     }
 
@@ -117,7 +122,7 @@ public class InventoryGui : MonoBehaviour
         int quality = upgrade != null ? upgrade.m_quality + 1 : 1;
         if (quality > recipe.m_item.m_itemData.m_shared.m_maxQuality) return;
         CraftingStation station = player.GetCurrentCraftingStation();
-        if (recipe.m_craftingStation != null && (station == null || station.m_name != recipe.m_craftingStation.m_name)) return;
+        if (recipe.m_craftingStation != null && (station == null || station.m_name != recipe.m_craftingStation.m_name || station.GetLevel() < recipe.GetRequiredStationLevel(quality))) return;
         if (!player.HaveRequirements(recipe.m_resources, quality))
         {
             player.Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
@@ -149,7 +154,8 @@ public class InventoryGui : MonoBehaviour
             item.m_dropPrefab = recipe.m_item.gameObject;
             inventory.AddItem(item);
         }
-        if (station != null) player.RaiseSkill(station.m_craftingSkill, 1f);
+        // Crafting at a cheated station teaches nothing.
+        if (station != null && !station.IsCheated()) player.RaiseSkill(station.m_craftingSkill, 1f);
         player.Message(MessageHud.MessageType.TopLeft, "$msg_crafted " + recipe.m_item.m_itemData.m_shared.m_name);
     }
 }

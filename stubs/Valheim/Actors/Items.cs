@@ -140,6 +140,7 @@ public class ItemDrop : MonoBehaviour
             public float m_weight = 1f;
             public bool m_useDurability;
             public float m_maxDurability = 100f, m_durabilityPerLevel = 50f;
+            public float m_useDurabilityDrain = 1f, m_durabilityDrain;
             public float m_upgradeChance = 1f;
             public float m_food, m_foodStamina, m_foodEitr, m_foodBurnTime;
             public bool m_teleportable = true;

@@ -121,6 +121,7 @@ public class Player : Humanoid
         if (IsDead()) return;
         AutoPickup(dt);
         UpdateFood(dt, false);
+        DrainEquippedItems(dt);
         UpdateStats(dt);
         GetSEMan().Update(dt);
     }
@@ -134,6 +135,8 @@ public class Player : Humanoid
 
     public void SetControls(Vector3 moveDir, bool jump, bool jumpHold, bool run, bool crouch)
     {
+        // A rider steers the saddled creature instead of walking.
+        if (m_doodadController is Sadle saddle && saddle != null && saddle.m_character != null) { saddle.m_character.SetMoveDir(moveDir); saddle.m_character.SetRun(run); return; }
         if (IsAttached() && moveDir != Vector3.zero) AttachStop();
         m_moveDir = moveDir;
         m_run = run;
@@ -187,6 +190,7 @@ public class Player : Humanoid
     public float GetStamina() => m_stamina;
     public float GetMaxStamina() => m_maxStamina;
     public override bool HaveStamina(float amount = 0f) => m_stamina > amount || m_maxStamina <= 0f;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override void UseStamina(float v)
     {
         if (v <= 0f) return;
@@ -196,12 +200,14 @@ public class Player : Humanoid
     public float GetEitr() => m_eitr;
     public float GetMaxEitr() => m_maxEitr;
     public bool HaveEitr(float amount = 0f) => m_eitr > amount;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UseEitr(float v)
     {
         if (v <= 0f) return;
         m_eitr = Mathf.Max(0f, m_eitr - v);
         m_eitrRegenTimer = 0f;
     }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetMaxCarryWeight() => m_maxCarryWeight;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetInventorySize(int rows) { m_inventory.SetSize(m_inventory.GetWidth(), rows); DropInvalidItems(); }
@@ -296,15 +302,30 @@ public class Player : Humanoid
             if (req.m_resItem != null) m_inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.GetAmount(qualityLevel));
     }
 
+    // Places a piece unless it stands in a no-build location; the equipped building tool wears with each piece.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public Piece PlacePiece(Piece piece, Vector3 position, Quaternion rotation)
     {
+        if (Location.IsInsideNoBuildLocation(position)) { Message(MessageHud.MessageType.Center, "$msg_nobuildzone"); return null; }
         if (piece == null || !HaveRequirements(piece.m_resources, 1)) { Message(MessageHud.MessageType.Center, "$msg_missingrequirement"); return null; }
         GameObject go = UnityEngine.Object.Instantiate(piece.gameObject, position, rotation);
         Piece placed = go.GetComponent<Piece>();
         placed.SetCreator(GetPlayerID());
         if (!m_noPlacementCost) ConsumeResources(piece.m_resources, 1);
+        WearBuildTool();
         return placed;
     }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void WearBuildTool()
+    {
+        ItemDrop.ItemData tool = GetEquipped(ItemDrop.ItemData.ItemType.Tool);
+        if (tool != null && tool.m_shared.m_useDurability) tool.m_durability = Mathf.Max(0f, tool.m_durability - tool.m_shared.m_useDurabilityDrain);
+    }
+
+    // Portals refuse a player who carries an item that may not be teleported.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool IsTeleportable() => m_inventory.GetAllItems().TrueForAll(item => item.m_shared.m_teleportable);
 
     // Removes the hovered piece (or the nearest one in reach) unless it stands in a no-build location.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -335,6 +356,7 @@ public class Player : Humanoid
     }
 
     // Crafting station and attachment.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetCraftingStation(CraftingStation station) => m_currentStation = station;
     public CraftingStation GetCurrentCraftingStation() => m_currentStation;
     public IDoodadController GetDoodadController() => m_doodadController;

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class ZDO
@@ -231,14 +232,25 @@ public class ZDOMan
             var pkg = new ZPackage();
             pkg.Write(m_destroySendList.Count);
             foreach (var id in m_destroySendList) { pkg.Write(id); sent.Remove(id); }
-            var changed = m_objectsByID.Values.Where(z => (server || z.IsOwner()) &&
-                (!sent.TryGetValue(z.m_uid, out var rev) || rev != (z.OwnerRevision, z.DataRevision))).ToList();
+            var toSync = new List<ZDO>();
+            CreateSyncList(peer, toSync);
+            var changed = toSync.Where(z => !sent.TryGetValue(z.m_uid, out var rev) || rev != (z.OwnerRevision, z.DataRevision)).ToList();
             pkg.Write(changed.Count);
             foreach (var zdo in changed) { zdo.Serialize(pkg); sent[zdo.m_uid] = (zdo.OwnerRevision, zdo.DataRevision); }
-            if (m_destroySendList.Count > 0 || changed.Count > 0) peer.m_rpc.Invoke("ZDOData", pkg);
+            // What the peer has from us but is no longer to have is released: it forgets it (not dead) until sent again.
+            var keep = toSync.Select(z => z.m_uid).ToHashSet();
+            var released = sent.Keys.Where(id => !keep.Contains(id) && (server || GetZDO(id)?.IsOwner() == true)).ToList();
+            pkg.Write(released.Count);
+            foreach (var id in released) { pkg.Write(id); sent.Remove(id); }
+            if (m_destroySendList.Count > 0 || changed.Count > 0 || released.Count > 0) peer.m_rpc.Invoke("ZDOData", pkg);
         }
         m_destroySendList.Clear();
     }
+
+    // The ZDOs a peer is to have: the server's are all of them, a client's the ones it owns.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void CreateSyncList(ZNetPeer peer, List<ZDO> toSync) =>
+        toSync.AddRange(m_objectsByID.Values.Where(z => ZNet.instance.IsServer() || z.IsOwner()));
 
     private void RPC_ZDOData(ZNetPeer peer, ZPackage pkg)
     {
@@ -265,6 +277,12 @@ public class ZDOMan
             if (apply && zdo == null) m_objectsByID[id] = target;
             target.Deserialize(pkg);
             if (apply) sent[id] = (ownerRev, dataRev);
+        }
+        for (int n = pkg.ReadInt(); n > 0; n--)
+        {
+            var zdo = GetZDO(pkg.ReadZDOID());
+            if (zdo == null) continue;
+            sent.Remove(zdo.m_uid); m_objectsByID.Remove(zdo.m_uid); RemoveFromSector(zdo); zdo.m_valid = false;
         }
     }
 }

@@ -228,6 +228,7 @@ public class ZNet : MonoBehaviour
     }
 
     // Server: ready peers (position from their character ZDO, else their reference position) plus a host's own player.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public List<PlayerInfo> GetPlayerList()
     {
         if (!m_isServer) return m_playerList;

@@ -27,7 +27,7 @@ public class EnvMan : MonoBehaviour
     public bool m_skipTime;
     public double m_skipTarget;
     public float m_timeSkipSpeed = 60f;
-    long m_environmentPeriod = -1;
+    Vector3 m_envWind = Vector3.forward;
 
     void Awake() { instance = this; }
     void OnDestroy() { if (instance == this) instance = null; }
@@ -76,16 +76,17 @@ public class EnvMan : MonoBehaviour
         long period = (long)(NetTime / System.Math.Max(1L, m_environmentDuration));
         string name = m_debugEnv.Length > 0 ? m_debugEnv : m_forceEnv.Length > 0 ? m_forceEnv : null;
         var env = name != null ? GetEnv(name) : m_environments.Count == 0 ? null : m_environments[(int)((period * 7919L) % m_environments.Count)];
-        if (env == null || (env == m_currentEnv && period == m_environmentPeriod)) return;
-        bool changed = env != m_currentEnv;
-        m_currentEnv = env; m_environmentPeriod = period;
-        if (changed) SetTargetWind(Quaternion.Euler(0f, period * 47f % 360f, 0f) * Vector3.forward, (env.m_windMin + env.m_windMax) / 2f);
+        if (env == null) return;
+        if (env != m_currentEnv) { m_currentEnv = env; m_envWind = Quaternion.Euler(0f, period * 47f % 360f, 0f) * Vector3.forward; }
+        SetTargetWind(m_envWind, (env.m_windMin + env.m_windMax) / 2f);
     }
 
     public EnvSetup GetEnv(string name) => m_environments.FirstOrDefault(e => e.m_name == name);
     public EnvSetup GetCurrentEnvironment() => m_currentEnv;
     public string GetCurrentEnvironmentName() => m_currentEnv?.m_name ?? "";
 
+    // Called every tick with the current environment's wind.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetTargetWind(Vector3 dir, float intensity)
     {
         m_windDir = dir.sqrMagnitude > 0f ? dir.normalized : Vector3.forward;

@@ -1,0 +1,384 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Example;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace ValheimAdminTool.Tests;
+
+// The Time, Weather, Tools, Workbenches, Inventory, Items, Creatures and ESP tabs on a hosting player (J45-J51, J58-J68).
+public class WorldTabTests
+{
+    private static TestGame Open(string tab)
+    {
+        var game = new TestGame();
+        game.Press(KeyCode.F7);
+        Assert.True(ScreenText.Click(tab), tab);
+        game.Frames();
+        return game;
+    }
+
+    private static void Click(TestGame game, string label) { Assert.True(ScreenText.Click(label), label); game.Frames(); }
+    private static void Set(TestGame game, string label, string value) { Assert.True(ScreenText.Set(label, value), label); game.Frames(); }
+    private static bool Shows(string text) => ScreenText.Controls().Any(c => c.Line == text);
+    private static Player Me => Player.m_localPlayer;
+    private static List<ZDO> Zdos(string prefab) => ZDOMan.instance.GetAllZDOs().Where(z => z.GetPrefab() == prefab.GetStableHashCode()).ToList();
+
+    private static ItemDrop Drop(string prefab, Vector3 at) =>
+        UnityEngine.Object.Instantiate(ObjectDB.instance.GetItemPrefab(prefab), at, Quaternion.identity).GetComponent<ItemDrop>();
+
+    [Fact]
+    public void ApplyLocallySetsTheLocalDayFractionUntilReset()
+    {
+        using var game = Open("Time");
+        EnvMan env = EnvMan.instance;
+        Click(game, "Sunrise");
+        Click(game, "Freeze time (when applied)");
+        Click(game, "Apply locally");
+        game.Seconds(1f);
+        // EnvMan sees 06:00 during its FixedUpdate only; the debug fields are restored afterwards.
+        Assert.Equal(0.25f, env.m_smoothDayFraction, 3);
+        Assert.False(env.m_debugTimeOfDay);
+        Assert.True(Shows("Local time is frozen."));
+        Click(game, "Reset time");
+        game.Frames(3);
+        Assert.Equal(env.GetDayFraction(), env.m_smoothDayFraction, 3);
+        Assert.True(Shows("Following world time."));
+        game.AssertNoErrors();
+    }
+
+    [Fact]
+    public void ApplyGloballySetsAndFreezesTheServerClock()
+    {
+        using var game = Open("Time");
+        Click(game, "Noon");
+        Click(game, "Freeze time (when applied)");
+        Click(game, "Apply globally");
+        double frozen = ZNet.instance.GetTimeSeconds(), day = EnvMan.instance.m_dayLengthSec;
+        Assert.Equal(0.5 * day, frozen % day, 1);
+        game.Seconds(1f);
+        Assert.Equal(frozen, ZNet.instance.GetTimeSeconds());
+        Assert.True(Shows("Global world time is frozen."));
+        Click(game, "Resume global time");
+        game.Seconds(1f);
+        Assert.True(ZNet.instance.GetTimeSeconds() > frozen);
+        Assert.Contains("Global time resumed.", game.Output.ToString());
+        game.AssertNoErrors();
+    }
+
+    [Fact]
+    public void WeatherTabForcesTheLocalEnvironmentUntilReset()
+    {
+        using var game = Open("Weather");
+        EnvMan env = EnvMan.instance;
+        string natural = env.GetCurrentEnvironmentName(), preset = AdminEnvironment.WeatherNames.First(n => n != natural);
+        Set(game, "WeatherPreset", preset);
+        Click(game, "Apply locally");
+        game.Seconds(0.5f);
+        Assert.Equal(preset, env.GetCurrentEnvironmentName());
+        Assert.Equal("", env.m_debugEnv);
+        Assert.True(Shows($"Local weather: {preset} (frozen)."));
+        Click(game, "Reset weather");
+        game.Seconds(0.5f);
+        Assert.NotEqual(preset, env.GetCurrentEnvironmentName());
+        game.AssertNoErrors();
+    }
+
+    [Fact]
+    public void ResetDungeonsReplacesAVisitedCrypt()
+    {
+        using var game = new TestGame();
+        // Locations are placed when a player first visits their zone.
+        var (zone, crypt) = ZoneSystem.instance.m_locationInstances.Where(p => p.Value.m_location.m_prefabName == "Crypt2")
+            .OrderBy(p => p.Value.m_position.magnitude).Select(p => (p.Key, p.Value)).First();
+        Vector3 home = Me.transform.position;
+        Me.transform.position = crypt.m_position;
+        game.Frames(3);
+        List<ZDO> inside = ZDOMan.instance.GetAllZDOs().Where(z => z.GetPosition().y > 1000f).ToList();
+        Assert.NotEmpty(inside);
+        Me.transform.position = home;
+        game.Seconds(5f);
+        game.Press(KeyCode.F7);
+        Click(game, "Tools");
+        Click(game, "Reset dungeons");
+        game.Seconds(3f);
+        Assert.Contains("Dungeon reset complete. Reset 1 dungeon location(s).", game.Output.ToString());
+        // The old spawner, mushroom and spawned greyling are gone; the location's spawner and mushroom are placed anew.
+        Assert.All(inside, z => Assert.False(z.IsValid()));
+        Assert.Equal(new[] { "Pickable_Mushroom", "Spawner_Greyling" }, ZDOMan.instance.GetAllZDOs().Where(z => z.GetPosition().y > 1000f)
+            .Select(z => ZNetScene.instance.GetPrefab(z.GetPrefab()).name).OrderBy(n => n));
+        Assert.True(ZoneSystem.instance.m_locationInstances[zone].m_placed);
+        Assert.False(ZoneSystem.instance.IsZoneLoaded(zone));
+        game.AssertNoErrors();
+    }
+
+    [Theory]
+    [InlineData("Reset resources", "MineRock_Stone", "Beech1", "resources reset complete")]
+    [InlineData("Regenerate nature", "Beech1", "SwordIron", "nature reset complete")]
+    public void ResetResourcesAndNatureRespawnTheirObjects(string button, string replaced, string kept, string done)
+    {
+        using var game = Open("Tools");
+        Drop("SwordIron", Me.transform.position + Vector3.forward * 20f);
+        game.Frames();
+        List<ZDO> old = Zdos(replaced), other = Zdos(kept);
+        Assert.NotEmpty(old);
+        Click(game, button);
+        game.Seconds(2f);
+        Assert.Contains(done, game.Output.ToString());
+        Assert.All(old, z => Assert.False(z.IsValid()));
+        Assert.Equal(old.Count, Zdos(replaced).Count);
+        Assert.All(other, z => Assert.True(z.IsValid()));
+        game.AssertNoErrors();
+    }
+
+    [Fact]
+    public void RemoveDropsTakesDropsWithin50Metres()
+    {
+        using var game = Open("Tools");
+        ItemDrop near = Drop("Resin", Me.transform.position + Vector3.forward * 10f), far = Drop("Resin", Me.transform.position + Vector3.forward * 60f);
+        game.Frames();
+        Click(game, "Remove Drops");
+        game.Frames(2);
+        Assert.True(near == null);
+        Assert.True(far != null);
+        Assert.Contains("Removed 1 loaded item stack(s) within 50 m.", game.Output.ToString());
+        game.AssertNoErrors();
+    }
+
+    [Fact]
+    public void ResetTerrainRestoresAnEditNearThePlayer()
+    {
+        using var game = Open("Tools");
+        Vector3 at = Me.transform.position + new Vector3(4f, 0f, 0f);
+        TerrainComp comp = TerrainComp.FindOrCreate(at);
+        comp.RaiseTerrain(at, 2f, 1.5f);
+        game.Frames();
+        Assert.True(comp.IsModified(at));
+        Set(game, "Radius", "50");
+        Assert.True(Shows("50 m"));
+        Set(game, "Radius", "8");
+        Click(game, "Reset terrain");
+        game.Seconds(2f);
+        Assert.False(comp.IsModified(at));
+        Assert.Contains("Terrain reset (8 m): 1 tiles", game.Output.ToString());
+        game.AssertNoErrors();
+    }
+
+    [Fact]
+    public void HoldingTheRadiusSliderShowsThePreviewRing()
+    {
+        using var game = Open("Tools");
+        var slider = (Slider)ScreenText.Find("Radius").Component;
+        Host.PointerDown(slider.gameObject, Vector2.zero);
+        game.Frames(2);
+        GameObject ring = Host.Objects.FirstOrDefault(go => go.name == "VAT Terrain Radius Preview");
+        Assert.True(ring != null && ring.activeSelf);
+        Host.PointerUp(slider.gameObject, Vector2.zero);
+        game.Frames(2);
+        Assert.False(ring.activeSelf);
+        game.AssertNoErrors();
+    }
+
+    [Fact]
+    public void PickupRadiusWidensAutoPickup()
+    {
+        using var game = Open("Tools");
+        Set(game, "SkillSlider", "8");
+        Assert.True(Shows("8 m"));
+        Drop("Resin", Me.transform.position + Vector3.forward * 6f);
+        game.Seconds(2f);
+        Assert.Equal(1, Me.GetInventory().CountItems("$item_resin"));
+        Click(game, "Reset");
+        Assert.True(Shows("Default"));
+        Drop("Resin", Me.transform.position + Vector3.forward * 6f);
+        game.Seconds(2f);
+        Assert.Equal(1, Me.GetInventory().CountItems("$item_resin"));
+        game.AssertNoErrors();
+    }
+
+    [Fact]
+    public void ShowSpawnProtectionBuildsTheOverlay()
+    {
+        using var game = Open("Tools");
+        Click(game, "Show spawn protection");
+        Assert.True(Shows("[x] Show spawn protection"));
+        // The scan of 100 x 100 cells is time-sliced (2 ms a frame); the stand-in's ray casts are slow.
+        GameObject overlay = null;
+        for (int i = 0; i < 900 && overlay == null; i++) { game.Frames(); overlay = Host.Objects.FirstOrDefault(go => go.name == "VAT Spawn Coverage (local)"); }
+        Assert.True(overlay != null && overlay.activeInHierarchy);
+        Click(game, "Show spawn protection");
+        game.Frames(2);
+        Assert.True(overlay == null || !overlay.activeInHierarchy);
+        game.AssertNoErrors();
+    }
+
+    [Fact]
+    public void OpenWorkbenchShowsTheCraftingTabUntilTheInventoryCloses()
+    {
+        using var game = Open("Workbenches");
+        Set(game, "VirtualWorkbenchType", "Workbench");
+        Click(game, "Open workbench");
+        CraftingStation station = Me.GetCurrentCraftingStation();
+        Assert.Equal("VAT Virtual Workbench", station.name);
+        Assert.Equal("$piece_workbench", station.m_name);
+        Assert.True(InventoryGui.IsVisible());
+        Assert.Equal(3, InventoryGui.instance.m_activeGroup);
+        game.Press(KeyCode.Tab);
+        game.Frames();
+        Assert.False(InventoryGui.IsVisible());
+        Assert.Null(Me.GetCurrentCraftingStation());
+        Assert.True(station == null);
+        game.AssertNoErrors();
+    }
+
+    [Fact]
+    public void InventoryRowsResizeAndRefuseToDropItems()
+    {
+        using var game = Open("Inventory");
+        Set(game, "InventoryRows", "5");
+        Click(game, "Apply size");
+        Assert.Equal(6, Me.GetInventory().GetHeight());
+        Assert.True(Shows("Current: 6 base rows / 48 ordinary slots"));
+        ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab("Resin").GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_gridPos = new Vector2i(0, 5);
+        Me.GetInventory().m_inventory.Add(item);
+        Click(game, "Reset to 4 rows");
+        Assert.Equal(6, Me.GetInventory().GetHeight());
+        Assert.True(Shows("Move ordinary items inside the first 4 row(s) before resizing. No items were changed."));
+        Me.GetInventory().RemoveItem(item);
+        Click(game, "Reset to 4 rows");
+        Assert.Equal(4, Me.GetInventory().GetHeight());
+        game.AssertNoErrors();
+    }
+
+    [Fact]
+    public void CarryWeightFieldAcceptsOneTo99999()
+    {
+        using var game = Open("Inventory");
+        Set(game, "MaximumCarryWeight", "450,5");
+        Click(game, "Apply");
+        Assert.True(Shows("Current limit: 450.5"));
+        Assert.Equal(450.5f, AdminCarryWeight.GetCustom(Me));
+        foreach (string wrong in new[] { "abc", "0" })
+        {
+            Set(game, "MaximumCarryWeight", wrong);
+            Click(game, "Apply");
+            Assert.True(Shows("Enter a weight from 1 to 99999, for example 450 or 450.5."), wrong);
+            Assert.Equal(450.5f, AdminCarryWeight.GetCustom(Me));
+        }
+        Click(game, "Reset");
+        Assert.Null(AdminCarryWeight.GetCustom(Me));
+        game.AssertNoErrors();
+    }
+
+    [Fact]
+    public void SpawnInWorldDropsTheChosenItemAmountAndQuality()
+    {
+        using var game = Open("Items");
+        Click(game, "WeaponsFilter");
+        Click(game, "SwordIron");
+        Set(game, "ItemAmount", "3");
+        Set(game, "ItemQualityDropdown", "2");
+        Click(game, "Spawn in world");
+        var swords = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => d.name.StartsWith("SwordIron")).ToList();
+        Assert.Equal(3, swords.Count);
+        Assert.All(swords, d => Assert.Equal(2, d.m_itemData.m_quality));
+        Assert.Contains("Spawned 3 x Iron sword (quality 2).", game.Output.ToString());
+        game.AssertNoErrors();
+    }
+
+    [Fact]
+    public void SpawnInInventoryAddsFoundItems()
+    {
+        using var game = Open("Items");
+        Set(game, "ItemSearch", "resin");
+        Click(game, "Resin");
+        Set(game, "ItemAmount", "100");
+        Click(game, "Spawn in inventory");
+        Assert.Equal(100, Me.GetInventory().CountItems("$item_resin"));
+        Assert.Contains("Added 100 x Resin (quality 1).", game.Output.ToString());
+        game.AssertNoErrors();
+    }
+
+    [Fact]
+    public void SpawnCreatureUsesBiomeStarsAndTamed()
+    {
+        using var game = Open("Creatures");
+        Click(game, "BF");
+        Assert.Null(ScreenText.Find("Boar"));
+        Click(game, "Troll");
+        Click(game, "2");
+        Click(game, "Spawn creature");
+        Assert.Equal(3, Character.GetAllCharacters().Single(c => c.name.StartsWith("Troll")).GetLevel());
+        Set(game, "CreatureSearch", "boar");
+        Click(game, "Boar");
+        Click(game, "Tamed");
+        Click(game, "Spawn creature");
+        Character boar = Character.GetAllCharacters().Single(c => c.name.StartsWith("Boar"));
+        Assert.True(boar.IsTamed());
+        Assert.True(Vector3.Distance(boar.transform.position, Me.transform.position) < 4f);
+        game.AssertNoErrors();
+    }
+
+    [Fact]
+    public void EspLabelsEachCategoryInRangeThatMatchesTheSearch()
+    {
+        using var game = new TestGame();
+        // Beside the nearest crypt (its proxy is placed when the zone is first visited), with one target of each other kind.
+        Vector3 at = ZoneSystem.instance.m_locationInstances.Values.Where(l => l.m_location.m_prefabName == "Crypt2").OrderBy(l => l.m_position.magnitude).First().m_position;
+        Me.transform.position = at += new Vector3(10f, 0f, 0f);
+        Player.Create("Other", at + new Vector3(0f, 0f, 12f), false, 77L);
+        foreach (string prefab in new[] { "Boar", "MineRock_Copper", "Pickable_Mushroom" })
+            UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at + new Vector3(0f, 0f, -20f), Quaternion.identity);
+        Drop("Resin", at + new Vector3(-5f, 0f, 0f));
+        game.Frames(3);
+        game.Press(KeyCode.F7);
+        Click(game, "ESP");
+        foreach (var (toggle, label) in new[] { ("Players", "Other [12m]"), ("Creatures", "Boar [20m]"), ("Dropped Items", "Resin [5m]"),
+            ("Resources", "copper [20m]"), ("Pickables", "Mushroom [20m]"), ("Dungeons", "Crypt [10m]") })
+        {
+            Click(game, "[ ] " + toggle);
+            game.Seconds(1.6f);
+            Assert.True(Host.GuiDrawn.Any(l => l.EndsWith(label, StringComparison.OrdinalIgnoreCase)), toggle + ": " + string.Join(" / ", Host.GuiDrawn.Where(l => l.StartsWith("Label"))));
+        }
+        Set(game, "Max distance", "8");
+        game.Seconds(1.6f);
+        Assert.Contains(Host.GuiDrawn, l => l.EndsWith("Resin [5m]"));
+        Assert.DoesNotContain(Host.GuiDrawn, l => l.Contains("Boar"));
+        Set(game, "Max distance", "abc");
+        Assert.True(Shows("Max distance: \"300\""));
+        Set(game, "EspSearch", "boar");
+        game.Seconds(1.6f);
+        Assert.Contains(Host.GuiDrawn, l => l.EndsWith("Boar [20m]"));
+        Assert.DoesNotContain(Host.GuiDrawn, l => l.Contains("Resin"));
+        game.AssertNoErrors();
+    }
+
+    [Fact]
+    public void ErrorPathsAreReported()
+    {
+        using var game = Open("Items");
+        Click(game, "Spawn in world");
+        Assert.Contains("Select an item first.", game.Output.ToString());
+        Set(game, "ItemSearch", "sword");
+        Click(game, "SwordIron");
+        Set(game, "ItemAmount", "");
+        Assert.True(Shows("Amount: \"1\""));
+        for (int i = 0; i < 40; i++) Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("SwordIron").GetComponent<ItemDrop>().m_itemData.Clone());
+        Click(game, "Spawn in inventory");
+        Assert.Contains("Not enough inventory space.", game.Output.ToString());
+        Click(game, "Creatures");
+        Click(game, "Spawn creature");
+        Assert.Contains("Select a creature first.", game.Output.ToString());
+        // Nobody resets dungeons or terrain while a player is at dungeon height.
+        Click(game, "Tools");
+        Me.transform.position += Vector3.up * 5000f;
+        Click(game, "Reset dungeons");
+        game.Seconds(1f);
+        Assert.Contains("Dungeon reset cancelled: Player appears to be inside a dungeon.", game.Output.ToString());
+        Click(game, "Reset terrain");
+        Assert.Contains("Terrain reset cancelled: Leave the dungeon before resetting terrain.", game.Output.ToString());
+    }
+}
