@@ -18,6 +18,7 @@ namespace Example;
 public static class Program
 {
     private const float FrameTime = 1f / 60f;
+    private static GameObject held;
 
     public static int Main(string[] args)
     {
@@ -102,6 +103,17 @@ public static class Program
                 if (!ScreenText.Click(rest)) System.Console.WriteLine($"Nothing to click called \"{rest}\".");
                 Frame();
                 break;
+            case "hold": // a pointer press on the control, released by "release"
+                held = ScreenText.Find(rest)?.Component.gameObject;
+                if (held == null) System.Console.WriteLine($"Nothing to hold called \"{rest}\".");
+                else Host.PointerDown(held, Vector2.zero);
+                Frame();
+                break;
+            case "release":
+                if (held != null) Host.PointerUp(held, Vector2.zero);
+                held = null;
+                Frame();
+                break;
             case "set":
                 int split = rest.LastIndexOf(' ');
                 if (split < 0 || !ScreenText.Set(rest[..split], rest[(split + 1)..])) System.Console.WriteLine($"Nothing to set called \"{(split < 0 ? rest : rest[..split])}\".");
@@ -118,6 +130,7 @@ public static class Program
                 System.Console.WriteLine("--- screen ---");
                 foreach (ScreenText.Control control in ScreenText.Controls()) System.Console.WriteLine(control.Line);
                 if (InventoryGui.IsVisible()) System.Console.WriteLine($"(inventory open, tab {InventoryGui.instance.m_activeGroup}, station {Player.m_localPlayer?.GetCurrentCraftingStation()?.m_name ?? "none"})");
+                foreach (Renderer shown in UnityEngine.Object.FindObjectsByType<Renderer>(FindObjectsSortMode.None)) System.Console.WriteLine($"(in the world: {shown.gameObject.name})");
                 System.Console.WriteLine("--- drawn ---");
                 foreach (string line in Host.GuiDrawn) System.Console.WriteLine(line);
                 System.Console.WriteLine("--- end ---");

@@ -16,7 +16,7 @@ public class InvisibilityTests
     [Fact]
     public void InvisibleToPlayersWithholdsTheCharacterFromOtherPeers()
     {
-        using var game = new TestGame();
+        using var game = new TestGame(beforeLoad: dir => File.WriteAllText(Path.Combine(dir, "com.dorbetro.valheimadmintool.cfg"), "[Hotkeys]\nAdminInvisibility = I\n"));
         ZRpc peer = ZNet.ConnectRaw("127.0.0.1", ZNet.instance.GetListenPort(), "Other", 42);
         var zdoData = new List<byte[]>();
         var names = new List<string>();
@@ -56,8 +56,9 @@ public class InvisibilityTests
         Assert.True(ScreenText.Click("Invisible to players"));
         Assert.True(PeerSeesPlayer());
 
-        // Unloading the plug-in while invisible makes the player visible again.
-        Assert.True(ScreenText.Click("Invisible to players"));
+        // The hotkey turns it on with the menu closed; unloading the plug-in makes the player visible again.
+        game.Press(KeyCode.F7);
+        game.Press(KeyCode.I);
         Assert.False(PeerSeesPlayer());
         UnityEngine.Object.Destroy(BepInEx.Bootstrap.Chainloader.ManagerObject);
         Assert.True(PeerSeesPlayer());

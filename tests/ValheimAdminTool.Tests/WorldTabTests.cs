@@ -330,18 +330,18 @@ public class WorldTabTests
         Vector3 at = ZoneSystem.instance.m_locationInstances.Values.Where(l => l.m_location.m_prefabName == "Crypt2").OrderBy(l => l.m_position.magnitude).First().m_position;
         Me.transform.position = at += new Vector3(10f, 0f, 0f);
         Player.Create("Other", at + new Vector3(0f, 0f, 12f), false, 77L);
-        foreach (string prefab in new[] { "Boar", "MineRock_Copper", "Pickable_Mushroom" })
-            UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at + new Vector3(0f, 0f, -20f), Quaternion.identity);
-        Drop("Resin", at + new Vector3(-5f, 0f, 0f));
+        foreach (var (prefab, x) in new[] { ("Boar", 0f), ("MineRock_Copper", 4f), ("Pickable_Mushroom", -4f) })
+            UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at + new Vector3(x, 0f, 20f), Quaternion.identity);
+        Drop("Resin", at + new Vector3(0f, 0f, 5f));
         game.Frames(3);
         game.Press(KeyCode.F7);
         Click(game, "ESP");
         foreach (var (toggle, label) in new[] { ("Players", "Other [12m]"), ("Creatures", "Boar [20m]"), ("Dropped Items", "Resin [5m]"),
-            ("Resources", "copper [20m]"), ("Pickables", "Mushroom [20m]"), ("Dungeons", "Crypt [10m]") })
+            ("Resources", "Copper deposit [20m]"), ("Pickables", "Mushroom [20m]"), ("Dungeons", "Crypt [10m]") })
         {
             Click(game, "[ ] " + toggle);
             game.Seconds(1.6f);
-            Assert.True(Host.GuiDrawn.Any(l => l.EndsWith(label, StringComparison.OrdinalIgnoreCase)), toggle + ": " + string.Join(" / ", Host.GuiDrawn.Where(l => l.StartsWith("Label"))));
+            Assert.Contains(Host.GuiDrawn, l => l.EndsWith(label));
         }
         Set(game, "Max distance", "8");
         game.Seconds(1.6f);
