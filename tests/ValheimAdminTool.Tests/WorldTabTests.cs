@@ -156,7 +156,7 @@ public class WorldTabTests
         comp.RaiseTerrain(at, 2f, 1.5f);
         game.Frames();
         Assert.True(comp.IsModified(at));
-        Set(game, "Radius", "50");
+        Set(game, "Radius", "60");
         Assert.True(Shows("50 m"));
         Set(game, "Radius", "8");
         Click(game, "Reset terrain");
