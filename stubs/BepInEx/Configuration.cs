@@ -35,7 +35,6 @@ namespace BepInEx.Configuration
         protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
         public Type ValueType { get; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -50,7 +49,6 @@ namespace BepInEx.Configuration
         public T MaxValue { get; }
         public override object Clamp(object value) =>
             MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
         public override string ToDescriptionString() =>
             $"# Acceptable value range: From {ConfigText.Write(MinValue)} to {ConfigText.Write(MaxValue)}";
     }

@@ -10,7 +10,6 @@ namespace BepInEx
     {
         bool GetKey(KeyCode key);
         bool GetKeyDown(KeyCode key);
-        bool GetKeyUp(KeyCode key);
         IEnumerable<KeyCode> SupportedKeyCodes { get; }
     }
 
@@ -23,7 +22,6 @@ namespace BepInEx
             private static readonly KeyCode[] keys = Enum.GetValues<KeyCode>().Distinct().ToArray();
             public bool GetKey(KeyCode key) => Input.GetKey(key);
             public bool GetKeyDown(KeyCode key) => Input.GetKeyDown(key);
-            public bool GetKeyUp(KeyCode key) => Input.GetKeyUp(key);
             public IEnumerable<KeyCode> SupportedKeyCodes => keys;
         }
     }
@@ -35,11 +33,6 @@ namespace BepInEx.Configuration
     public readonly struct KeyboardShortcut : IEquatable<KeyboardShortcut>
     {
         public static readonly KeyboardShortcut Empty = new KeyboardShortcut();
-        private static readonly KeyCode[] modifierKeys =
-        {
-            KeyCode.LeftShift, KeyCode.RightShift, KeyCode.LeftControl, KeyCode.RightControl, KeyCode.LeftAlt, KeyCode.RightAlt,
-            KeyCode.LeftCommand, KeyCode.RightCommand, KeyCode.LeftWindows, KeyCode.RightWindows
-        };
         private readonly KeyCode[] keys;
 
         public KeyboardShortcut(KeyCode mainKey, params KeyCode[] modifiers)
@@ -50,17 +43,6 @@ namespace BepInEx.Configuration
 
         public KeyCode MainKey => keys == null ? KeyCode.None : keys[0];
         public IEnumerable<KeyCode> Modifiers => keys == null ? Enumerable.Empty<KeyCode>() : keys.Skip(1);
-
-        public bool IsDown() => MainKey != KeyCode.None && UnityInput.Current.GetKeyDown(MainKey) && ModifiersOk();
-        public bool IsPressed() => MainKey != KeyCode.None && UnityInput.Current.GetKey(MainKey) && ModifiersOk();
-        public bool IsUp() => MainKey != KeyCode.None && UnityInput.Current.GetKeyUp(MainKey) && ModifiersOk();
-        // Every modifier held, and no other modifier key held.
-        private bool ModifiersOk()
-        {
-            KeyCode[] own = keys;
-            return own.Skip(1).All(UnityInput.Current.GetKey)
-                && modifierKeys.All(k => Array.IndexOf(own, k) >= 0 || !UnityInput.Current.GetKey(k));
-        }
 
         public override string ToString() => keys == null ? "None" : string.Join(" + ", keys);
         public static KeyboardShortcut Deserialize(string text)

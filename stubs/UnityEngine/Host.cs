@@ -147,20 +147,12 @@ namespace UnityEngine
         internal static int frames;
         internal static bool inFixed;
         public static float time => inFixed ? fixedT : t;
-        public static double timeAsDouble => time;
         public static float deltaTime => inFixed ? fixedDeltaTime : dt;
         public static float unscaledTime => ut;
         public static float unscaledDeltaTime => udt;
-        public static float fixedTime => fixedT;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float timeScale { get; set; } = 1f;
-        public static float maximumDeltaTime { get; set; } = 1f / 3f;
-        public static float smoothDeltaTime => dt;
         public static int frameCount => frames;
-        public static float realtimeSinceStartup => realT;
-        public static float timeSinceLevelLoad => t;
-        public static bool inFixedTimeStep => inFixed;
         internal static void Reset() { t = dt = udt = ut = fixedT = realT = 0f; frames = 0; inFixed = false; fixedDeltaTime = 0.02f; timeScale = 1f; }
     }
 
@@ -177,21 +169,10 @@ namespace UnityEngine
         public static Vector3 mousePosition { get; set; }
         public static Vector2 mouseScrollDelta { get; set; }
         public static string inputString { get; set; } = "";
-        public static bool mousePresent => true;
-        public static bool anyKey => held.Count > 0;
-        public static bool anyKeyDown => down.Count > 0;
 
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
-        public static bool GetKey(string name) => Enum.TryParse(name, true, out KeyCode k) && GetKey(k);
-        public static bool GetKeyDown(string name) => Enum.TryParse(name, true, out KeyCode k) && GetKeyDown(k);
-        public static bool GetKeyUp(string name) => Enum.TryParse(name, true, out KeyCode k) && GetKeyUp(k);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static float GetAxis(string axisName) => axisName == "Mouse ScrollWheel" ? mouseScrollDelta.y : 0f;
-        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
 
         internal static void EndFrame() { down.Clear(); up.Clear(); mouseScrollDelta = Vector2.zero; }
         internal static void Reset() { held.Clear(); EndFrame(); mousePosition = Vector3.zero; inputString = ""; }

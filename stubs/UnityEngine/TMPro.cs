@@ -25,14 +25,11 @@ namespace TMPro
         public float fontSize { get; set; } = 36f;
         public FontStyles fontStyle { get; set; }
         public TextAlignmentOptions alignment { get; set; }
-        public bool richText { get; set; } = true;
-        public bool enableWordWrapping { get; set; } = true;
-        public void SetText(string sourceText) => text = sourceText;
     }
 
     public class TextMeshProUGUI : TMP_Text { }
 
-    public class TMP_InputField : Selectable, IPointerClickHandler, ISubmitHandler
+    public class TMP_InputField : Selectable, IPointerClickHandler
     {
         public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
         public class OnChangeEvent : UnityEvent<string> { }
@@ -41,14 +38,11 @@ namespace TMPro
         bool focused;
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
-        public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
         public TMP_Text textComponent { get; set; }
         public Graphic placeholder { get; set; }
         public ContentType contentType { get; set; }
         public int characterLimit { get; set; }
-        public bool readOnly { get; set; }
         public string text { get => txt; set => SetText(value, true); }
-        public void SetTextWithoutNotify(string input) => SetText(input, false);
         // The host focuses the field through isFocused; losing focus ends the edit (onEndEdit with the text).
         public bool isFocused
         {
@@ -56,7 +50,6 @@ namespace TMPro
             set { if (focused == value) return; focused = value; if (!value) onEndEdit.Invoke(txt); }
         }
         public void ActivateInputField() { if (IsActive() && IsInteractable()) isFocused = true; }
-        public void DeactivateInputField() => isFocused = false;
         void SetText(string value, bool send)
         {
             string v = InputText.Filter(value, contentType == ContentType.IntegerNumber || contentType == ContentType.Pin, contentType == ContentType.DecimalNumber, characterLimit);
@@ -67,7 +60,6 @@ namespace TMPro
             if (send) onValueChanged.Invoke(v);
         }
         public virtual void OnPointerClick(PointerEventData eventData) => ActivateInputField();
-        public virtual void OnSubmit(BaseEventData eventData) { if (focused) { onSubmit.Invoke(txt); isFocused = false; } else ActivateInputField(); }
         protected override void OnDisable() { focused = false; base.OnDisable(); }
     }
 }

@@ -16,12 +16,6 @@ namespace UnityEngine
         float scale = 1f;
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
-        public bool pixelPerfect { get; set; }
-        public Camera worldCamera { get; set; }
-        public float referencePixelsPerUnit { get; set; } = 100f;
-        public bool isRootCanvas => !(transform.parent is RectTransform) || transform.parent.GetComponentInParent<Canvas>() == null;
-        public Canvas rootCanvas { get { Canvas c = this; foreach (Canvas p in GetComponentsInParent<Canvas>(true)) c = p; return c; } }
         public float scaleFactor
         {
             get
@@ -52,10 +46,6 @@ namespace UnityEngine
             localPoint = rect.InverseTransformPoint(new Vector3(screenPoint.x, screenPoint.y, rect.position.z));
             return true;
         }
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
-            => ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out Vector2 p) && rect.rect.Contains(p);
-        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => cam == null ? (Vector2)worldPoint : (Vector2)cam.WorldToScreenPoint(worldPoint);
     }
 }
 
@@ -69,15 +59,9 @@ namespace UnityEngine.UI
     {
         internal readonly List<UIVertex> verts = new List<UIVertex>();
         internal readonly List<int> indices = new List<int>();
-        public int currentVertCount => verts.Count;
-        public int currentIndexCount => indices.Count;
         public void Clear() { verts.Clear(); indices.Clear(); }
         public void AddVert(Vector3 position, Color32 color, Vector4 uv0) => verts.Add(new UIVertex { position = position, color = color, uv0 = uv0, normal = Vector3.back });
-        public void AddVert(UIVertex v) => verts.Add(v);
         public void AddTriangle(int idx0, int idx1, int idx2) { indices.Add(idx0); indices.Add(idx1); indices.Add(idx2); }
-        public void PopulateUIVertex(ref UIVertex vertex, int i) => vertex = verts[i];
-        public void SetUIVertex(UIVertex vertex, int i) => verts[i] = vertex;
-        public void GetUIVertexStream(List<UIVertex> stream) { stream.Clear(); stream.AddRange(indices.Select(i => verts[i])); }
         public void Dispose() { }
     }
 
@@ -89,14 +73,10 @@ namespace UnityEngine.UI
         Color col = Color.white;
         public Color color { get => col; set { if (col == value) return; col = value; SetVerticesDirty(); } }
         public bool raycastTarget { get; set; } = true;
-        public virtual Material material { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
-        public Canvas canvas => GetComponentInParent<Canvas>();
         public Rect GetPixelAdjustedRect() => rectTransform != null ? rectTransform.rect : default;
         public virtual void SetVerticesDirty() => dirty.Add(this);
         public virtual void SetAllDirty() => SetVerticesDirty();
-        public void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) { }
-        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { }
         // The mesh is built by OnPopulateMesh when the graphic is dirty and active (at the end of each frame, or when asked).
         public virtual void Rebuild(CanvasUpdate update)
         {
@@ -121,19 +101,12 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
         public Sprite sprite { get; set; }
-        public Sprite overrideSprite { get => overrideSpr ?? sprite; set => overrideSpr = value; }
-        Sprite overrideSpr;
-        public Type type { get; set; }
         public bool preserveAspect { get; set; }
-        public float fillAmount { get; set; } = 1f;
-        public bool fillCenter { get; set; } = true;
     }
 
     public enum HorizontalWrapMode { Wrap, Overflow }
@@ -147,13 +120,11 @@ namespace UnityEngine.UI
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
         public bool supportRichText { get; set; } = true;
-        public bool resizeTextForBestFit { get; set; }
         public float lineSpacing { get; set; } = 1f;
         public HorizontalWrapMode horizontalOverflow { get; set; }
         public VerticalWrapMode verticalOverflow { get; set; }
         // Plain text metrics: a character is half the font size wide, a line 1.15 font sizes high.
         string Plain => supportRichText ? Regex.Replace(txt, "<[^>]+>", "") : txt;
-        public float preferredWidth => Plain.Split('\n').Max(l => l.Length) * fontSize * 0.5f;
         public float preferredHeight
         {
             get
@@ -169,13 +140,11 @@ namespace UnityEngine.UI
 
     public abstract class BaseMeshEffect : UIBehaviour
     {
-        public virtual void ModifyMesh(VertexHelper vh) { }
     }
     public class Shadow : BaseMeshEffect
     {
         public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
         public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
-        public bool useGraphicAlpha { get; set; } = true;
     }
     public class Outline : Shadow { }
 
@@ -203,7 +172,6 @@ namespace UnityEngine.UI
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
         public FitMode horizontalFit { get; set; }
-        public FitMode verticalFit { get; set; }
     }
 
     public struct ColorBlock
@@ -232,7 +200,6 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
         protected enum SelectionState { Normal, Highlighted, Pressed, Selected, Disabled }
         bool inter = true, pointerInside, pointerDown, hasSelection;
         internal int lastState;
@@ -240,15 +207,12 @@ namespace UnityEngine.UI
         public Graphic targetGraphic { get; set; }
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
         public Navigation navigation { get; set; } = Navigation.defaultNavigation;
-        public Transition transition { get; set; } = Transition.ColorTint;
-        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
         public virtual bool IsInteractable() => inter;
         protected SelectionState currentSelectionState =>
             !IsInteractable() ? SelectionState.Disabled : pointerDown ? SelectionState.Pressed : hasSelection ? SelectionState.Selected : pointerInside ? SelectionState.Highlighted : SelectionState.Normal;
         // The look of a state is only recorded (no rendering).
         protected virtual void DoStateTransition(SelectionState state, bool instant) => lastState = (int)state;
         void Evaluate() { if (IsActive()) DoStateTransition(currentSelectionState, false); }
-        public virtual void Select() { if (EventSystem.current && !EventSystem.current.alreadySelecting) EventSystem.current.SetSelectedGameObject(gameObject); }
         public virtual void OnPointerDown(PointerEventData eventData)
         {
             if (eventData.button != PointerEventData.InputButton.Left) return;
@@ -264,22 +228,19 @@ namespace UnityEngine.UI
         protected override void OnDisable() { pointerInside = pointerDown = hasSelection = false; lastState = 0; }
     }
 
-    public class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    public class Button : Selectable, IPointerClickHandler
     {
         public class ButtonClickedEvent : UnityEvent { }
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
         void Press() { if (IsActive() && IsInteractable()) onClick.Invoke(); }
         public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) Press(); }
-        public virtual void OnSubmit(BaseEventData eventData) => Press();
     }
 
-    public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
+    public class Toggle : Selectable, IPointerClickHandler
     {
-        public enum ToggleTransition { None, Fade }
         public class ToggleEvent : UnityEvent<bool> { }
         public ToggleEvent onValueChanged = new ToggleEvent();
         public Graphic graphic;
-        public ToggleTransition toggleTransition = ToggleTransition.Fade;
         bool on;
         public bool isOn { get => on; set => Set(value, true); }
         public void SetIsOnWithoutNotify(bool value) => Set(value, false);
@@ -291,7 +252,6 @@ namespace UnityEngine.UI
         }
         void Press() { if (IsActive() && IsInteractable()) isOn = !isOn; }
         public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) Press(); }
-        public virtual void OnSubmit(BaseEventData eventData) => Press();
     }
 
     public class Slider : Selectable, IDragHandler, IInitializePotentialDragHandler
@@ -360,13 +320,11 @@ namespace UnityEngine.UI
     {
         public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
         public class ScrollEvent : UnityEvent<float> { }
-        float val, sz = 0.2f;
+        float val;
         public RectTransform handleRect { get; set; }
         public Direction direction { get; set; }
-        public float size { get => sz; set => sz = Mathf.Clamp01(value); }
         public int numberOfSteps { get; set; }
         public ScrollEvent onValueChanged { get; set; } = new ScrollEvent();
-        public float value { get => val; set => Set(value, true); }
         public virtual void SetValueWithoutNotify(float input) => Set(input, false);
         void Set(float input, bool send)
         {
@@ -381,7 +339,7 @@ namespace UnityEngine.UI
     }
 
     [RequireComponent(typeof(RectTransform))]
-    public class ScrollRect : UIBehaviour, IBeginDragHandler, IDragHandler, IEndDragHandler, IScrollHandler
+    public class ScrollRect : UIBehaviour, IBeginDragHandler, IDragHandler, IEndDragHandler
     {
         public enum MovementType { Unrestricted, Elastic, Clamped }
         public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
@@ -391,13 +349,9 @@ namespace UnityEngine.UI
         public bool horizontal { get; set; } = true;
         public bool vertical { get; set; } = true;
         public MovementType movementType { get; set; } = MovementType.Elastic;
-        public float elasticity { get; set; } = 0.1f;
         public bool inertia { get; set; } = true;
-        public float decelerationRate { get; set; } = 0.135f;
         public float scrollSensitivity { get; set; } = 1f;
-        public Scrollbar horizontalScrollbar { get; set; }
         public Scrollbar verticalScrollbar { get; set; }
-        public ScrollbarVisibility horizontalScrollbarVisibility { get; set; }
         public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
         public Vector2 velocity { get; set; }
         public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
@@ -419,12 +373,6 @@ namespace UnityEngine.UI
         }
         public float horizontalNormalizedPosition { get; set; }
         public Vector2 normalizedPosition { get => new Vector2(horizontalNormalizedPosition, verticalNormalizedPosition); set { horizontalNormalizedPosition = value.x; verticalNormalizedPosition = value.y; } }
-        public virtual void OnScroll(PointerEventData data)
-        {
-            if (!vertical || content == null || Hidden <= 0f) return;
-            float y = content.anchoredPosition.y - data.scrollDelta.y * scrollSensitivity;
-            verticalNormalizedPosition = 1f - y / Hidden;
-        }
         public virtual void OnBeginDrag(PointerEventData eventData) { }
         public virtual void OnDrag(PointerEventData eventData) { }
         public virtual void OnEndDrag(PointerEventData eventData) { }
@@ -437,7 +385,6 @@ namespace UnityEngine.UI
         {
             public OptionData() { }
             public OptionData(string text) { this.text = text; }
-            public OptionData(string text, Sprite image) { this.text = text; this.image = image; }
             public string text { get; set; }
             public Sprite image { get; set; }
         }
@@ -447,7 +394,6 @@ namespace UnityEngine.UI
         public Text captionText { get; set; }
         public Image captionImage { get; set; }
         public Text itemText { get; set; }
-        public Image itemImage { get; set; }
         public RectTransform template { get; set; }
         public int value { get => val; set => Set(value, true); }
         public void SetValueWithoutNotify(int input) => Set(input, false);
@@ -464,12 +410,9 @@ namespace UnityEngine.UI
             if (captionText != null) captionText.text = o?.text ?? "";
             if (captionImage != null) { captionImage.sprite = o?.image; captionImage.enabled = o?.image != null; }
         }
-        public void AddOptions(List<OptionData> list) { options.AddRange(list); RefreshShownValue(); }
-        public void AddOptions(List<string> list) { options.AddRange(list.Select(s => new OptionData(s))); RefreshShownValue(); }
-        public void ClearOptions() { options.Clear(); val = 0; RefreshShownValue(); }
     }
 
-    public class InputField : Selectable, IPointerClickHandler, ISubmitHandler
+    public class InputField : Selectable, IPointerClickHandler
     {
         public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
         public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
@@ -480,15 +423,12 @@ namespace UnityEngine.UI
         int limit;
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
-        public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
         public Text textComponent { get; set; }
         public Graphic placeholder { get; set; }
         public Color caretColor { get; set; } = new Color(0.2f, 0.2f, 0.2f);
-        public bool customCaretColor { get; set; }
         public Color selectionColor { get; set; } = new Color(0.66f, 0.8f, 1f, 0.75f);
         public ContentType contentType { get; set; }
         public LineType lineType { get; set; }
-        public bool readOnly { get; set; }
         public int characterLimit { get => limit; set { limit = Math.Max(0, value); if (limit > 0 && txt.Length > limit) SetText(txt, true); } }
         public string text { get => txt; set => SetText(value, true); }
         public void SetTextWithoutNotify(string input) => SetText(input, false);
@@ -499,7 +439,6 @@ namespace UnityEngine.UI
             set { if (focused == value) return; focused = value; if (!value) onEndEdit.Invoke(txt); }
         }
         public void ActivateInputField() { if (IsActive() && IsInteractable()) isFocused = true; }
-        public void DeactivateInputField() => isFocused = false;
         void SetText(string value, bool send)
         {
             string v = InputText.Filter(value, contentType == ContentType.IntegerNumber || contentType == ContentType.Pin, contentType == ContentType.DecimalNumber, limit);
@@ -511,7 +450,6 @@ namespace UnityEngine.UI
             if (send) onValueChanged.Invoke(v);
         }
         public virtual void OnPointerClick(PointerEventData eventData) => ActivateInputField();
-        public virtual void OnSubmit(BaseEventData eventData) { if (focused) { onSubmit.Invoke(txt); isFocused = false; } else ActivateInputField(); }
         protected override void OnDisable() { focused = false; base.OnDisable(); }
     }
 

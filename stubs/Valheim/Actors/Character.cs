@@ -7,7 +7,6 @@ using UnityEngine;
 public interface IWaterInteractable
 {
     void SetLiquidLevel(float level, LiquidType type, Component liquidObj);
-    Transform GetTransform();
     int Increment(LiquidType type);
     int Decrement(LiquidType type);
 }
@@ -20,7 +19,7 @@ public class HitData
 
     public struct DamageTypes
     {
-        public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
+        public float m_damage, m_blunt, m_slash, m_pierce, m_fire, m_frost, m_lightning, m_poison, m_spirit;
         public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
     }
 
@@ -29,7 +28,6 @@ public class HitData
     public Vector3 m_point, m_dir;
     public float m_pushForce;
     public ZDOID m_attacker = ZDOID.None;
-    public Skills.SkillType m_skill;
 
     public HitData Clone() => (HitData)MemberwiseClone();
     public void SetAttacker(Character attacker) => m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None;
@@ -44,7 +42,6 @@ public class HitData
 public class BaseAI : MonoBehaviour
 {
     public Character m_character;
-    public Character m_target;
     public virtual void Awake() => m_character = GetComponent<Character>();
 }
 
@@ -222,10 +219,6 @@ public class Character : MonoBehaviour, IWaterInteractable
         m_currentHealth = Mathf.Clamp(health, 0f, GetMaxHealth());
         if (m_currentHealth <= 0f && !m_dead) OnDeath();
     }
-    public void Heal(float hp, bool showText = true)
-    {
-        if (hp > 0f && !IsDead()) m_currentHealth = Mathf.Min(m_currentHealth + hp, GetMaxHealth());
-    }
 
     public SEMan m_seman;
     public SEMan GetSEMan() => m_seman ??= new SEMan(this);
@@ -270,7 +263,6 @@ public class Character : MonoBehaviour, IWaterInteractable
         m_liquidLevels[type == LiquidType.Tar ? 1 : 0] = level;
         m_cashedInLiquidDepth = Mathf.Max(0f, Mathf.Max(m_liquidLevels[0], m_liquidLevels[1]) - transform.position.y);
     }
-    public Transform GetTransform() => transform;
     public int Increment(LiquidType type) => ++m_liquids[type == LiquidType.Tar ? 1 : 0];
     public int Decrement(LiquidType type)
     {
@@ -281,7 +273,6 @@ public class Character : MonoBehaviour, IWaterInteractable
     }
     public float GetLiquidLevel() => Mathf.Max(m_liquidLevels[0], m_liquidLevels[1]);
     public bool InLiquidSwimDepth() => m_cashedInLiquidDepth > m_swimDepth;
-    public bool InWater() => m_cashedInLiquidDepth > 0f;
 }
 
 public class Humanoid : Character
@@ -336,7 +327,6 @@ public class Attack
 public interface IDoodadController
 {
     Component GetControlledComponent();
-    bool IsValid();
 }
 
 public class Tameable : MonoBehaviour
@@ -362,7 +352,6 @@ public class Sadle : MonoBehaviour, IDoodadController
         if (m_attachPoint == null) m_attachPoint = transform;
     }
     public Component GetControlledComponent() => m_character;
-    public bool IsValid() => this != null && m_character != null;
     public bool IsLocalUser() => Player.m_localPlayer != null && m_userID != 0 && m_userID == Player.m_localPlayer.GetPlayerID();
     public bool Interact(Player player)
     {

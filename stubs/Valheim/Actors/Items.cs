@@ -20,8 +20,6 @@ public class Inventory
     public int NrOfItems() => m_inventory.Count;
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.Find(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
     public int GetEmptySlots() => Math.Max(0, m_width * m_height - m_inventory.Count);
-    public bool HaveEmptySlot() => FindEmptySlot(out _);
-    public float GetTotalWeight() { float w = 0f; foreach (var i in m_inventory) w += i.GetWeight(); return w; }
     public int CountItems(string name)
     {
         int n = 0;
@@ -87,15 +85,6 @@ public class Inventory
         return removed;
     }
 
-    public bool RemoveItem(ItemDrop.ItemData item, int amount)
-    {
-        if (!m_inventory.Contains(item)) return false;
-        item.m_stack -= Math.Min(amount, item.m_stack);
-        if (item.m_stack <= 0) m_inventory.Remove(item);
-        Changed();
-        return true;
-    }
-
     public void RemoveItem(string name, int amount)
     {
         foreach (var i in m_inventory.ToArray())
@@ -132,7 +121,6 @@ public class ItemDrop : MonoBehaviour
         public class SharedData
         {
             public string m_name = "";
-            public string m_description = "";
             public ItemType m_itemType = ItemType.Material;
             public Sprite[] m_icons = new Sprite[0];
             public int m_maxStackSize = 1;
@@ -159,8 +147,6 @@ public class ItemDrop : MonoBehaviour
         public ItemData Clone() => (ItemData)MemberwiseClone();
         public float GetMaxDurability() => GetMaxDurability(m_quality);
         public float GetMaxDurability(int quality) => m_shared.m_maxDurability + Math.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
-        public float GetWeight() => m_shared.m_weight * m_stack;
-        public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
     }
 
     static readonly int s_stack = "stack".GetStableHashCode(), s_quality = "quality".GetStableHashCode(),
@@ -238,14 +224,6 @@ public class Container : MonoBehaviour
     public Inventory m_inventory;
 
     public void Awake() => m_inventory = new Inventory(m_name, m_width, m_height);
-    public Inventory GetInventory() => m_inventory;
-
-    public bool Interact(Humanoid character)
-    {
-        if (character != Player.m_localPlayer || !PrivateArea.CheckAccess(transform.position)) return false;
-        InventoryGui.instance?.Show(this, 1);
-        return true;
-    }
 }
 
 // A grave holding a dead player's items.
@@ -268,21 +246,6 @@ public class TombStone : MonoBehaviour
         stone.m_ownerID = player.GetPlayerID();
         return stone;
     }
-
-    public Inventory GetInventory() => GetComponent<Container>().GetInventory();
-
-    // The owner takes everything back; the empty grave disappears.
-    public bool Interact(Player player)
-    {
-        if (player.GetPlayerID() != m_ownerID) return false;
-        player.GetInventory().MoveAll(GetInventory());
-        if (GetInventory().NrOfItems() == 0)
-        {
-            ZNetView view = GetComponent<ZNetView>();
-            if (view != null && view.IsValid()) view.Destroy(); else UnityEngine.Object.Destroy(gameObject);
-        }
-        return true;
-    }
 }
 
 public class Piece : MonoBehaviour
@@ -299,6 +262,4 @@ public class Piece : MonoBehaviour
     public long m_creator;
 
     public void SetCreator(long uid) => m_creator = uid;
-    public long GetCreator() => m_creator;
-    public bool IsCreator() => Player.m_localPlayer != null && m_creator == Player.m_localPlayer.GetPlayerID();
 }

@@ -30,7 +30,6 @@ public class ObjectDB : MonoBehaviour
     public void OnDestroy() { if (instance == this) instance = null; }
 
     public GameObject GetItemPrefab(string name) => m_items.Find(go => go != null && go.name == name);
-    public GameObject GetItemPrefab(int hash) => m_items.Find(go => go != null && go.name.GetStableHashCode() == hash);
     public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.Find(se => se.NameHash() == nameHash);
     public Recipe GetRecipe(ItemDrop.ItemData item) => m_recipes.Find(r => r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
 

@@ -188,7 +188,6 @@ public class Player : Humanoid
 
     // Stamina and eitr.
     public float GetStamina() => m_stamina;
-    public float GetMaxStamina() => m_maxStamina;
     public override bool HaveStamina(float amount = 0f) => m_stamina > amount || m_maxStamina <= 0f;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void UseStamina(float v)
@@ -198,8 +197,6 @@ public class Player : Humanoid
         m_staminaRegenTimer = 0f;
     }
     public float GetEitr() => m_eitr;
-    public float GetMaxEitr() => m_maxEitr;
-    public bool HaveEitr(float amount = 0f) => m_eitr > amount;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UseEitr(float v)
     {

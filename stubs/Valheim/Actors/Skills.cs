@@ -11,7 +11,6 @@ public class Skills : MonoBehaviour
     {
         public SkillType m_skill;
         public float m_increseStep = 1f;
-        public string m_description = "";
     }
 
     public class Skill
@@ -78,22 +77,6 @@ public class Skills : MonoBehaviour
         foreach (var s in m_skillData.Values) if (s.m_info.m_skill != skillType) s.m_level *= factor;
     }
 
-    public void CheatRaiseSkill(string name, float value, bool showMessage = true)
-    {
-        foreach (SkillType t in Enum.GetValues(typeof(SkillType)))
-        {
-            if (!string.Equals(t.ToString(), name, StringComparison.OrdinalIgnoreCase)) continue;
-            Skill skill = GetSkill(t);
-            if (skill == null) return;
-            skill.m_level = Mathf.Clamp(skill.m_level + value, 0f, 100f);
-            if (m_useSkillCap) RebalanceSkills(t);
-            if (showMessage) m_player?.Message(MessageHud.MessageType.TopLeft, "Skill increased " + t + ": " + (int)skill.m_level);
-            return;
-        }
-    }
-
-    public void ResetSkill(SkillType skillType) => m_skillData.Remove(skillType);
-
     public void OnDeath()
     {
         foreach (var s in m_skillData.Values)
@@ -118,7 +101,6 @@ public class StatusEffect
     public virtual void Setup(Character character) => m_character = character;
     public virtual void UpdateStatusEffect(float dt) => m_time += dt;
     public bool IsDone() => m_ttl > 0f && m_time >= m_ttl;
-    public float GetRemaningTime() => m_ttl - m_time;
     public void ResetTime() => m_time = 0f;
 }
 
@@ -162,12 +144,6 @@ public class SEMan
         se.Setup(m_character);
         m_statusEffects.Add(se);
         return se;
-    }
-
-    public bool RemoveStatusEffect(int nameHash, bool quiet = false)
-    {
-        StatusEffect se = GetStatusEffect(nameHash);
-        return se != null && m_statusEffects.Remove(se);
     }
 
     public void RemoveAllStatusEffects() => m_statusEffects.Clear();

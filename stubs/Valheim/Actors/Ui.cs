@@ -26,7 +26,6 @@ public class Console : Terminal
     public void Awake() => instance = this;
     public void OnDestroy() { if (instance == this) instance = null; }
     public static bool IsVisible() => instance != null && instance.m_visible;
-    public bool IsCheatsEnabled() => m_cheat;
 }
 
 public class Menu : MonoBehaviour
@@ -97,7 +96,6 @@ public class Localization
     public static Localization instance => s_instance ??= new Localization();
     public static event Action OnLanguageChange;
 
-    public string m_language = "English";
     public Dictionary<string, string> m_translations = new Dictionary<string, string>
     {
         ["item_wood"] = "Wood", ["item_stone"] = "Stone", ["item_flint"] = "Flint", ["item_copper"] = "Copper",
@@ -119,14 +117,6 @@ public class Localization
     {
         if (string.IsNullOrEmpty(text)) return text ?? "";
         return Regex.Replace(text, @"\$([A-Za-z0-9_]+)", m => m_translations.TryGetValue(m.Groups[1].Value, out string word) ? word : m.Value);
-    }
-
-    public void AddWord(string key, string value) => m_translations[key] = value;
-
-    public void SetLanguage(string language)
-    {
-        m_language = language;
-        OnLanguageChange?.Invoke();
     }
 }
 

@@ -50,25 +50,9 @@ public class EnvMan : MonoBehaviour
         ZNet.instance.SetNetTime(t);
     }
 
-    // Starts a skip to the next morning (day fraction 0.15).
-    public void SkipToMorning()
-    {
-        double now = ZNet.instance.GetTimeSeconds(), day = m_dayLengthSec;
-        m_skipTarget = System.Math.Floor(now / day) * day + day * 0.15;
-        if (m_skipTarget <= now) m_skipTarget += day;
-        m_skipTime = true;
-    }
-
-    public bool IsTimeSkipping() => m_skipTime;
-
     double NetTime => ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.time;
 
     public float GetDayFraction() => m_debugTimeOfDay ? m_debugTime : (float)(NetTime % m_dayLengthSec / m_dayLengthSec);
-    public int GetDay() => (int)(NetTime / m_dayLengthSec);
-    public bool IsDay() { float f = GetDayFraction(); return f >= 0.25f && f <= 0.75f; }
-    public bool IsNight() => !IsDay();
-
-    public void SetForceEnvironment(string env) { m_forceEnv = env ?? ""; }
 
     // Debug or forced environment first; otherwise one environment per period, chosen from the period number.
     void UpdateEnvironment()
@@ -82,7 +66,6 @@ public class EnvMan : MonoBehaviour
     }
 
     public EnvSetup GetEnv(string name) => m_environments.FirstOrDefault(e => e.m_name == name);
-    public EnvSetup GetCurrentEnvironment() => m_currentEnv;
     public string GetCurrentEnvironmentName() => m_currentEnv?.m_name ?? "";
 
     // Called every tick with the current environment's wind.
@@ -95,5 +78,4 @@ public class EnvMan : MonoBehaviour
 
     public Vector3 GetWindDir() => m_windDir;
     public float GetWindIntensity() => m_windIntensity;
-    public Vector4 GetWindForce() => new Vector4(m_windDir.x, m_windDir.y, m_windDir.z, m_windIntensity);
 }

@@ -107,18 +107,9 @@ public class Minimap : MonoBehaviour
         m_pins.Remove(pin);
     }
 
-    public bool RemovePin(Vector3 pos, float radius)
-    {
-        var pin = GetClosestPin(pos, radius);
-        RemovePin(pin);
-        return pin != null;
-    }
-
     public PinData GetClosestPin(Vector3 pos, float radius) =>
         m_pins.Where(p => new Vector2(p.m_pos.x - pos.x, p.m_pos.z - pos.z).magnitude <= radius)
               .OrderBy(p => new Vector2(p.m_pos.x - pos.x, p.m_pos.z - pos.z).magnitude).FirstOrDefault();
-
-    public void ClearPins() { foreach (var pin in m_pins.ToList()) RemovePin(pin); }
 
     // Gives every pin its icon element (and a name element when it has a name) and places them on the map.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -158,12 +149,6 @@ public class Minimap : MonoBehaviour
         for (int y = cy - r; y <= cy + r; y++)
             for (int x = cx - r; x <= cx + r; x++)
                 if (x >= 0 && y >= 0 && x < m_textureSize && y < m_textureSize && (x - cx) * (x - cx) + (y - cy) * (y - cy) <= r * r) m_explored[y * m_textureSize + x] = true;
-    }
-
-    public bool IsExplored(Vector3 p)
-    {
-        int x = Pixel(p.x), y = Pixel(p.z);
-        return x >= 0 && y >= 0 && x < m_textureSize && y < m_textureSize && m_explored[y * m_textureSize + x];
     }
 
     public int ExploredCount() => m_explored.Count(e => e);

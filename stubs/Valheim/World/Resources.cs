@@ -6,10 +6,6 @@ public class DropTable
 {
     public struct DropData { public GameObject m_item; public int m_stackMin, m_stackMax; public float m_weight; }
     public List<DropData> m_drops = new List<DropData>();
-    public int m_dropMin = 1, m_dropMax = 1;
-    public float m_dropChance = 1f;
-
-    public DropTable Clone() => new DropTable { m_drops = new List<DropData>(m_drops), m_dropMin = m_dropMin, m_dropMax = m_dropMax, m_dropChance = m_dropChance };
 
     // Every drop once, with its minimum stack (at least 1).
     public List<KeyValuePair<GameObject, int>> GetDropListItems()
@@ -34,8 +30,6 @@ public class DropTable
 public class HoverText : MonoBehaviour
 {
     public string m_text = "";
-    public string GetHoverText() => m_text;
-    public string GetHoverName() => m_text;
 }
 
 // Shared health/destroy behaviour of the breakable world objects; the state is kept in the object's ZDO.
@@ -72,13 +66,12 @@ public abstract class WorldDamageable : MonoBehaviour
 
 public class MineRock : WorldDamageable { }
 public class MineRock5 : WorldDamageable { }
-public class Destructible : WorldDamageable { public GameObject m_spawnWhenDestroyed; }
+public class Destructible : WorldDamageable { }
 
 public class Pickable : MonoBehaviour
 {
     public static readonly int s_pickedHash = "picked".GetStableHashCode(), s_pickedTimeHash = "picked_time".GetStableHashCode();
     public GameObject m_itemPrefab, m_hideWhenPicked;
-    public int m_amount = 1;
     public string m_overrideName = "";
     public float m_respawnTimeMinutes;
     public bool m_picked;
@@ -108,22 +101,6 @@ public class Pickable : MonoBehaviour
         return item != null ? item.m_itemData.m_shared.m_name : name;
     }
 
-    public bool CanBePicked() => !m_picked;
-
-    // Picking drops the item next to the plant and marks it picked.
-    public bool Interact(Humanoid character, bool repeat, bool alt)
-    {
-        if (m_picked) return false;
-        if (m_itemPrefab != null)
-        {
-            var go = Instantiate(m_itemPrefab, transform.position + Vector3.up * 0.5f, Quaternion.identity);
-            var item = go.GetComponent<ItemDrop>();
-            if (item != null) item.SetStack(m_amount);
-        }
-        SetPicked(true);
-        return true;
-    }
-
     public void SetPicked(bool picked)
     {
         m_picked = picked;
@@ -147,17 +124,5 @@ public class PickableItem : MonoBehaviour
     {
         string item = m_itemPrefab != null ? m_itemPrefab.m_itemData.m_shared.m_name : name;
         return m_stack > 1 ? item + " x" + m_stack : item;
-    }
-
-    public bool Interact(Humanoid character, bool repeat, bool alt)
-    {
-        if (m_itemPrefab == null || character == null) return false;
-        var data = m_itemPrefab.m_itemData.Clone();
-        data.m_stack = m_stack;
-        data.m_dropPrefab = m_itemPrefab.gameObject;
-        if (!character.GetInventory().AddItem(data)) return false;
-        var view = GetComponent<ZNetView>();
-        if (ZNetScene.instance != null && view != null && view.GetZDO() != null) ZNetScene.instance.Destroy(gameObject); else Destroy(gameObject);
-        return true;
     }
 }

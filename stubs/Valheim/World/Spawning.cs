@@ -25,8 +25,7 @@ public class SpawnSystem : MonoBehaviour
         public GameObject m_prefab;
         public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
         public int m_maxSpawned = 1;
-        public float m_spawnInterval = 60f, m_spawnChance = 100f, m_spawnDistance = 20f;
-        public SpawnData Clone() => (SpawnData)MemberwiseClone();
+        public float m_spawnChance = 100f, m_spawnDistance = 20f;
     }
 
     public List<SpawnSystemList> m_spawnLists = new List<SpawnSystemList>();
@@ -59,7 +58,6 @@ public class CreatureSpawner : MonoBehaviour
 {
     public static readonly int s_spawnedHash = "spawned".GetStableHashCode();
     public GameObject m_creaturePrefab;
-    public float m_respawnTimeMinuts = 20f;
     ZNetView m_nview;
 
     void Awake() { m_nview = GetComponent<ZNetView>(); }
@@ -78,23 +76,8 @@ public class CreatureSpawner : MonoBehaviour
 // A spawner nest (e.g. a greydwarf nest): weighted prefabs spawned around it.
 public class SpawnArea : MonoBehaviour
 {
-    public class SpawnData { public GameObject m_prefab; public float m_weight = 1f; public int m_minLevel = 1, m_maxLevel = 1; }
+    public class SpawnData { public GameObject m_prefab; public float m_weight = 1f; }
     public List<SpawnData> m_prefabs = new List<SpawnData>();
-    public int m_maxNear = 3;
-    public float m_spawnRadius = 2f;
-
-    public SpawnData SelectWeightedPrefab()
-    {
-        float total = m_prefabs.Sum(p => p.m_weight), pick = Random.Range(0f, total);
-        foreach (var p in m_prefabs) { if (pick <= p.m_weight && p.m_weight > 0f) return p; pick -= p.m_weight; }
-        return null;
-    }
-
-    public GameObject SpawnOne()
-    {
-        var data = SelectWeightedPrefab();
-        return data?.m_prefab != null ? Instantiate(data.m_prefab, transform.position + new Vector3(Random.Range(-1f, 1f), 0f, Random.Range(-1f, 1f)) * m_spawnRadius, Quaternion.identity) : null;
-    }
 }
 
 public class AltBiome

@@ -51,8 +51,6 @@ public class Heightmap : MonoBehaviour
         return true;
     }
 
-    public Biome GetBiome(Vector3 point) => FindBiome(point);
-
     // Rings around the world centre: meadows, then black forest/swamp, mountain/plains, mistlands, then ocean with ashlands south and deep north north.
     public static Biome FindBiome(Vector3 p)
     {
@@ -131,15 +129,6 @@ public class TerrainComp : MonoBehaviour
             if (Near(i, p, radius)) { m_modifiedHeight[i] = true; m_levelDelta[i] += delta; }
         Operation(p, radius);
     }
-
-    public void PaintTerrain(Vector3 p, float radius, Color paint)
-    {
-        for (int i = 0; i < m_paintMask.Length; i++)
-            if (Near(i, p, radius)) { m_modifiedPaint[i] = true; m_paintMask[i] = paint; }
-        Operation(p, radius);
-    }
-
-    public void ResetEdits() { Allocate(); Operation(transform.position, 0f); }
 
     bool Near(int i, Vector3 p, float r) { var s = SamplePos(i); return (s.x - p.x) * (s.x - p.x) + (s.z - p.z) * (s.z - p.z) <= r * r; }
     void Operation(Vector3 p, float r) { m_modifyCount++; m_lastOpPoint = p; m_lastOpRadius = r; Save(); }

@@ -16,7 +16,6 @@ namespace SoftReferenceableAssets
         public T Asset;
         public SoftReference(T asset) { Asset = asset; }
         public string Name => Asset != null ? Asset.name : "";
-        public bool IsValid => Asset != null;
     }
 }
 
@@ -65,7 +64,6 @@ public class ZoneSystem : MonoBehaviour
     public HashSet<Vector2s> m_pokedZones = new HashSet<Vector2s>();
     public List<ClearArea> m_tempClearAreas = new List<ClearArea>();
     public List<GameObject> m_tempSpawnedObjects = new List<GameObject>();
-    public Dictionary<string, bool> m_globalKeys = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
     public Dictionary<Vector3, string> m_receivedLocationIcons = new Dictionary<Vector3, string>();
     public bool m_locationsGenerated;
     float m_iconsTimer;
@@ -138,7 +136,6 @@ public class ZoneSystem : MonoBehaviour
     }
 
     public bool IsZoneLoaded(Vector2s zone) => m_zones.ContainsKey(zone);
-    public bool IsZoneGenerated(Vector2s zone) => m_generatedZones.Contains(zone);
 
     // Keeps the zone loaded (or loads it) on the next update.
     public void PokeLocalZone(Vector2s zone) { m_pokedZones.Add(zone); }
@@ -302,14 +299,6 @@ public class ZoneSystem : MonoBehaviour
     // Ground reached by a ray from above that hits something solid (not a trigger) counts as blocked.
     public bool IsBlocked(Vector3 p) =>
         Physics.Raycast(p + Vector3.up * 2000f, Vector3.down, out RaycastHit hit, 4000f, LayerMask.GetMask("Default", "static_solid", "Default_small", "piece"));
-
-    public bool FindFloor(Vector3 p, out float height) => GetGroundHeight(p, out height);
-
-    public void SetGlobalKey(string key) { m_globalKeys[key] = true; }
-    public void RemoveGlobalKey(string key) { m_globalKeys.Remove(key); }
-    public bool GetGlobalKey(string key) => m_globalKeys.ContainsKey(key);
-    public List<string> GetGlobalKeys() => m_globalKeys.Keys.ToList();
-    public void ResetGlobalKeys() { m_globalKeys.Clear(); }
 
     static float Dist2D(Vector3 a, Vector3 b) => new Vector2(a.x - b.x, a.z - b.z).magnitude;
     System.Random Seeded(int x, int y, int salt) => new System.Random(((ZNet.World?.m_seedName ?? "") + "/" + x + "/" + y + "/" + salt).GetStableHashCode());
