@@ -26,6 +26,7 @@ public static class Program
         int port = 2456;
         var admins = new System.Collections.Generic.List<string>();
         var optional = new System.Collections.Generic.List<Type>();
+        bool guard = false;
         for (int i = 0; i < args.Length; i++)
         {
             switch (args[i])
@@ -39,6 +40,7 @@ public static class Program
                 case "--config": config = Path.GetFullPath(args[++i]); break;
                 case "--auga": optional.Add(typeof(Auga.AugaPlugin)); break;
                 case "--eaqs": optional.Add(typeof(EquipmentAndQuickSlots.EquipmentAndQuickSlotsPlugin)); break;
+                case "--guard": guard = true; break;
                 default: System.Console.Error.WriteLine("Unknown option " + args[i]); return 2;
             }
         }
@@ -57,6 +59,8 @@ public static class Program
         Chainloader.Initialize(Path.Combine(AppContext.BaseDirectory, "plugins"), config);
         optional.ForEach(type => Chainloader.AddPlugin(type));
         Chainloader.Start();
+        // The guard stand-in uses the plug-in's own policy endpoint, so it comes after the plug-in.
+        if (guard) Chainloader.AddPlugin(typeof(ServerGuard.GuardPlugin));
         Run();
         StandInWorld.Destroy();
         if (Chainloader.ManagerObject != null) UnityEngine.Object.Destroy(Chainloader.ManagerObject);

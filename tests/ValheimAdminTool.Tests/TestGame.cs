@@ -22,7 +22,7 @@ internal sealed class TestGame : IDisposable, ILogListener
     internal readonly string ConfigDir = Path.Combine(Path.GetTempPath(), "vat-tests-" + Guid.NewGuid().ToString("N"));
     internal Plugin Plugin => Plugin.Instance;
 
-    internal TestGame(string playerName = "Player", bool dedicated = false, Action<string> beforeLoad = null, params Type[] plugins)
+    internal TestGame(string playerName = "Player", bool dedicated = false, Action<string> beforeLoad = null, int connectPort = 0, params Type[] plugins)
     {
         System.Console.SetOut(Output);
         Host.Reset();
@@ -30,7 +30,8 @@ internal sealed class TestGame : IDisposable, ILogListener
         BepInEx.Logging.Logger.Listeners.Add(this);
         Directory.CreateDirectory(ConfigDir);
         beforeLoad?.Invoke(ConfigDir);
-        StandInWorld.Create(playerName, dedicated);
+        // A client of a loopback server when connectPort is given; the world's admin and ban lists live under ConfigDir.
+        Assert.NotNull(StandInWorld.Create(playerName, dedicated, connectPort == 0 ? null : "127.0.0.1", connectPort, Path.Combine(ConfigDir, "world")));
         // The plug-in assembly is already loaded by this test assembly; the Chainloader reuses it.
         _ = typeof(Plugin).Assembly;
         Chainloader.Initialize(Path.Combine(AppContext.BaseDirectory, "plugins"), ConfigDir);
