@@ -8,20 +8,6 @@ namespace ValheimAdminTool.Tests;
 /// <summary>The cheats whose patches reach the game: each toggled through the panel, its effect read from the game.</summary>
 public class CheatPatchTests
 {
-    private static TestGame Open(string tab = "Cheats")
-    {
-        var game = new TestGame();
-        game.Press(KeyCode.F7);
-        Click(game, tab);
-        return game;
-    }
-
-    private static void Click(TestGame game, string label)
-    {
-        Assert.True(ScreenText.Click(label), label);
-        game.Frames();
-    }
-
     private static ItemDrop.ItemData Give(string prefab)
     {
         var item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
@@ -32,12 +18,12 @@ public class CheatPatchTests
     [Fact]
     public void UnlimitedStaminaStopsTheDrain()
     {
-        using var game = Open();
+        using var game = TestGame.Open();
         var player = Player.m_localPlayer;
-        Click(game, "Unlimited Stamina");
+        game.Click("Unlimited Stamina");
         player.UseStamina(20f);
         Assert.Equal(50f, player.GetStamina());
-        Click(game, "Unlimited Stamina");
+        game.Click("Unlimited Stamina");
         player.UseStamina(20f);
         Assert.Equal(30f, player.GetStamina());
     }
@@ -45,13 +31,13 @@ public class CheatPatchTests
     [Fact]
     public void UnlimitedEitrStopsTheDrain()
     {
-        using var game = Open();
+        using var game = TestGame.Open();
         var player = Player.m_localPlayer;
         player.m_eitr = player.m_maxEitr = 40f;
-        Click(game, "Unlimited Eitr");
+        game.Click("Unlimited Eitr");
         player.UseEitr(10f);
         Assert.Equal(40f, player.GetEitr());
-        Click(game, "Unlimited Eitr");
+        game.Click("Unlimited Eitr");
         player.UseEitr(10f);
         Assert.Equal(30f, player.GetEitr());
     }
@@ -59,26 +45,26 @@ public class CheatPatchTests
     [Fact]
     public void NoCarryLimitAndCustomWeightSetTheMaximumAndTheToggleWins()
     {
-        using var game = Open();
+        using var game = TestGame.Open();
         var player = Player.m_localPlayer;
-        Click(game, "No Carry Limit");
+        game.Click("No Carry Limit");
         Assert.Equal(99999f, player.GetMaxCarryWeight());
-        Click(game, "Inventory");
+        game.Click("Inventory");
         Assert.True(ScreenText.Set("MaximumCarryWeight", "450,5"));
-        Click(game, "Apply");
+        game.Click("Apply");
         Assert.Equal(99999f, player.GetMaxCarryWeight());
-        Click(game, "Cheats");
-        Click(game, "No Carry Limit");
+        game.Click("Cheats");
+        game.Click("No Carry Limit");
         Assert.Equal(450.5f, player.GetMaxCarryWeight());
-        Click(game, "Inventory");
-        Click(game, "Reset");
+        game.Click("Inventory");
+        game.Click("Reset");
         Assert.Equal(300f, player.GetMaxCarryWeight());
     }
 
     [Fact]
     public void BuildEverywherePlacesPiecesInANoBuildLocation()
     {
-        using var game = Open();
+        using var game = TestGame.Open();
         var player = Player.m_localPlayer;
         new GameObject("Location").AddComponent<Location>().transform.position = player.transform.position;
         var wall = ZNetScene.instance.GetPrefab("wood_wall").GetComponent<Piece>();
@@ -86,23 +72,23 @@ public class CheatPatchTests
         Vector3 at = player.transform.position + Vector3.forward * 3f;
         Assert.Null(player.PlacePiece(wall, at, Quaternion.identity));
         Assert.Contains("[Center] A mystical force stops you", game.Output.ToString());
-        Click(game, "Build Everywhere");
+        game.Click("Build Everywhere");
         Assert.NotNull(player.PlacePiece(wall, at, Quaternion.identity));
-        Click(game, "Build Everywhere");
+        game.Click("Build Everywhere");
         Assert.Null(player.PlacePiece(wall, at, Quaternion.identity));
     }
 
     [Fact]
     public void NoStructuralDamageKeepsPieceHealth()
     {
-        using var game = Open();
+        using var game = TestGame.Open();
         var piece = new GameObject("wood_wall").AddComponent<WearNTear>();
         var hit = new HitData();
         hit.m_damage.m_blunt = 10f;
-        Click(game, "No Structural Damage");
+        game.Click("No Structural Damage");
         piece.Damage(hit);
         Assert.Equal(50f, piece.GetHealth());
-        Click(game, "No Structural Damage");
+        game.Click("No Structural Damage");
         piece.Damage(hit);
         Assert.Equal(40f, piece.GetHealth());
     }
@@ -110,7 +96,7 @@ public class CheatPatchTests
     [Fact]
     public void DisableDurabilityLossKeepsEquipmentWeaponAndToolDurability()
     {
-        using var game = Open();
+        using var game = TestGame.Open();
         var player = Player.m_localPlayer;
         var torch = Give("Torch");
         var club = Give("Club");
@@ -125,10 +111,10 @@ public class CheatPatchTests
             new Attack { m_character = player, m_weapon = club }.WearWeapon();
             Assert.NotNull(player.PlacePiece(wall, player.transform.position + Vector3.forward * 3f, Quaternion.identity));
         }
-        Click(game, "Disable Durability Loss");
+        game.Click("Disable Durability Loss");
         Wear();
         Assert.Equal(new[] { 100f, 100f, 100f }, new[] { torch.m_durability, club.m_durability, hammer.m_durability });
-        Click(game, "Disable Durability Loss");
+        game.Click("Disable Durability Loss");
         Wear();
         Assert.True(torch.m_durability < 100f && club.m_durability == 99f && hammer.m_durability == 99f);
     }
@@ -136,17 +122,17 @@ public class CheatPatchTests
     [Fact]
     public void UnrestrictedPortalsLetsRestrictedItemsThrough()
     {
-        using var game = Open();
+        using var game = TestGame.Open();
         var player = Player.m_localPlayer;
         Give("CopperOre").m_shared.m_teleportable = false;
         var portal = new GameObject("portal_wood").AddComponent<TeleportWorld>();
         portal.m_target = new GameObject("portal_wood").AddComponent<TeleportWorld>();
         portal.m_target.transform.position = new Vector3(100f, 40f, 100f);
         Assert.False(portal.Teleport(player));
-        Click(game, "Unrestricted Portals");
+        game.Click("Unrestricted Portals");
         Assert.True(portal.Teleport(player));
         Assert.True(Vector3.Distance(player.transform.position, portal.m_target.transform.position) < 2f);
-        Click(game, "Unrestricted Portals");
+        game.Click("Unrestricted Portals");
         game.Seconds(1f);
         Assert.False(portal.Teleport(player));
     }
@@ -154,7 +140,7 @@ public class CheatPatchTests
     [Fact]
     public void DeathTogglesKeepItemsFoodStatusAndSkills()
     {
-        using var game = Open();
+        using var game = TestGame.Open();
         var player = Player.m_localPlayer;
         void Die(params string[] toggles)
         {
@@ -163,7 +149,7 @@ public class CheatPatchTests
             player.EatFood(ObjectDB.instance.GetItemPrefab("Raspberry").GetComponent<ItemDrop>().m_itemData);
             player.GetSEMan().AddStatusEffect(SEMan.s_statusEffectRested);
             player.GetSkills().GetSkill(Skills.SkillType.Swords).m_level = 50f;
-            foreach (string toggle in toggles) Click(game, toggle);
+            foreach (string toggle in toggles) game.Click(toggle);
             player.SetHealth(0f);
             Assert.True(player.IsDead());
         }
@@ -185,7 +171,7 @@ public class CheatPatchTests
     [Fact]
     public void WindInBackAndSpeedHackDriveTheLocalShip()
     {
-        using var game = Open();
+        using var game = TestGame.Open();
         var player = Player.m_localPlayer;
         var ship = new GameObject("Karve").AddComponent<Ship>();
         ship.transform.rotation = Quaternion.LookRotation(-EnvMan.instance.GetWindDir());
@@ -196,17 +182,17 @@ public class CheatPatchTests
         Assert.True(chair.Interact(player));
         game.Frames(2);
         Assert.Equal(0f, ship.m_speed);
-        Click(game, "Wind in back");
+        game.Click("Wind in back");
         game.Frames(2);
         float sailing = ship.m_speed;
         Assert.True(sailing > 0f && Vector3.Dot(EnvMan.instance.GetWindDir(), ship.transform.forward) > 0.99f);
-        Click(game, "Speed hack");
+        game.Click("Speed hack");
         game.Frames(2);
         Assert.Equal(sailing * 3f, ship.m_speed, 3);
-        Click(game, "Speed hack");
+        game.Click("Speed hack");
         game.Frames(2);
         Assert.Equal(sailing, ship.m_speed, 3);
-        Click(game, "Wind in back");
+        game.Click("Wind in back");
         game.Frames(2);
         Assert.Equal(0f, ship.m_speed);
     }
@@ -214,7 +200,7 @@ public class CheatPatchTests
     [Fact]
     public void SpeedSlidersScaleWalkingAndTheRiddenMount()
     {
-        using var game = Open("Speeds");
+        using var game = TestGame.Open("Speeds");
         var player = Player.m_localPlayer;
         var lox = Object.Instantiate(ZNetScene.instance.GetPrefab("Lox"), player.transform.position + Vector3.right * 3f, Quaternion.identity).GetComponent<Character>();
         lox.GetComponent<Tameable>().Tame();
@@ -234,7 +220,7 @@ public class CheatPatchTests
         Assert.True(lox.GetComponent<Sadle>().Interact(player));
         Assert.InRange(Walk(lox), 7.5f, 8.5f);
         game.Press(KeyCode.F7);
-        Click(game, "Reset all to 100%");
+        game.Click("Reset all to 100%");
         game.Press(KeyCode.Escape);
         Assert.InRange(Walk(lox), 3.5f, 4.5f);
     }
@@ -242,7 +228,7 @@ public class CheatPatchTests
     [Fact]
     public void VirtualWorkbenchReportsItsLevelCountsAsCheatedAndLapses()
     {
-        using var game = Open("Workbenches");
+        using var game = TestGame.Open("Workbenches");
         var player = Player.m_localPlayer;
         player.SetNoPlacementCost(true);
         var bow = Give("Bow");
@@ -250,7 +236,7 @@ public class CheatPatchTests
         Assert.True(ScreenText.Set("VirtualWorkbenchType", "Workbench"));
         game.Frames();
         Assert.True(ScreenText.Set("VirtualWorkbenchLevel", "Level 2 (1 upgrades)"));
-        Click(game, "Open workbench");
+        game.Click("Open workbench");
         var station = player.GetCurrentCraftingStation();
         Assert.Equal("VAT Virtual Workbench", station.name);
         Assert.Equal(2, station.GetLevel());
@@ -268,7 +254,7 @@ public class CheatPatchTests
         // A craft after the station lapsed (the player is teleporting) is refused.
         InventoryGui.instance.Hide();
         game.Press(KeyCode.F7);
-        Click(game, "Open workbench");
+        game.Click("Open workbench");
         InventoryGui.instance.OnCraftPressed(recipe, bow);
         player.TeleportTo(player.transform.position, Quaternion.identity, distantTeleport: false);
         InventoryGui.instance.DoCrafting(player);

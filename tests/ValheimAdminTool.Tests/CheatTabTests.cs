@@ -11,25 +11,6 @@ public class CheatTabTests
 {
     private static Player Me => Player.m_localPlayer;
 
-    private static TestGame Open(string tab = "Cheats")
-    {
-        var game = new TestGame();
-        game.Press(KeyCode.F7);
-        Click(game, tab);
-        return game;
-    }
-
-    private static void Click(TestGame game, params string[] labels)
-    {
-        foreach (string label in labels) { Assert.True(ScreenText.Click(label), label); game.Frames(); }
-    }
-
-    private static void Set(TestGame game, string label, string value)
-    {
-        Assert.True(ScreenText.Set(label, value), label);
-        game.Frames();
-    }
-
     private static ItemDrop.ItemData Item(string prefab, int stack = 1)
     {
         var item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
@@ -57,7 +38,7 @@ public class CheatTabTests
     [InlineData("No Build Cost")]
     public void ToggleSwitchesTheGameMode(string label)
     {
-        using var game = Open();
+        using var game = TestGame.Open();
         Func<bool> on = label switch
         {
             "God Mode" => () => Me.InGodMode(),
@@ -68,18 +49,18 @@ public class CheatTabTests
             _ => () => Me.NoCostCheat(),
         };
         Assert.False(on());
-        Click(game, label);
+        game.Click(label);
         Assert.True(on());
         Assert.Equal("[x] " + label, ScreenText.Find(label).Line);
-        Click(game, label);
+        game.Click(label);
         Assert.False(on());
     }
 
     [Fact]
     public void DebugModeAdoptsTheGamesFlyAndNoCostKeysSoLosingAccessEndsThem()
     {
-        using var game = Open();
-        Click(game, "Debug Mode");
+        using var game = TestGame.Open();
+        game.Click("Debug Mode");
         game.Press(KeyCode.Escape);
         game.Press(KeyCode.Z);
         game.Press(KeyCode.B);
@@ -92,8 +73,8 @@ public class CheatTabTests
     [Fact]
     public void InfiniteJumpsJumpAgainInTheAir()
     {
-        using var game = Open();
-        Click(game, "Infinite Jumps");
+        using var game = TestGame.Open();
+        game.Click("Infinite Jumps");
         game.Press(KeyCode.Escape);
         game.Press(KeyCode.Space);
         game.Seconds(1);
@@ -106,13 +87,13 @@ public class CheatTabTests
     [Fact]
     public void NoClipTurnsCollidersOffKeepsThePlayerOutOfWaterAndRestoresThem()
     {
-        using var game = Open();
+        using var game = TestGame.Open();
         var water = new GameObject("Lake").AddComponent<WaterVolume>();
         water.transform.position = Me.transform.position + Vector3.up * 3f;
         game.Frames(2);
         Assert.Contains(Me, water.m_inWater);
         Collider body = Me.GetComponent<Collider>();
-        Click(game, "NoClip Mode");
+        game.Click("NoClip Mode");
         // A repeated enable must not record the colliders as off.
         AdminActions.OnNoClipModeToggled(true);
         game.Frames(2);
@@ -120,7 +101,7 @@ public class CheatTabTests
         Assert.True(Me.IsDebugFlying());
         Assert.DoesNotContain(Me, water.m_inWater);
         Assert.Equal(-10000f, Me.GetLiquidLevel());
-        Click(game, "NoClip Mode");
+        game.Click("NoClip Mode");
         Assert.True(body.enabled);
         Assert.False(Me.IsDebugFlying());
     }
@@ -128,14 +109,14 @@ public class CheatTabTests
     [Fact]
     public void DisableFoodDegradationStopsTheFoodTimer()
     {
-        using var game = Open();
+        using var game = TestGame.Open();
         Me.EatFood(Item("Raspberry"));
         Player.Food food = Me.GetFoods()[0];
         float left = food.m_time;
-        Click(game, "Disable Food Degradation");
+        game.Click("Disable Food Degradation");
         game.Seconds(3);
         Assert.Equal(left, food.m_time);
-        Click(game, "Disable Food Degradation");
+        game.Click("Disable Food Degradation");
         game.Seconds(3);
         Assert.True(food.m_time < left - 2f);
     }
@@ -143,8 +124,8 @@ public class CheatTabTests
     [Fact]
     public void InstantCraftingFinishesOnTheNextFrame()
     {
-        using var game = Open();
-        Click(game, "Instant Crafting");
+        using var game = TestGame.Open();
+        game.Click("Instant Crafting");
         Me.GetInventory().AddItem(Item("Wood", 6));
         InventoryGui.instance.Show(null);
         InventoryGui.instance.OnCraftPressed(ObjectDB.instance.GetRecipe(Item("Club")));
@@ -155,8 +136,8 @@ public class CheatTabTests
     [Fact]
     public void ForgeAlwaysSucceedMakesUpgradesAtAnUpgraderSucceed()
     {
-        using var game = Open();
-        Click(game, "Forge: Always Succeed", "No Build Cost");
+        using var game = TestGame.Open();
+        game.Click("Forge: Always Succeed", "No Build Cost");
         var forge = new GameObject("forge").AddComponent<CraftingStation>();
         forge.m_name = "$piece_forge";
         forge.m_upgrader = true;
@@ -174,8 +155,8 @@ public class CheatTabTests
     [Fact]
     public void MapTeleportMovesThePlayerToTheShiftClickedPoint()
     {
-        using var game = Open();
-        Click(game, "Map Teleport");
+        using var game = TestGame.Open();
+        game.Click("Map Teleport");
         game.Press(KeyCode.Escape);
         Minimap map = Minimap.instance;
         map.SetMapMode(Minimap.MapMode.Large);
@@ -190,18 +171,18 @@ public class CheatTabTests
     [Fact]
     public void QuickHealRestoresFullHealth()
     {
-        using var game = Open();
+        using var game = TestGame.Open();
         Me.SetHealth(5f);
-        Click(game, "Quick Heal");
+        game.Click("Quick Heal");
         Assert.Equal(Me.GetMaxHealth(), Me.GetHealth());
     }
 
     [Fact]
     public void GiveOneHourRestedAddsALongRestedEffectAndKeepsTheComfortLevel()
     {
-        using var game = Open();
+        using var game = TestGame.Open();
         Me.m_comfortLevel = 2;
-        Click(game, "Give 1H Rested");
+        game.Click("Give 1H Rested");
         StatusEffect rested = Me.GetSEMan().GetStatusEffect(SEMan.s_statusEffectRested);
         Assert.Equal(300f + 52 * 60f, rested.m_ttl);
         Assert.Equal(2, Me.m_comfortLevel);
@@ -210,23 +191,23 @@ public class CheatTabTests
     [Fact]
     public void ExploreMapClearsTheFogEverywhere()
     {
-        using var game = Open();
-        Click(game, "Explore Map");
+        using var game = TestGame.Open();
+        game.Click("Explore Map");
         Assert.Equal(Minimap.instance.m_explored.Length, Minimap.instance.ExploredCount());
     }
 
     [Fact]
     public void RevealPoiPinsTheBossAndTraderAndHidePoiRemovesThem()
     {
-        using var game = Open();
-        Click(game, "Reveal POI");
+        using var game = TestGame.Open();
+        game.Click("Reveal POI");
         string[] pins = Minimap.instance.m_pins.Select(pin => pin.m_name).ToArray();
         Assert.Contains("$enemy_eikthyr (boss)", pins);
         Assert.Contains(pins, name => name.StartsWith("Haldor ("));
         Assert.Contains("[Center] Revealed 2 POI.", game.Output.ToString());
         // Bosses are coloured red by the pin update patch.
         Assert.Equal(new Color(1f, 0.4f, 0.35f), Minimap.instance.m_pins.First(pin => pin.m_type == Minimap.PinType.Boss).m_iconElement.color);
-        Click(game, "Hide POI");
+        game.Click("Hide POI");
         Assert.Empty(Minimap.instance.m_pins);
         Assert.Contains("[Center] POI markers hidden.", game.Output.ToString());
     }
@@ -234,16 +215,16 @@ public class CheatTabTests
     [Fact]
     public void ShowWorldSeedShowsTheSeed()
     {
-        using var game = Open();
-        Click(game, "Show World Seed");
+        using var game = TestGame.Open();
+        game.Click("Show World Seed");
         Assert.Contains("[Center] World seed: StandInSeed", game.Output.ToString());
     }
 
     [Fact]
     public void ResetMapForgetsTheExploredMapAndThePoiPins()
     {
-        using var game = Open();
-        Click(game, "Explore Map", "Reveal POI", "Reset Map");
+        using var game = TestGame.Open();
+        game.Click("Explore Map", "Reveal POI", "Reset Map");
         Assert.True(Minimap.instance.ExploredCount() < 100);
         Assert.Empty(Minimap.instance.m_pins);
     }
@@ -251,8 +232,8 @@ public class CheatTabTests
     [Fact]
     public void MoonGravitySlowsTheFallAndSparesFallDamage()
     {
-        using var game = Open();
-        Click(game, "Moon Gravity");
+        using var game = TestGame.Open();
+        game.Click("Moon Gravity");
         game.Press(KeyCode.Escape);
         float start = Me.transform.position.y + 30f;
         Me.transform.position += Vector3.up * 30f;
@@ -266,8 +247,8 @@ public class CheatTabTests
     [Fact]
     public void SuperKnockbackPushesStruckCreaturesFar()
     {
-        using var game = Open();
-        Click(game, "Super Knockback");
+        using var game = TestGame.Open();
+        game.Click("Super Knockback");
         Character boar = Boar();
         game.Frames();
         boar.Damage(PlayerHit(boar));
@@ -277,8 +258,8 @@ public class CheatTabTests
     [Fact]
     public void BouncyModeJumpsAgainOnLanding()
     {
-        using var game = Open();
-        Click(game, "Bouncy Mode");
+        using var game = TestGame.Open();
+        game.Click("Bouncy Mode");
         game.Press(KeyCode.Escape);
         float ground = Me.transform.position.y;
         game.Press(KeyCode.Space);
@@ -290,50 +271,50 @@ public class CheatTabTests
     [Fact]
     public void PartyHitsBurstConfettiAtTheHitAndClearItWhenOff()
     {
-        using var game = Open();
-        Click(game, "Party Hits");
+        using var game = TestGame.Open();
+        game.Click("Party Hits");
         Character boar = Boar();
         game.Frames();
         boar.Damage(PlayerHit(boar));
         GameObject burst = Host.Objects.Single(go => go.name == "VAT Party Hit");
         Assert.Equal(boar.transform.position, burst.transform.position);
-        Click(game, "Party Hits");
+        game.Click("Party Hits");
         Assert.DoesNotContain(Host.Objects, go => go.name == "VAT Party Hit" && go.activeInHierarchy);
     }
 
     [Fact]
     public void SuperJumpSliderScalesTheJumpAndResetRestoresIt()
     {
-        using var game = Open();
-        Set(game, "Super Jump", "200");
+        using var game = TestGame.Open();
+        game.Set("Super Jump", "200");
         Assert.Equal("200%", ScreenText.Controls().Select(c => c.Line).SkipWhile(l => l != "Super Jump: <200>").ElementAt(1));
         game.Press(KeyCode.Escape);
         game.Press(KeyCode.Space);
         Assert.True(Me.m_velocity.y > 15f);
         game.Press(KeyCode.F7);
-        Click(game, "Reset");
+        game.Click("Reset");
         Assert.Equal(100, AdminFun.GetPercent(AdminFunSlider.SuperJump));
     }
 
     [Fact]
     public void GiantTinySliderScalesThePlayerAndItsBody()
     {
-        using var game = Open();
-        Set(game, "Giant / Tiny", "150");
+        using var game = TestGame.Open();
+        game.Set("Giant / Tiny", "150");
         Assert.Equal(1.5f, Me.transform.localScale.y, 3);
         Assert.Equal(1.8f * 1.5f, Me.GetHeight(), 3);
-        Set(game, "Giant / Tiny", "100");
+        game.Set("Giant / Tiny", "100");
         Assert.Equal(1f, Me.transform.localScale.y, 3);
     }
 
     [Fact]
     public void BossPowerButtonsGrantEachForsakenPower()
     {
-        using var game = Open();
+        using var game = TestGame.Open();
         foreach (var (button, effect) in new[] { ("Eikthyr", "GP_Eikthyr"), ("The Elder", "GP_TheElder"), ("Bonemass", "GP_Bonemass"),
             ("Moder", "GP_Moder"), ("Yagluth", "GP_Yagluth"), ("The Queen", "GP_Queen"), ("Fader", "GP_Fader") })
         {
-            Click(game, button);
+            game.Click(button);
             Assert.True(Me.GetSEMan().HaveStatusEffect(effect.GetStableHashCode()), effect);
         }
         Assert.Contains("[Center] Boss power activated.", game.Output.ToString());
@@ -342,35 +323,35 @@ public class CheatTabTests
     [Fact]
     public void SkillSliderSetsTheSkillLevel()
     {
-        using var game = Open("Skills");
-        Set(game, "Swords", "55");
+        using var game = TestGame.Open("Skills");
+        game.Set("Swords", "55");
         Assert.Equal(55f, Me.GetSkills().GetSkillLevel(Skills.SkillType.Swords));
     }
 
     [Fact]
     public void SpeedSlidersStoreThePercentagesAndResetButtonsRestoreThem()
     {
-        using var game = Open("Speeds");
-        Set(game, "Walking", "150");
-        Set(game, "Flying", "250");
+        using var game = TestGame.Open("Speeds");
+        game.Set("Walking", "150");
+        game.Set("Flying", "250");
         Assert.Equal(150, AdminSpeeds.GetPercent(AdminSpeedKind.Walking));
         Assert.Equal(250, AdminSpeeds.GetPercent(AdminSpeedKind.Flying));
-        Click(game, "Reset");
+        game.Click("Reset");
         Assert.Equal(100, AdminSpeeds.GetPercent(AdminSpeedKind.Walking));
         Assert.Equal(250, AdminSpeeds.GetPercent(AdminSpeedKind.Flying));
-        Click(game, "Reset all to 100%");
+        game.Click("Reset all to 100%");
         Assert.Equal(100, AdminSpeeds.GetPercent(AdminSpeedKind.Flying));
     }
 
     [Fact]
     public void MistakesAreRefusedClampedOrReported()
     {
-        using var game = Open();
+        using var game = TestGame.Open();
         // Sliders past their range are clamped.
-        Set(game, "Super Jump", "900");
+        game.Set("Super Jump", "900");
         Assert.Equal(500, AdminFun.GetPercent(AdminFunSlider.SuperJump));
         // A second map click while the first teleport is still running is refused.
-        Click(game, "Map Teleport");
+        game.Click("Map Teleport");
         game.Press(KeyCode.Escape);
         Minimap.instance.SetMapMode(Minimap.MapMode.Large);
         game.Press(KeyCode.LeftShift, KeyCode.Mouse0);
@@ -383,12 +364,12 @@ public class CheatTabTests
         game.Press(KeyCode.F7);
         World world = ZNet.World;
         ZNet.World = null;
-        Click(game, "Show World Seed");
+        game.Click("Show World Seed");
         ZNet.World = world;
         Assert.Contains("[Center] World seed is not available. Enter a world first.", game.Output.ToString());
         // Reveal POI on a host before the world's locations are generated says so.
         ZoneSystem.instance.m_locationsGenerated = false;
-        Click(game, "Reveal POI");
+        game.Click("Reveal POI");
         Assert.Contains("[Center] World locations are still being prepared. Try Reveal POI again shortly.", game.Output.ToString());
         Assert.Empty(Minimap.instance.m_pins);
         // Without access a toggle turned on stays off and a button does nothing.

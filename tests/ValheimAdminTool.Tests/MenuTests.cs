@@ -8,8 +8,6 @@ namespace ValheimAdminTool.Tests;
 
 public class MenuTests
 {
-    private static GameObject Panel() => Host.Objects.FirstOrDefault(go => go.name == "AdminPanel" && go.activeInHierarchy);
-
     [Fact]
     public void F7OpensThePanelEveryTabRendersAndEscapeClosesIt()
     {
@@ -17,7 +15,7 @@ public class MenuTests
         var controller = Player.m_localPlayer.GetComponent<PlayerController>();
         Assert.True(controller.TakeInput());
         game.Press(KeyCode.F7);
-        Assert.NotNull(Panel());
+        Assert.True(TestGame.PanelOpen);
         Assert.Equal(2500, Host.Objects.First(go => go.name == "ValheimAdminToolUI").GetComponent<Canvas>().sortingOrder);
         // While the panel is open the game gets no input, no scroll wheel and a free cursor.
         Assert.False(controller.TakeInput());
@@ -32,7 +30,7 @@ public class MenuTests
         Assert.NotNull(ScreenText.Find("Show version"));
         game.AssertNoErrors();
         game.Press(KeyCode.Escape);
-        Assert.Null(Panel());
+        Assert.False(TestGame.PanelOpen);
         Assert.True(controller.TakeInput());
     }
 }

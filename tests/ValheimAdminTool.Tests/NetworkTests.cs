@@ -65,7 +65,6 @@ public class NetworkTests
     }
 
     private static List<ZDO> Zdos(Func<ZDO, bool> match) => ZDOMan.instance.GetAllZDOs().Where(match).ToList();
-    private static List<ZDO> Zdos(string prefab) => Zdos(z => z.GetPrefab() == prefab.GetStableHashCode());
 
     [Fact]
     public void ServerAnswersToolsAndGuardHellosFromItsAdminList()
@@ -104,7 +103,7 @@ public class NetworkTests
         Pump(game, () => Zdos(z => z.GetPosition().y > 1000f).Count > 0, alice);
         alice.Rpc.Invoke("RefPos", Vector3.zero);
         Pump(game, 30, alice);
-        List<ZDO> inside = Zdos(z => z.GetPosition().y > 1000f), rocks = Zdos("MineRock_Stone"), trees = Zdos("Beech1");
+        List<ZDO> inside = Zdos(z => z.GetPosition().y > 1000f), rocks = TestGame.Zdos("MineRock_Stone"), trees = TestGame.Zdos("Beech1");
         Assert.NotEmpty(rocks);
         Assert.NotEmpty(trees);
         bob.Tool(ServerToolAction.ResetDungeons);
@@ -126,7 +125,7 @@ public class NetworkTests
         Assert.Contains(alice.Messages, m => Regex.IsMatch(m, @"^resources reset complete\. Processed [1-9]\d* zone\(s\), removed [1-9]"));
         Assert.Contains(alice.Messages, m => Regex.IsMatch(m, @"^nature reset complete\. Processed [1-9]\d* zone\(s\), removed [1-9]"));
         Assert.All(rocks.Concat(trees), z => Assert.False(z.IsValid()));
-        Assert.Equal(trees.Count, Zdos("Beech1").Count);
+        Assert.Equal(trees.Count, TestGame.Zdos("Beech1").Count);
         Assert.DoesNotContain(bob.Messages, m => m.Contains("complete"));
         game.AssertNoErrors();
     }
@@ -297,7 +296,6 @@ public class NetworkTests
         return done();
     }
 
-    private static void Click(TestGame game, string label) { Assert.True(ScreenText.Click(label), label); game.Frames(); }
 
     [Fact]
     public void AdminClientOfAGuardedServerGetsToolsAndWardOverrideAndOthersAreRestricted()
@@ -319,8 +317,8 @@ public class NetworkTests
             Vector3 at = Player.m_localPlayer.transform.position;
             Assert.False(PrivateArea.CheckAccess(at));
             game.Press(KeyCode.F7);
-            Click(game, "Tools");
-            Click(game, "Ward override");
+            game.Click("Tools");
+            game.Click("Ward override");
             Assert.True(AdminWardOverride.Active && PrivateArea.CheckAccess(at));
             Assert.True(ScreenText.Controls().Any(c => c.Line == "Ward override active. Ward ownership is unchanged."));
             game.AssertNoErrors();
@@ -336,22 +334,22 @@ public class NetworkTests
         using var game = new TestGame("Alice", connectPort: server.Port);
         Assert.True(Until(game, () => AdminNetworkAccess.ServerTools && ZNet.instance.GetPlayerList().Count == 2));
         game.Press(KeyCode.F7);
-        Click(game, "Tools");
+        game.Click("Tools");
         Assert.True(ScreenText.Set("OnlinePlayersDropdown", "Bob"));
-        Click(game, "Teleport to player");
+        game.Click("Teleport to player");
         Assert.True(Until(game, () => Vector3.Distance(Player.m_localPlayer.transform.position, new Vector3(100f, 40f, 50f)) < 1f));
 
-        Click(game, "Cheats");
-        Click(game, "Reveal POI");
+        game.Click("Cheats");
+        game.Click("Reveal POI");
         Assert.True(Until(game, () => game.Output.ToString().Contains("Revealed")));
         Assert.Contains("$enemy_eikthyr (boss)", Minimap.instance.m_pins.Select(p => p.m_name));
         Assert.DoesNotContain(Minimap.instance.m_pins, p => p.m_name.Contains("seed estimate"));
 
-        Click(game, "Time");
+        game.Click("Time");
         Assert.True(Until(game, () => AdminEnvironmentNetwork.CanChange));
-        Click(game, "Noon");
-        Click(game, "Freeze time (when applied)");
-        Click(game, "Apply globally");
+        game.Click("Noon");
+        game.Click("Freeze time (when applied)");
+        game.Click("Apply globally");
         Assert.True(Until(game, () => game.Output.ToString().Contains("[Center] Global time set to 12:00 (frozen).")));
         Assert.True(AdminEnvironmentNetwork.TimeFrozen);
         double day = EnvMan.instance.m_dayLengthSec;

@@ -14,20 +14,14 @@ public class SessionTests
 
     private static Action<string> Config(string text) => dir => File.WriteAllText(Path.Combine(dir, Cfg), text);
     private static string Screen() => string.Join("\n", ScreenText.Controls().Select(c => c.Line));
-    private static bool PanelOpen() => Host.Objects.Any(go => go.name == "AdminPanel" && go.activeInHierarchy);
     private static bool God => Player.m_localPlayer.InGodMode();
-
-    private static void Click(TestGame game, params string[] labels)
-    {
-        foreach (string label in labels) { Assert.True(ScreenText.Click(label), label); game.Frames(); }
-    }
 
     [Fact]
     public void ShowVersionShowsAndLogsIt()
     {
         using var game = new TestGame();
         game.Press(KeyCode.F7);
-        Click(game, "About", "Show version");
+        game.Click("About", "Show version");
         Assert.Contains("Valheim Admin Tool 0.5.8\nmade by dorbetro", Screen());
         Assert.Contains("[Info] Valheim Admin Tool 0.5.8\nmade by dorbetro", game.Log);
     }
@@ -38,16 +32,16 @@ public class SessionTests
         using var game = new TestGame(beforeLoad: Config("[Hotkeys]\nGodMode = G\n"));
         for (int i = 0; i < 25; i++) game.Press(KeyCode.G);
         game.Press(KeyCode.F7);
-        Click(game, "About", "Open log messages");
+        game.Click("About", "Open log messages");
         Assert.Contains("Page 1/2", Screen());
         Assert.Contains("Player (Center)\nGod Mode: Off", Screen());
         Assert.Contains("[Newer] (disabled)", Screen());
-        Click(game, "Older");
+        game.Click("Older");
         Assert.Contains("Page 2/2", Screen());
         Assert.Contains("Valheim Admin Tool 0.5.8 loaded.", Screen());
-        Click(game, "Newer", "Older", "Refresh");
+        game.Click("Newer", "Older", "Refresh");
         Assert.Contains("Page 1/2", Screen());
-        Click(game, "Back");
+        game.Click("Back");
         Assert.NotNull(ScreenText.Find("Show version"));
     }
 
@@ -56,7 +50,7 @@ public class SessionTests
     {
         using var game = new TestGame();
         game.Press(KeyCode.F7);
-        Click(game, "About", "Open log messages", "Copy to clipboard");
+        game.Click("About", "Open log messages", "Copy to clipboard");
         string copied = GUIUtility.systemCopyBuffer;
         Assert.StartsWith("Valheim Admin Tool " + Plugin.PluginVersion + Environment.NewLine + "made by dorbetro", copied);
         Assert.True(copied.IndexOf("Valheim Admin Tool 0.5.8 loaded.") < copied.IndexOf("Admin menu opened."));
@@ -70,11 +64,11 @@ public class SessionTests
         string path = Path.Combine(game.ConfigDir, Cfg);
         File.WriteAllText(path, File.ReadAllText(path).Replace("GodMode = None", "GodMode = H").Replace("Toggle menu = F7", "Toggle menu = F8"));
         game.Press(KeyCode.F7);
-        Assert.True(PanelOpen());
-        Click(game, "About", "Reload configuration");
+        Assert.True(TestGame.PanelOpen);
+        game.Click("About", "Reload configuration");
         Assert.Contains("Configuration reloaded.\n" + path, Screen());
         game.Press(KeyCode.F8);
-        Assert.False(PanelOpen());
+        Assert.False(TestGame.PanelOpen);
         game.Press(KeyCode.H);
         Assert.True(God);
     }
@@ -98,17 +92,17 @@ public class SessionTests
     {
         using var game = new TestGame();
         game.Press(KeyCode.F7);
-        Click(game, "Hotkeys");
-        Click(game, "Unassigned");
+        game.Click("Hotkeys");
+        game.Click("Unassigned");
         Assert.Contains("God Mode\nCurrent: Unassigned", Screen());
         Assert.True(ScreenText.Set("HotkeyMainKey", "K"));
-        Click(game, "Shift", "Ctrl", "Shift");
+        game.Click("Shift", "Ctrl", "Shift");
         Assert.Contains("New: Ctrl + K", Screen());
-        Click(game, "Record keys");
+        game.Click("Record keys");
         game.Frames();
         game.Press(KeyCode.LeftAlt, KeyCode.J);
         Assert.Contains("New: Alt + J", Screen());
-        Click(game, "Save");
+        game.Click("Save");
         Assert.Contains("GodMode = J + LeftAlt", File.ReadAllText(Path.Combine(game.ConfigDir, Cfg)));
         Assert.Contains("[Alt + J]", Screen());
         game.Press(KeyCode.Escape);
@@ -121,7 +115,7 @@ public class SessionTests
     {
         using var game = new TestGame(beforeLoad: Config("[Hotkeys]\nGodMode = G\n"));
         game.Press(KeyCode.F7);
-        Click(game, "Hotkeys", "Clear");
+        game.Click("Hotkeys", "Clear");
         Assert.Contains("GodMode = None", File.ReadAllText(Path.Combine(game.ConfigDir, Cfg)));
         Assert.Null(ScreenText.Find("G"));
         game.Press(KeyCode.Escape);
@@ -138,11 +132,11 @@ public class SessionTests
         Assert.False(God || Player.m_localPlayer.InGhostMode());
         // Escape stored as the main key counts as unbound; as a modifier it cannot be saved.
         game.Press(KeyCode.F7);
-        Click(game, "Hotkeys");
+        game.Click("Hotkeys");
         Assert.Contains("Debug Mode\n[Unassigned]", Screen());
-        Click(game, "Escape + K", "Save");
+        game.Click("Escape + K", "Save");
         Assert.Contains("Escape is reserved for cancelling. Choose another key.", Screen());
-        Click(game, "Record keys");
+        game.Click("Record keys");
         game.Press(KeyCode.Escape);
         Assert.Contains("Recording cancelled.", Screen());
         Assert.Contains("FlyMode = K + Escape", File.ReadAllText(Path.Combine(game.ConfigDir, Cfg)));
@@ -154,14 +148,14 @@ public class SessionTests
         using var game = new TestGame(beforeLoad: Config("[Hotkeys]\nGodMode = G\n"));
         game.Press(KeyCode.G);
         game.Press(KeyCode.F7);
-        Click(game, "Inventory");
+        game.Click("Inventory");
         ScreenText.Set("InventoryRows", "4");
-        Click(game, "Apply size");
+        game.Click("Apply size");
         ScreenText.Set("MaximumCarryWeight", "450");
-        Click(game, "Apply", "Cheats");
+        game.Click("Apply", "Cheats");
         ScreenText.Set("Super Jump", "200");
         ScreenText.Set("Giant / Tiny", "150");
-        Click(game, "Save cheats");
+        game.Click("Save cheats");
         string[] saved = File.ReadAllLines(Path.Combine(game.ConfigDir, Cheats));
         foreach (string line in new[] { "FormatVersion = 2", "GodMode = true", "GhostMode = false", "SuperJump = 200", "Size = 150", "Rows = 5", "CarryWeight = 450" })
             Assert.Contains(line, saved);
@@ -182,7 +176,7 @@ public class SessionTests
         Assert.Equal(450f, AdminCarryWeight.GetCustom(player));
         Assert.Single(game.Log, line => line.Contains("Saved cheat settings loaded for the current session."));
         game.Press(KeyCode.F7);
-        Click(game, "Cheats", "God Mode");
+        game.Click("Cheats", "God Mode");
         game.Frames(10);
         Assert.False(God);
     }
@@ -198,7 +192,7 @@ public class SessionTests
         File.Delete(path);
         Directory.CreateDirectory(path);
         game.Press(KeyCode.F7);
-        Click(game, "About", "Reload configuration");
+        game.Click("About", "Reload configuration");
         Assert.Contains("Could not reload configuration. Open the log for details.", Screen());
         Assert.Contains(game.Log, line => line.StartsWith("[Error] Could not reload configuration:"));
     }
@@ -226,10 +220,10 @@ public class SessionTests
         game.Press(KeyCode.G);
         game.Press(KeyCode.H);
         game.Press(KeyCode.F7);
-        Assert.True(God && Player.m_localPlayer.InGhostMode() && PanelOpen());
+        Assert.True(God && Player.m_localPlayer.InGhostMode() && TestGame.PanelOpen);
         UnityEngine.Object.Destroy(ZNet.instance.gameObject);
         game.Frames(2);
-        Assert.False(God || Player.m_localPlayer.InGhostMode() || PanelOpen());
+        Assert.False(God || Player.m_localPlayer.InGhostMode() || TestGame.PanelOpen);
         Assert.False(AdminNetworkAccess.Allowed);
         game.AssertNoErrors();
     }
@@ -240,7 +234,7 @@ public class SessionTests
         using var game = new TestGame();
         Assert.True(AdminNetworkAccess.Allowed && AdminNetworkAccess.ServerTools);
         game.Press(KeyCode.F7);
-        Click(game, "Tools");
+        game.Click("Tools");
         Assert.Contains("Server tools available (admin / host).", Screen());
     }
 }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
+using Example;
 using UnityEngine;
 using ValheimAdminTool;
 using Xunit;
@@ -39,6 +40,31 @@ internal sealed class TestGame : IDisposable, ILogListener
         Chainloader.Start();
         Frames(2);
     }
+
+    /// <summary>A host with the panel opened by F7 on the given tab.</summary>
+    internal static TestGame Open(string tab = "Cheats")
+    {
+        var game = new TestGame();
+        game.Press(KeyCode.F7);
+        game.Click(tab);
+        return game;
+    }
+
+    /// <summary>Clicks each visible control by its label, a frame apart.</summary>
+    internal void Click(params string[] labels)
+    {
+        foreach (string label in labels) { Assert.True(ScreenText.Click(label), label); Frames(); }
+    }
+
+    internal void Set(string label, string value)
+    {
+        Assert.True(ScreenText.Set(label, value), label);
+        Frames();
+    }
+
+    internal static bool PanelOpen => Host.Objects.Any(go => go.name == "AdminPanel" && go.activeInHierarchy);
+
+    internal static List<ZDO> Zdos(string prefab) => ZDOMan.instance.GetAllZDOs().Where(z => z.GetPrefab() == prefab.GetStableHashCode()).ToList();
 
     internal void Frames(int count = 1, float deltaTime = 1f / 60f)
     {

@@ -11,20 +11,8 @@ namespace ValheimAdminTool.Tests;
 // The Time, Weather, Tools, Workbenches, Inventory, Items, Creatures and ESP tabs on a hosting player (J45-J51, J58-J68).
 public class WorldTabTests
 {
-    private static TestGame Open(string tab)
-    {
-        var game = new TestGame();
-        game.Press(KeyCode.F7);
-        Assert.True(ScreenText.Click(tab), tab);
-        game.Frames();
-        return game;
-    }
-
-    private static void Click(TestGame game, string label) { Assert.True(ScreenText.Click(label), label); game.Frames(); }
-    private static void Set(TestGame game, string label, string value) { Assert.True(ScreenText.Set(label, value), label); game.Frames(); }
     private static bool Shows(string text) => ScreenText.Controls().Any(c => c.Line == text);
     private static Player Me => Player.m_localPlayer;
-    private static List<ZDO> Zdos(string prefab) => ZDOMan.instance.GetAllZDOs().Where(z => z.GetPrefab() == prefab.GetStableHashCode()).ToList();
 
     private static ItemDrop Drop(string prefab, Vector3 at) =>
         UnityEngine.Object.Instantiate(ObjectDB.instance.GetItemPrefab(prefab), at, Quaternion.identity).GetComponent<ItemDrop>();
@@ -32,17 +20,17 @@ public class WorldTabTests
     [Fact]
     public void ApplyLocallySetsTheLocalDayFractionUntilReset()
     {
-        using var game = Open("Time");
+        using var game = TestGame.Open("Time");
         EnvMan env = EnvMan.instance;
-        Click(game, "Sunrise");
-        Click(game, "Freeze time (when applied)");
-        Click(game, "Apply locally");
+        game.Click("Sunrise");
+        game.Click("Freeze time (when applied)");
+        game.Click("Apply locally");
         game.Seconds(1f);
         // EnvMan sees 06:00 during its FixedUpdate only; the debug fields are restored afterwards.
         Assert.Equal(0.25f, env.m_smoothDayFraction, 3);
         Assert.False(env.m_debugTimeOfDay);
         Assert.True(Shows("Local time is frozen."));
-        Click(game, "Reset time");
+        game.Click("Reset time");
         game.Frames(3);
         Assert.Equal(env.GetDayFraction(), env.m_smoothDayFraction, 3);
         Assert.True(Shows("Following world time."));
@@ -52,16 +40,16 @@ public class WorldTabTests
     [Fact]
     public void ApplyGloballySetsAndFreezesTheServerClock()
     {
-        using var game = Open("Time");
-        Click(game, "Noon");
-        Click(game, "Freeze time (when applied)");
-        Click(game, "Apply globally");
+        using var game = TestGame.Open("Time");
+        game.Click("Noon");
+        game.Click("Freeze time (when applied)");
+        game.Click("Apply globally");
         double frozen = ZNet.instance.GetTimeSeconds(), day = EnvMan.instance.m_dayLengthSec;
         Assert.Equal(0.5 * day, frozen % day, 1);
         game.Seconds(1f);
         Assert.Equal(frozen, ZNet.instance.GetTimeSeconds());
         Assert.True(Shows("Global world time is frozen."));
-        Click(game, "Resume global time");
+        game.Click("Resume global time");
         game.Seconds(1f);
         Assert.True(ZNet.instance.GetTimeSeconds() > frozen);
         Assert.Contains("Global time resumed.", game.Output.ToString());
@@ -71,16 +59,16 @@ public class WorldTabTests
     [Fact]
     public void WeatherTabForcesTheLocalEnvironmentUntilReset()
     {
-        using var game = Open("Weather");
+        using var game = TestGame.Open("Weather");
         EnvMan env = EnvMan.instance;
         string natural = env.GetCurrentEnvironmentName(), preset = AdminEnvironment.WeatherNames.First(n => n != natural);
-        Set(game, "WeatherPreset", preset);
-        Click(game, "Apply locally");
+        game.Set("WeatherPreset", preset);
+        game.Click("Apply locally");
         game.Seconds(0.5f);
         Assert.Equal(preset, env.GetCurrentEnvironmentName());
         Assert.Equal("", env.m_debugEnv);
         Assert.True(Shows($"Local weather: {preset} (frozen)."));
-        Click(game, "Reset weather");
+        game.Click("Reset weather");
         game.Seconds(0.5f);
         Assert.NotEqual(preset, env.GetCurrentEnvironmentName());
         game.AssertNoErrors();
@@ -101,8 +89,8 @@ public class WorldTabTests
         Me.transform.position = home;
         game.Seconds(5f);
         game.Press(KeyCode.F7);
-        Click(game, "Tools");
-        Click(game, "Reset dungeons");
+        game.Click("Tools");
+        game.Click("Reset dungeons");
         game.Seconds(3f);
         Assert.Contains("Dungeon reset complete. Reset 1 dungeon location(s).", game.Output.ToString());
         // The old spawner, mushroom and spawned greyling are gone; the location's spawner and mushroom are placed anew.
@@ -119,16 +107,16 @@ public class WorldTabTests
     [InlineData("Regenerate nature", "Beech1", "SwordIron", "nature reset complete")]
     public void ResetResourcesAndNatureRespawnTheirObjects(string button, string replaced, string kept, string done)
     {
-        using var game = Open("Tools");
+        using var game = TestGame.Open("Tools");
         Drop("SwordIron", Me.transform.position + Vector3.forward * 20f);
         game.Frames();
-        List<ZDO> old = Zdos(replaced), other = Zdos(kept);
+        List<ZDO> old = TestGame.Zdos(replaced), other = TestGame.Zdos(kept);
         Assert.NotEmpty(old);
-        Click(game, button);
+        game.Click(button);
         game.Seconds(2f);
         Assert.Contains(done, game.Output.ToString());
         Assert.All(old, z => Assert.False(z.IsValid()));
-        Assert.Equal(old.Count, Zdos(replaced).Count);
+        Assert.Equal(old.Count, TestGame.Zdos(replaced).Count);
         Assert.All(other, z => Assert.True(z.IsValid()));
         game.AssertNoErrors();
     }
@@ -136,10 +124,10 @@ public class WorldTabTests
     [Fact]
     public void RemoveDropsTakesDropsWithin50Metres()
     {
-        using var game = Open("Tools");
+        using var game = TestGame.Open("Tools");
         ItemDrop near = Drop("Resin", Me.transform.position + Vector3.forward * 10f), far = Drop("Resin", Me.transform.position + Vector3.forward * 60f);
         game.Frames();
-        Click(game, "Remove Drops");
+        game.Click("Remove Drops");
         game.Frames(2);
         Assert.True(near == null);
         Assert.True(far != null);
@@ -150,16 +138,16 @@ public class WorldTabTests
     [Fact]
     public void ResetTerrainRestoresAnEditNearThePlayer()
     {
-        using var game = Open("Tools");
+        using var game = TestGame.Open("Tools");
         Vector3 at = Me.transform.position + new Vector3(4f, 0f, 0f);
         TerrainComp comp = TerrainComp.FindOrCreate(at);
         comp.RaiseTerrain(at, 2f, 1.5f);
         game.Frames();
         Assert.True(comp.IsModified(at));
-        Set(game, "Radius", "60");
+        game.Set("Radius", "60");
         Assert.True(Shows("50 m"));
-        Set(game, "Radius", "8");
-        Click(game, "Reset terrain");
+        game.Set("Radius", "8");
+        game.Click("Reset terrain");
         game.Seconds(2f);
         Assert.False(comp.IsModified(at));
         Assert.Contains("Terrain reset (8 m): 1 tiles", game.Output.ToString());
@@ -169,7 +157,7 @@ public class WorldTabTests
     [Fact]
     public void HoldingTheRadiusSliderShowsThePreviewRing()
     {
-        using var game = Open("Tools");
+        using var game = TestGame.Open("Tools");
         var slider = (Slider)ScreenText.Find("Radius").Component;
         Host.PointerDown(slider.gameObject, Vector2.zero);
         game.Frames(2);
@@ -184,13 +172,13 @@ public class WorldTabTests
     [Fact]
     public void PickupRadiusWidensAutoPickup()
     {
-        using var game = Open("Tools");
-        Set(game, "SkillSlider", "8");
+        using var game = TestGame.Open("Tools");
+        game.Set("SkillSlider", "8");
         Assert.True(Shows("8 m"));
         Drop("Resin", Me.transform.position + Vector3.forward * 6f);
         game.Seconds(2f);
         Assert.Equal(1, Me.GetInventory().CountItems("$item_resin"));
-        Click(game, "Reset");
+        game.Click("Reset");
         Assert.True(Shows("Default"));
         Drop("Resin", Me.transform.position + Vector3.forward * 6f);
         game.Seconds(2f);
@@ -201,14 +189,14 @@ public class WorldTabTests
     [Fact]
     public void ShowSpawnProtectionBuildsTheOverlay()
     {
-        using var game = Open("Tools");
-        Click(game, "Show spawn protection");
+        using var game = TestGame.Open("Tools");
+        game.Click("Show spawn protection");
         Assert.True(Shows("[x] Show spawn protection"));
         // The scan of 100 x 100 cells is time-sliced (2 ms a frame); the stand-in's ray casts are slow.
         GameObject overlay = null;
         for (int i = 0; i < 900 && overlay == null; i++) { game.Frames(); overlay = Host.Objects.FirstOrDefault(go => go.name == "VAT Spawn Coverage (local)"); }
         Assert.True(overlay != null && overlay.activeInHierarchy);
-        Click(game, "Show spawn protection");
+        game.Click("Show spawn protection");
         game.Frames(2);
         Assert.True(overlay == null || !overlay.activeInHierarchy);
         game.AssertNoErrors();
@@ -217,9 +205,9 @@ public class WorldTabTests
     [Fact]
     public void OpenWorkbenchShowsTheCraftingTabUntilTheInventoryCloses()
     {
-        using var game = Open("Workbenches");
-        Set(game, "VirtualWorkbenchType", "Workbench");
-        Click(game, "Open workbench");
+        using var game = TestGame.Open("Workbenches");
+        game.Set("VirtualWorkbenchType", "Workbench");
+        game.Click("Open workbench");
         CraftingStation station = Me.GetCurrentCraftingStation();
         Assert.Equal("VAT Virtual Workbench", station.name);
         Assert.Equal("$piece_workbench", station.m_name);
@@ -236,19 +224,19 @@ public class WorldTabTests
     [Fact]
     public void InventoryRowsResizeAndRefuseToDropItems()
     {
-        using var game = Open("Inventory");
-        Set(game, "InventoryRows", "5");
-        Click(game, "Apply size");
+        using var game = TestGame.Open("Inventory");
+        game.Set("InventoryRows", "5");
+        game.Click("Apply size");
         Assert.Equal(6, Me.GetInventory().GetHeight());
         Assert.True(Shows("Current: 6 base rows / 48 ordinary slots"));
         ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab("Resin").GetComponent<ItemDrop>().m_itemData.Clone();
         item.m_gridPos = new Vector2i(0, 5);
         Me.GetInventory().m_inventory.Add(item);
-        Click(game, "Reset to 4 rows");
+        game.Click("Reset to 4 rows");
         Assert.Equal(6, Me.GetInventory().GetHeight());
         Assert.True(Shows("Move ordinary items inside the first 4 row(s) before resizing. No items were changed."));
         Me.GetInventory().RemoveItem(item);
-        Click(game, "Reset to 4 rows");
+        game.Click("Reset to 4 rows");
         Assert.Equal(4, Me.GetInventory().GetHeight());
         game.AssertNoErrors();
     }
@@ -256,19 +244,19 @@ public class WorldTabTests
     [Fact]
     public void CarryWeightFieldAcceptsOneTo99999()
     {
-        using var game = Open("Inventory");
-        Set(game, "MaximumCarryWeight", "450,5");
-        Click(game, "Apply");
+        using var game = TestGame.Open("Inventory");
+        game.Set("MaximumCarryWeight", "450,5");
+        game.Click("Apply");
         Assert.True(Shows("Current limit: 450.5"));
         Assert.Equal(450.5f, AdminCarryWeight.GetCustom(Me));
         foreach (string wrong in new[] { "abc", "0" })
         {
-            Set(game, "MaximumCarryWeight", wrong);
-            Click(game, "Apply");
+            game.Set("MaximumCarryWeight", wrong);
+            game.Click("Apply");
             Assert.True(Shows("Enter a weight from 1 to 99999, for example 450 or 450.5."), wrong);
             Assert.Equal(450.5f, AdminCarryWeight.GetCustom(Me));
         }
-        Click(game, "Reset");
+        game.Click("Reset");
         Assert.Null(AdminCarryWeight.GetCustom(Me));
         game.AssertNoErrors();
     }
@@ -276,12 +264,12 @@ public class WorldTabTests
     [Fact]
     public void SpawnInWorldDropsTheChosenItemAmountAndQuality()
     {
-        using var game = Open("Items");
-        Click(game, "WeaponsFilter");
-        Click(game, "SwordIron");
-        Set(game, "ItemAmount", "3");
-        Set(game, "ItemQualityDropdown", "2");
-        Click(game, "Spawn in world");
+        using var game = TestGame.Open("Items");
+        game.Click("WeaponsFilter");
+        game.Click("SwordIron");
+        game.Set("ItemAmount", "3");
+        game.Set("ItemQualityDropdown", "2");
+        game.Click("Spawn in world");
         var swords = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => d.name.StartsWith("SwordIron")).ToList();
         Assert.Equal(3, swords.Count);
         Assert.All(swords, d => Assert.Equal(2, d.m_itemData.m_quality));
@@ -292,11 +280,11 @@ public class WorldTabTests
     [Fact]
     public void SpawnInInventoryAddsFoundItems()
     {
-        using var game = Open("Items");
-        Set(game, "ItemSearch", "resin");
-        Click(game, "Resin");
-        Set(game, "ItemAmount", "100");
-        Click(game, "Spawn in inventory");
+        using var game = TestGame.Open("Items");
+        game.Set("ItemSearch", "resin");
+        game.Click("Resin");
+        game.Set("ItemAmount", "100");
+        game.Click("Spawn in inventory");
         Assert.Equal(100, Me.GetInventory().CountItems("$item_resin"));
         Assert.Contains("Added 100 x Resin (quality 1).", game.Output.ToString());
         game.AssertNoErrors();
@@ -305,17 +293,17 @@ public class WorldTabTests
     [Fact]
     public void SpawnCreatureUsesBiomeStarsAndTamed()
     {
-        using var game = Open("Creatures");
-        Click(game, "BF");
+        using var game = TestGame.Open("Creatures");
+        game.Click("BF");
         Assert.Null(ScreenText.Find("Boar"));
-        Click(game, "Troll");
-        Click(game, "2");
-        Click(game, "Spawn creature");
+        game.Click("Troll");
+        game.Click("2");
+        game.Click("Spawn creature");
         Assert.Equal(3, Character.GetAllCharacters().Single(c => c.name.StartsWith("Troll")).GetLevel());
-        Set(game, "CreatureSearch", "boar");
-        Click(game, "Boar");
-        Click(game, "Tamed");
-        Click(game, "Spawn creature");
+        game.Set("CreatureSearch", "boar");
+        game.Click("Boar");
+        game.Click("Tamed");
+        game.Click("Spawn creature");
         Character boar = Character.GetAllCharacters().Single(c => c.name.StartsWith("Boar"));
         Assert.True(boar.IsTamed());
         Assert.True(Vector3.Distance(boar.transform.position, Me.transform.position) < 4f);
@@ -335,21 +323,21 @@ public class WorldTabTests
         Drop("Resin", at + new Vector3(0f, 0f, 5f));
         game.Frames(3);
         game.Press(KeyCode.F7);
-        Click(game, "ESP");
+        game.Click("ESP");
         foreach (var (toggle, label) in new[] { ("Players", "Other [12m]"), ("Creatures", "Boar [20m]"), ("Dropped Items", "Resin [5m]"),
             ("Resources", "Copper deposit [20m]"), ("Pickables", "Mushroom [20m]"), ("Dungeons", "Crypt [10m]") })
         {
-            Click(game, "[ ] " + toggle);
+            game.Click("[ ] " + toggle);
             game.Seconds(1.6f);
             Assert.Contains(Host.GuiDrawn, l => l.EndsWith(label));
         }
-        Set(game, "Max distance", "8");
+        game.Set("Max distance", "8");
         game.Seconds(1.6f);
         Assert.Contains(Host.GuiDrawn, l => l.EndsWith("Resin [5m]"));
         Assert.DoesNotContain(Host.GuiDrawn, l => l.Contains("Boar"));
-        Set(game, "Max distance", "abc");
+        game.Set("Max distance", "abc");
         Assert.True(Shows("Max distance: \"300\""));
-        Set(game, "EspSearch", "boar");
+        game.Set("EspSearch", "boar");
         game.Seconds(1.6f);
         Assert.Contains(Host.GuiDrawn, l => l.EndsWith("Boar [20m]"));
         Assert.DoesNotContain(Host.GuiDrawn, l => l.Contains("Resin"));
@@ -359,26 +347,26 @@ public class WorldTabTests
     [Fact]
     public void ErrorPathsAreReported()
     {
-        using var game = Open("Items");
-        Click(game, "Spawn in world");
+        using var game = TestGame.Open("Items");
+        game.Click("Spawn in world");
         Assert.Contains("Select an item first.", game.Output.ToString());
-        Set(game, "ItemSearch", "sword");
-        Click(game, "SwordIron");
-        Set(game, "ItemAmount", "");
+        game.Set("ItemSearch", "sword");
+        game.Click("SwordIron");
+        game.Set("ItemAmount", "");
         Assert.True(Shows("Amount: \"1\""));
         for (int i = 0; i < 40; i++) Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("SwordIron").GetComponent<ItemDrop>().m_itemData.Clone());
-        Click(game, "Spawn in inventory");
+        game.Click("Spawn in inventory");
         Assert.Contains("Not enough inventory space.", game.Output.ToString());
-        Click(game, "Creatures");
-        Click(game, "Spawn creature");
+        game.Click("Creatures");
+        game.Click("Spawn creature");
         Assert.Contains("Select a creature first.", game.Output.ToString());
         // Nobody resets dungeons or terrain while a player is at dungeon height.
-        Click(game, "Tools");
+        game.Click("Tools");
         Me.transform.position += Vector3.up * 5000f;
-        Click(game, "Reset dungeons");
+        game.Click("Reset dungeons");
         game.Seconds(1f);
         Assert.Contains("Dungeon reset cancelled: Player appears to be inside a dungeon.", game.Output.ToString());
-        Click(game, "Reset terrain");
+        game.Click("Reset terrain");
         Assert.Contains("Terrain reset cancelled: Leave the dungeon before resetting terrain.", game.Output.ToString());
     }
 }
