@@ -42,8 +42,7 @@ namespace Auga
             button.targetGraphic = go.GetComponent<Image>();
             button.colors = new ColorBlock
             {
-                normalColor = Color.white, highlightedColor = new Color(1.25f, 1.15f, 1f), pressedColor = new Color(.7f, .6f, .5f),
-                selectedColor = Color.white, disabledColor = new Color(.5f, .5f, .5f, .5f), colorMultiplier = 1f, fadeDuration = .1f
+                highlightedColor = new Color(1.25f, 1.15f, 1f), pressedColor = new Color(.7f, .6f, .5f),
             };
             var label = new GameObject("Text", typeof(RectTransform), typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
             label.transform.SetParent(go.transform, false);

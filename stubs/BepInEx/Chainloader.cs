@@ -71,7 +71,6 @@ namespace BepInEx.Bootstrap
         internal static PluginInfo CreateInfo(Type type, string location) => new PluginInfo
         {
             Metadata = type.GetCustomAttribute<BepInPlugin>(),
-            Dependencies = type.GetCustomAttributes<BepInDependency>().ToArray(),
             Location = location
         };
 

@@ -24,10 +24,9 @@ namespace BepInEx.Configuration
     {
         public static ConfigDescription Empty { get; } = new ConfigDescription("");
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
-        { Description = description ?? ""; AcceptableValues = acceptableValues; Tags = tags ?? Array.Empty<object>(); }
+        { Description = description ?? ""; AcceptableValues = acceptableValues; }
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
     }
 
     public abstract class AcceptableValueBase

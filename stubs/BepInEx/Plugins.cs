@@ -36,7 +36,6 @@ namespace BepInEx
     public sealed class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
-        public IEnumerable<BepInDependency> Dependencies { get; internal set; } = Array.Empty<BepInDependency>();
         public BaseUnityPlugin Instance { get; internal set; }
         public string Location { get; internal set; }
         public override string ToString() => $"{Metadata?.Name} {Metadata?.Version}";

@@ -52,21 +52,14 @@ namespace UnityEngine.EventSystems
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public int pointerId { get; set; } = -1;
         public Vector2 position { get; set; }
-        public Vector2 delta { get; set; }
-        public Vector2 pressPosition { get; set; }
         public InputButton button { get; set; }
         public Camera pressEventCamera { get; set; }
-        public GameObject pointerEnter { get; set; }
         public GameObject pointerPress { get; set; }
-        public GameObject rawPointerPress { get; set; }
         public GameObject pointerDrag { get; set; }
-        public GameObject pointerCurrentRaycast { get; set; }
-        public GameObject pointerPressRaycast { get; set; }
         public bool eligibleForClick { get; set; }
         public bool dragging { get; set; }
         public bool useDragThreshold { get; set; } = true;
         public int clickCount { get; set; }
-        public float clickTime { get; set; }
     }
 
     public abstract class UIBehaviour : MonoBehaviour

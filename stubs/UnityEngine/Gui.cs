@@ -43,17 +43,13 @@ namespace UnityEngine
         internal static List<string> drawn = new List<string>();
         static GUISkin defaultSkin;
         public static Color color { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
-        public static bool enabled { get; set; } = true;
-        public static int depth { get; set; }
         public static GUISkin skin { get => defaultSkin ??= ScriptableObject.CreateInstance<GUISkin>(); set => defaultSkin = value; }
         static string R(Rect r) => $"({r.x:0},{r.y:0},{r.width:0},{r.height:0})";
         static void Record(string kind, Rect r, string text) => drawn.Add(text == null ? $"{kind} {R(r)}" : $"{kind} {R(r)} {text}");
 
         public static void Label(Rect position, string text, GUIStyle style) => Record("Label", position, text ?? "");
         public static void DrawTexture(Rect position, Texture image) => Record("DrawTexture", position, $"{color}");
-        internal static void Reset() { drawn = new List<string>(); color = backgroundColor = contentColor = Color.white; enabled = true; depth = 0; defaultSkin = null; }
+        internal static void Reset() { drawn = new List<string>(); color = Color.white; defaultSkin = null; }
     }
 
     public static class GUIUtility

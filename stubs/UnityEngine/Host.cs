@@ -10,7 +10,6 @@ namespace UnityEngine
     {
         static List<string> lastGui = new List<string>();
         static PointerEventData press;
-        internal static GameObject hovered;
 
         public static IReadOnlyList<string> GuiDrawn => lastGui;
         public static IEnumerable<GameObject> Objects => Scene.gameObjects.Where(g => !g.destroyed).ToList();
@@ -52,12 +51,12 @@ namespace UnityEngine
             Scene.gameObjects.Clear(); Scene.assets.Clear(); Scene.pendingDestroy.Clear(); Scene.coroutines.Clear();
             Time.Reset(); Input.Reset(); GUI.Reset(); UI.Graphic.dirty.Clear();
             EventSystem.current = null; GUIUtility.systemCopyBuffer = ""; Application.focused = true;
-            press = null; hovered = null;
+            press = null;
         }
 
         static PointerEventData Data(Vector2 position) => new PointerEventData(EventSystem.current)
         {
-            position = position, pressPosition = position, button = PointerEventData.InputButton.Left, pointerId = -1, eligibleForClick = true,
+            position = position, button = PointerEventData.InputButton.Left, pointerId = -1, eligibleForClick = true,
         };
         // Sends to every active handler on the first object (from target up through its parents) that has one.
         internal static GameObject Execute<T>(GameObject target, Action<T> call) where T : IEventSystemHandler
@@ -75,35 +74,29 @@ namespace UnityEngine
             }
             return null;
         }
-        static void ExecuteChain<T>(GameObject target, Action<T> call) where T : IEventSystemHandler
-        {
-            for (Transform t = target ? target.transform : null; t != null; t = t.parentT) Execute(t.go, call);
-        }
 
         public static void PointerDown(GameObject target, Vector2 position)
         {
             press = Data(position);
-            press.pointerCurrentRaycast = target; press.pointerPressRaycast = target;
             GameObject pressed = Execute<IPointerDownHandler>(target, h => h.OnPointerDown(press));
             press.pointerPress = pressed ?? GetHandler<IPointerClickHandler>(target);
-            press.rawPointerPress = target;
             press.pointerDrag = GetHandler<IDragHandler>(target);
             if (press.pointerDrag != null) Execute<IInitializePotentialDragHandler>(press.pointerDrag, h => h.OnInitializePotentialDrag(press));
         }
         public static void PointerUp(GameObject target, Vector2 position)
         {
             PointerEventData e = press ?? Data(position);
-            e.delta = position - e.position; e.position = position; e.pointerCurrentRaycast = target;
+            e.position = position;
             Execute<IPointerUpHandler>(e.pointerPress ?? target, h => h.OnPointerUp(e));
             GameObject click = GetHandler<IPointerClickHandler>(target);
-            if (click != null && click == e.pointerPress && e.eligibleForClick) { e.clickCount++; e.clickTime = Time.unscaledTime; Execute<IPointerClickHandler>(click, h => h.OnPointerClick(e)); }
-            e.pointerPress = null; e.rawPointerPress = null;
+            if (click != null && click == e.pointerPress && e.eligibleForClick) { e.clickCount++; Execute<IPointerClickHandler>(click, h => h.OnPointerClick(e)); }
+            e.pointerPress = null;
             if (!e.dragging) press = null;
         }
         public static void BeginDrag(GameObject target, Vector2 position)
         {
             PointerEventData e = press ??= Data(position);
-            e.delta = position - e.position; e.position = position; e.dragging = true;
+            e.position = position; e.dragging = true;
             GameObject drag = Execute<IBeginDragHandler>(target, h => h.OnBeginDrag(e));
             e.pointerDrag = drag ?? GetHandler<IDragHandler>(target);
             if (e.pointerPress != null && e.pointerPress != e.pointerDrag) e.eligibleForClick = false;
@@ -111,27 +104,8 @@ namespace UnityEngine
         public static void Drag(GameObject target, Vector2 position)
         {
             PointerEventData e = press ??= Data(position);
-            e.delta = position - e.position; e.position = position; e.pointerCurrentRaycast = target;
+            e.position = position;
             Execute<IDragHandler>(target, h => h.OnDrag(e));
-        }
-        public static void EndDrag(GameObject target, Vector2 position)
-        {
-            PointerEventData e = press ??= Data(position);
-            e.delta = position - e.position; e.position = position;
-            Execute<IEndDragHandler>(target, h => h.OnEndDrag(e));
-            e.dragging = false; e.pointerDrag = null;
-            if (e.pointerPress == null) press = null;
-        }
-        public static void PointerEnter(GameObject target, Vector2 position)
-        {
-            PointerEventData e = Data(position); e.pointerEnter = target; hovered = target;
-            ExecuteChain<IPointerEnterHandler>(target, h => h.OnPointerEnter(e));
-        }
-        public static void PointerExit(GameObject target, Vector2 position)
-        {
-            PointerEventData e = Data(position); e.pointerEnter = target;
-            if (hovered == target) hovered = null;
-            ExecuteChain<IPointerExitHandler>(target, h => h.OnPointerExit(e));
         }
         static GameObject GetHandler<T>(GameObject target)
         {
@@ -168,14 +142,13 @@ namespace UnityEngine
         }
         public static Vector3 mousePosition { get; set; }
         public static Vector2 mouseScrollDelta { get; set; }
-        public static string inputString { get; set; } = "";
 
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
 
         internal static void EndFrame() { down.Clear(); up.Clear(); mouseScrollDelta = Vector2.zero; }
-        internal static void Reset() { held.Clear(); EndFrame(); mousePosition = Vector3.zero; inputString = ""; }
+        internal static void Reset() { held.Clear(); EndFrame(); mousePosition = Vector3.zero; }
     }
 
     public enum KeyCode

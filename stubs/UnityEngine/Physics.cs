@@ -20,7 +20,6 @@ namespace UnityEngine
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Collider collider { get; set; }
     }
 
     public class Collider : Component
@@ -45,7 +44,7 @@ namespace UnityEngine
                 if (tmin > tmax) return false;
             }
             Vector3 n = Vector3.zero; if (axis >= 0) n[axis] = -Mathf.Sign(ray.direction[axis]);
-            hit = new RaycastHit { point = ray.GetPoint(tmin), normal = n, distance = tmin, collider = this };
+            hit = new RaycastHit { point = ray.GetPoint(tmin), normal = n, distance = tmin };
             return true;
         }
     }
@@ -66,7 +65,7 @@ namespace UnityEngine
             float t = -b - Mathf.Sqrt(disc); if (t < 0f) t = 0f;
             if (t > maxDistance || -b + Mathf.Sqrt(disc) < 0f) return false;
             Vector3 p = ray.GetPoint(t);
-            hit = new RaycastHit { point = p, normal = (p - c).normalized, distance = t, collider = this };
+            hit = new RaycastHit { point = p, normal = (p - c).normalized, distance = t };
             return true;
         }
     }

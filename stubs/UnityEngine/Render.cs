@@ -23,10 +23,9 @@ namespace UnityEngine
     public sealed class Texture2D : Texture
     {
         Color[] pixels;
-        public TextureFormat format { get; }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            this.width = width; this.height = height; format = textureFormat; pixels = new Color[Math.Max(0, width * height)];
+            this.width = width; this.height = height; pixels = new Color[Math.Max(0, width * height)];
         }
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color; }
         public void Apply() { }
@@ -49,8 +48,7 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
-        public Shader shader { get; set; }
+        public Material(Shader shader) { name = shader != null ? shader.name : ""; }
         public int renderQueue { get; set; } = -1;
     }
 

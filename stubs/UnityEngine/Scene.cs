@@ -148,7 +148,6 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour owner;
-        internal IEnumerator root;
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal object wait;
         internal float wakeTime;
@@ -500,7 +499,7 @@ namespace UnityEngine
         {
             if (routine == null) throw new NullReferenceException("routine is null");
             if (!mb.go.activeInHierarchy) { Debug.LogError($"Coroutine couldn't be started because the game object '{mb.name}' is inactive!"); return null; }
-            var c = new Coroutine { owner = mb, root = routine };
+            var c = new Coroutine { owner = mb };
             c.stack.Push(routine);
             coroutines.Add(c);
             Step(c);

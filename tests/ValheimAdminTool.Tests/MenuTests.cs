@@ -22,6 +22,13 @@ public class MenuTests
         Input.mouseScrollDelta = new Vector2(0f, 1f);
         Assert.Equal(0f, ZInput.GetMouseScrollWheel());
         Assert.True(ZCursor.Visible);
+        // The top strip drags the panel; the grabbed point stays under the pointer.
+        var header = Host.Objects.First(go => go.name == "DragHeader");
+        var panel = (RectTransform)header.transform.parent;
+        Vector2 start = panel.anchoredPosition;
+        Host.BeginDrag(header, new Vector2(960f, 900f));
+        Host.Drag(header, new Vector2(1060f, 850f));
+        Assert.Equal(start + new Vector2(100f, -50f), panel.anchoredPosition);
         foreach (string tab in Enum.GetNames(typeof(AdminTab)))
         {
             Assert.True(ScreenText.Click(tab), tab);

@@ -55,7 +55,6 @@ public class InventoryGui : MonoBehaviour
     public static InventoryGui instance;
 
     public bool m_visible;
-    public Container m_currentContainer;
     public int m_activeGroup;
     public float m_craftTimer = -1f;
     public float m_craftDuration = 2f;
@@ -71,7 +70,6 @@ public class InventoryGui : MonoBehaviour
     {
         if (Player.m_localPlayer == null) return;
         m_visible = true;
-        m_currentContainer = container;
         m_activeGroup = activeGroup;
         GameCamera.instance?.UpdateMouseCapture();
     }
@@ -79,7 +77,6 @@ public class InventoryGui : MonoBehaviour
     public void Hide()
     {
         m_visible = false;
-        m_currentContainer = null;
         m_craftTimer = -1f;
         if (Player.m_localPlayer != null) Player.m_localPlayer.SetCraftingStation(null);
         GameCamera.instance?.UpdateMouseCapture();

@@ -6,12 +6,11 @@ using UnityEngine;
 // A grid of item stacks; AddItem fills matching stacks first, then the first free slot.
 public class Inventory
 {
-    public string m_name;
     public int m_width, m_height;
     public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public Action m_onChanged;
 
-    public Inventory(string name, int w, int h) { m_name = name; m_width = w; m_height = h; }
+    public Inventory(string name, int w, int h) { m_width = w; m_height = h; }
 
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
@@ -229,9 +228,6 @@ public class Container : MonoBehaviour
 // A grave holding a dead player's items.
 public class TombStone : MonoBehaviour
 {
-    public string m_text = "";
-    public long m_ownerID;
-
     public static TombStone Create(Player player)
     {
         var go = new GameObject("Player_tombstone");
@@ -242,8 +238,6 @@ public class TombStone : MonoBehaviour
         container.m_inventory = new Inventory("Grave", inv.GetWidth(), inv.GetHeight());
         container.m_inventory.MoveAll(inv);
         var stone = go.AddComponent<TombStone>();
-        stone.m_text = player.GetPlayerName();
-        stone.m_ownerID = player.GetPlayerID();
         return stone;
     }
 }

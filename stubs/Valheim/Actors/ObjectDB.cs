@@ -155,9 +155,9 @@ public class ObjectDB : MonoBehaviour
         AddRecipe(helmet, workbench, 1, (leather, 6));
         AddRecipe(axe, forge, 1, (wood, 4), (copper, 8));
 
-        AddStatusEffect(new SE_Rested { m_name = "Rested", m_tooltip = "$se_rested_name" });
+        AddStatusEffect(new SE_Rested { m_name = "Rested" });
         foreach (string gp in new[] { "GP_Eikthyr", "GP_TheElder", "GP_Bonemass", "GP_Moder", "GP_Yagluth", "GP_Queen", "GP_Fader" })
-            AddStatusEffect(new StatusEffect { m_name = gp, m_tooltip = "$se_" + gp.Substring(3).ToLowerInvariant() + "_name", m_ttl = 300f });
+            AddStatusEffect(new StatusEffect { m_name = gp, m_ttl = 300f });
         AddStatusEffect(new StatusEffect { m_name = "Wet", m_ttl = 120f });
         RegisterPrefabs();
     }

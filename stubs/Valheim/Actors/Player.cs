@@ -9,7 +9,6 @@ public class Player : Humanoid
     public class Food
     {
         public string m_name;
-        public ItemDrop.ItemData m_item;
         public float m_time, m_health, m_stamina, m_eitr;
     }
 
@@ -221,7 +220,6 @@ public class Player : Humanoid
             if (m_foods.Count >= 3) return false;
             m_foods.Add(food = new Food { m_name = shared.m_name });
         }
-        food.m_item = item;
         food.m_time = shared.m_foodBurnTime;
         food.m_health = shared.m_food;
         food.m_stamina = shared.m_foodStamina;

@@ -91,7 +91,6 @@ public class Skills : MonoBehaviour
 public class StatusEffect
 {
     public string m_name = "";
-    public string m_tooltip = "";
     public float m_ttl;
     public float m_time;
     public Character m_character;

@@ -23,9 +23,7 @@ public class ZDO
 
     public bool IsValid() => m_valid;
     public int GetPrefab() => m_prefab;
-    public void SetPrefab(int prefab) { if (m_prefab != prefab) { m_prefab = prefab; DataRevision++; } }
     public long GetOwner() => m_owner;
-    public bool HasOwner() => m_owner != 0;
     public bool IsOwner() => m_owner != 0 && m_owner == ZDOMan.GetSessionID();
     public void SetOwner(long uid) { if (m_owner != uid) { m_owner = uid; OwnerRevision++; } }
     public Vector3 GetPosition() => m_position;
@@ -50,38 +48,19 @@ public class ZDO
     public void Set(int hash, bool v) => SetValue(hash, v);
     public void Set(int hash, string v) => SetValue(hash, v ?? "");
     public void Set(int hash, Vector3 v) => SetValue(hash, v);
-    public void Set(int hash, Quaternion v) => SetValue(hash, v);
-    public void Set(int hash, ZDOID v) => SetValue(hash, v);
     public void Set(int hash, byte[] v) { m_data[hash] = v; DataRevision++; }
-    public void Set(string name, float v) => Set(name.GetStableHashCode(), v);
-    public void Set(string name, int v) => Set(name.GetStableHashCode(), v);
-    public void Set(string name, long v) => Set(name.GetStableHashCode(), v);
-    public void Set(string name, bool v) => Set(name.GetStableHashCode(), v);
-    public void Set(string name, string v) => Set(name.GetStableHashCode(), v);
-    public void Set(string name, Vector3 v) => Set(name.GetStableHashCode(), v);
-    public void Set(string name, Quaternion v) => Set(name.GetStableHashCode(), v);
-    public void Set(string name, byte[] v) => Set(name.GetStableHashCode(), v);
     public float GetFloat(int hash, float def = 0f) => Get(hash, def);
     public int GetInt(int hash, int def = 0) => Get(hash, def);
     public long GetLong(int hash, long def = 0L) => Get(hash, def);
     public bool GetBool(int hash, bool def = false) => Get(hash, def);
     public string GetString(int hash, string def = "") => Get(hash, def);
     public Vector3 GetVec3(int hash, Vector3 def) => Get(hash, def);
-    public Quaternion GetQuaternion(int hash, Quaternion def) => Get(hash, def);
     public ZDOID GetZDOID(int hash) => Get(hash, ZDOID.None);
     public byte[] GetByteArray(int hash, byte[] def = null) => Get(hash, def);
-    public float GetFloat(string name, float def = 0f) => GetFloat(name.GetStableHashCode(), def);
-    public int GetInt(string name, int def = 0) => GetInt(name.GetStableHashCode(), def);
-    public long GetLong(string name, long def = 0L) => GetLong(name.GetStableHashCode(), def);
-    public bool GetBool(string name, bool def = false) => GetBool(name.GetStableHashCode(), def);
-    public string GetString(string name, string def = "") => GetString(name.GetStableHashCode(), def);
-    public Vector3 GetVec3(string name, Vector3 def) => GetVec3(name.GetStableHashCode(), def);
-    public byte[] GetByteArray(string name, byte[] def = null) => GetByteArray(name.GetStableHashCode(), def);
 
     // Connections (e.g. a spawner and what it spawned) are kept as ZDOID fields under a per-type key.
     private static int ConnectionKey(ZDOExtraData.ConnectionType type) => ("connection_" + (int)type).GetStableHashCode();
     public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) => GetZDOID(ConnectionKey(type));
-    public void SetConnection(ZDOExtraData.ConnectionType type, ZDOID target) => Set(ConnectionKey(type), target);
 
     internal void Serialize(ZPackage pkg)
     {

@@ -208,11 +208,9 @@ public class ZNet : MonoBehaviour
     public bool IsDedicated() => m_dedicated;
     public World GetWorld() => World;
     public long GetWorldUID() => World?.m_uid ?? 0L;
-    public long GetUID() => ZDOMan.GetSessionID();
     public bool InPasswordDialog() => false;
     public bool InConnectingScreen() => !m_isServer && GetServerPeer() == null && m_peers.Count > 0;
     public List<ZNetPeer> GetPeers() => m_peers;
-    public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(p => p.m_uid == uid && p.IsReady());
     public ZNetPeer GetPeerByPlayerName(string name) => m_peers.FirstOrDefault(p => p.IsReady() && p.m_playerName == name);
     public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.FirstOrDefault(p => p.m_server && p.IsReady());
     public ZRpc GetServerRPC() => GetServerPeer()?.m_rpc;
@@ -316,13 +314,12 @@ public class World
 {
     public string m_name;
     public string m_seedName;
-    public int m_seed;
     public long m_uid;
     public object m_biomeData; // generator settings, here the seed name
 
     public World(string name, string seedName, long uid)
     {
-        m_name = name; m_seedName = seedName; m_uid = uid; m_seed = seedName.GetStableHashCode(); m_biomeData = seedName;
+        m_name = name; m_seedName = seedName; m_uid = uid; m_biomeData = seedName;
     }
 }
 
@@ -335,7 +332,6 @@ public class WorldGenerator
     public static void Initialize(World world) => instance = new WorldGenerator(world);
     public static void Deinitialize() => instance = null;
     public float GetHeight(float wx, float wz) => Heightmap.GetBaseHeight(wx, wz);
-    public Heightmap.Biome GetBiome(float wx, float wz) => Heightmap.FindBiome(new Vector3(wx, 0f, wz));
 }
 
 public class Game : MonoBehaviour

@@ -117,8 +117,6 @@ public class ZNetView : MonoBehaviour
 {
     public static bool m_ghostInit; // while set, new views create no ZDO (ghost placement)
     internal static ZDO m_initZDO;
-    public static void StartGhostInit() => m_ghostInit = true;
-    public static void FinishGhostInit() => m_ghostInit = false;
     // Handlers live outside the component so a copied (instantiated) view never shares them.
     private static readonly ConditionalWeakTable<ZNetView, Dictionary<int, Action<long, ZPackage>>> s_functions =
         new ConditionalWeakTable<ZNetView, Dictionary<int, Action<long, ZPackage>>>();
@@ -163,17 +161,8 @@ public class ZNetView : MonoBehaviour
 
     // Routed RPCs addressed to this object's ZDO; handlers get the sender's peer id first.
     private Dictionary<int, Action<long, ZPackage>> Functions => s_functions.GetOrCreateValue(this);
-    public void Register(string name, Action<long> f) => Functions[name.GetStableHashCode()] = (s, p) => f(s);
-    public void Register<T>(string name, Action<long, T> f) => Functions[name.GetStableHashCode()] = (s, p) => f(s, p.Read<T>());
-    public void Register<T, U>(string name, Action<long, T, U> f) => Functions[name.GetStableHashCode()] = (s, p) => f(s, p.Read<T>(), p.Read<U>());
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) =>
         Functions[name.GetStableHashCode()] = (s, p) => f(s, p.Read<T>(), p.Read<U>(), p.Read<V>());
-    public void Unregister(string name) => Functions.Remove(name.GetStableHashCode());
-    public void InvokeRPC(long targetID, string method, params object[] parameters)
-    {
-        if (IsValid()) ZRoutedRpc.instance?.InvokeRoutedRPC(targetID, m_zdo.m_uid, method, parameters);
-    }
-    public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(ZRoutedRpc.Everybody, method, parameters);
 
     internal void HandleRoutedRPC(long sender, int method, ZPackage args)
     {

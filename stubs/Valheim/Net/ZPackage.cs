@@ -56,7 +56,6 @@ public class ZPackage
 
     public byte[] GetArray() => m_stream.ToArray();
     public int Size() => (int)m_stream.Length;
-    public int GetPos() => (int)m_stream.Position;
     public void SetPos(int pos) => m_stream.Position = pos;
 
     // Values of these types travel as RPC arguments and ZDO fields; the index is the type tag.

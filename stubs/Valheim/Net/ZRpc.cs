@@ -80,17 +80,13 @@ public class ZRpc
 
     public ZRpc(ISocket socket) { m_socket = socket; }
 
-    public ISocket GetSocket() => m_socket;
     public bool IsConnected() => m_socket.IsConnected();
 
-    public void Register(string name, Action<ZRpc> f) => m_functions[name.GetStableHashCode()] = p => f(this);
     public void Register<T>(string name, Action<ZRpc, T> f) => m_functions[name.GetStableHashCode()] = p => f(this, p.Read<T>());
     public void Register<T, U>(string name, Action<ZRpc, T, U> f) =>
         m_functions[name.GetStableHashCode()] = p => f(this, p.Read<T>(), p.Read<U>());
     public void Register<T, U, V>(string name, Action<ZRpc, T, U, V> f) =>
         m_functions[name.GetStableHashCode()] = p => f(this, p.Read<T>(), p.Read<U>(), p.Read<V>());
-    public void Register<T, U, V, W>(string name, Action<ZRpc, T, U, V, W> f) =>
-        m_functions[name.GetStableHashCode()] = p => f(this, p.Read<T>(), p.Read<U>(), p.Read<V>(), p.Read<W>());
     public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     public void Invoke(string method, params object[] parameters)
@@ -122,18 +118,9 @@ public class ZRoutedRpc
 
     public ZRoutedRpc(bool server) { m_server = server; instance = this; }
 
-    public long GetServerPeerID() => m_server ? ZDOMan.GetSessionID() : ZNet.instance?.GetServerPeer()?.m_uid ?? 0L;
 
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = (s, p) => f(s);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = (s, p) => f(s, p.Read<T>());
-    public void Register<T, U>(string name, Action<long, T, U> f) =>
-        m_functions[name.GetStableHashCode()] = (s, p) => f(s, p.Read<T>(), p.Read<U>());
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) =>
-        m_functions[name.GetStableHashCode()] = (s, p) => f(s, p.Read<T>(), p.Read<U>(), p.Read<V>());
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) =>
-        InvokeRoutedRPC(Everybody, ZDOID.None, methodName, parameters);
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) =>
         InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
 

@@ -7,7 +7,6 @@ using UnityEngine;
 public class EnvSetup
 {
     public string m_name = "";
-    public bool m_default;
     public float m_windMin = 0.1f, m_windMax = 0.6f;
     public EnvSetup(string name = "", float windMin = 0.1f, float windMax = 0.6f) { m_name = name; m_windMin = windMin; m_windMax = windMax; }
 }

@@ -11,16 +11,14 @@ public class Minimap : MonoBehaviour
     public enum MapMode { None, Small, Large }
     public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player, RandomEvent, Ping, EventArea, Hildir1, Hildir2, Hildir3 }
     public struct LocationSpriteData { public string m_name; public Sprite m_icon; }
-    public class PinNameData { public TMP_Text PinNameText; public GameObject PinNameGameObject; }
+    public class PinNameData { public TMP_Text PinNameText; }
 
     public class PinData
     {
         public string m_name = "";
         public PinType m_type;
         public Vector3 m_pos;
-        public bool m_save, m_checked;
-        public long m_ownerID;
-        public string m_author = "";
+        public bool m_checked;
         public Sprite m_icon;
         public Image m_iconElement;
         public PinNameData m_NamePinData;
@@ -95,7 +93,7 @@ public class Minimap : MonoBehaviour
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L, string author = "")
     {
-        var pin = new PinData { m_pos = pos, m_type = type, m_name = name ?? "", m_save = save, m_checked = isChecked, m_ownerID = ownerID, m_author = author ?? "" };
+        var pin = new PinData { m_pos = pos, m_type = type, m_name = name ?? "", m_checked = isChecked };
         m_pins.Add(pin);
         return pin;
     }
@@ -129,7 +127,7 @@ public class Minimap : MonoBehaviour
             {
                 var go = new GameObject("pin name", typeof(RectTransform));
                 go.transform.SetParent(pin.m_iconElement.transform, false);
-                pin.m_NamePinData = new PinNameData { PinNameGameObject = go, PinNameText = go.AddComponent<TextMeshProUGUI>() };
+                pin.m_NamePinData = new PinNameData { PinNameText = go.AddComponent<TextMeshProUGUI>() };
                 pin.m_NamePinData.PinNameText.text = pin.m_name;
             }
         }

@@ -4,7 +4,7 @@ using UnityEngine;
 
 public class DropTable
 {
-    public struct DropData { public GameObject m_item; public int m_stackMin, m_stackMax; public float m_weight; }
+    public struct DropData { public GameObject m_item; public int m_stackMin; }
     public List<DropData> m_drops = new List<DropData>();
 
     // Every drop once, with its minimum stack (at least 1).

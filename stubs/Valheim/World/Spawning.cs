@@ -20,7 +20,6 @@ public class SpawnSystem : MonoBehaviour
 {
     public class SpawnData
     {
-        public string m_name = "";
         public bool m_enabled = true, m_devDisabled;
         public GameObject m_prefab;
         public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;

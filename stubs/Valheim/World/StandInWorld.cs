@@ -34,7 +34,7 @@ public static class StandInWorld
         BuildWorldContent(scene, db, zones, creatures);
 
         var env = Child("_EnvMan").AddComponent<EnvMan>();
-        env.m_environments.AddRange(new[] { new EnvSetup("Clear", 0.1f, 0.5f) { m_default = true }, new EnvSetup("Rain", 0.3f, 0.7f), new EnvSetup("Misty", 0f, 0.3f), new EnvSetup("ThunderStorm", 0.7f, 1f) });
+        env.m_environments.AddRange(new[] { new EnvSetup("Clear", 0.1f, 0.5f), new EnvSetup("Rain", 0.3f, 0.7f), new EnvSetup("Misty", 0f, 0.3f), new EnvSetup("ThunderStorm", 0.7f, 1f) });
 
         if (!dedicated)
         {
@@ -110,7 +110,7 @@ public static class StandInWorld
     }
 
     static DropTable Drops(ObjectDB db, string item, int min) =>
-        new DropTable { m_drops = { new DropTable.DropData { m_item = db.GetItemPrefab(item), m_stackMin = min, m_stackMax = min, m_weight = 1f } } };
+        new DropTable { m_drops = { new DropTable.DropData { m_item = db.GetItemPrefab(item), m_stackMin = min } } };
 
     static T Breakable<T>(ZNetScene scene, ObjectDB db, string name, string display, float health, string drop, int amount) where T : WorldDamageable
     {
@@ -144,9 +144,9 @@ public static class StandInWorld
         NetPrefab(scene, "LocationProxy").AddComponent<LocationProxy>();
 
         var lists = Prefab("_SpawnLists").AddComponent<SpawnSystemList>();
-        lists.m_spawners.Add(new SpawnSystem.SpawnData { m_name = "Boar", m_prefab = creatures["Boar"], m_biome = Heightmap.Biome.Meadows, m_maxSpawned = 2 });
-        lists.m_spawners.Add(new SpawnSystem.SpawnData { m_name = "Greyling", m_prefab = creatures["Greyling"], m_biome = Heightmap.Biome.Meadows | Heightmap.Biome.BlackForest });
-        lists.m_spawners.Add(new SpawnSystem.SpawnData { m_name = "Troll", m_prefab = creatures["Troll"], m_biome = Heightmap.Biome.BlackForest, m_spawnChance = 10f });
+        lists.m_spawners.Add(new SpawnSystem.SpawnData { m_prefab = creatures["Boar"], m_biome = Heightmap.Biome.Meadows, m_maxSpawned = 2 });
+        lists.m_spawners.Add(new SpawnSystem.SpawnData { m_prefab = creatures["Greyling"], m_biome = Heightmap.Biome.Meadows | Heightmap.Biome.BlackForest });
+        lists.m_spawners.Add(new SpawnSystem.SpawnData { m_prefab = creatures["Troll"], m_biome = Heightmap.Biome.BlackForest, m_spawnChance = 10f });
         var ctrl = NetPrefab(scene, "_ZoneCtrl");
         ctrl.AddComponent<SpawnSystem>().m_spawnLists.Add(lists);
         zones.m_zoneCtrlPrefab = ctrl;
@@ -156,7 +156,7 @@ public static class StandInWorld
         zones.m_zonePrefab = zone;
 
         void Veg(string name, Heightmap.Biome biome, float min, float max) =>
-            zones.m_vegetation.Add(new ZoneSystem.ZoneVegetation { m_name = name, m_prefab = scene.GetPrefab(name), m_biome = biome, m_min = min, m_max = max });
+            zones.m_vegetation.Add(new ZoneSystem.ZoneVegetation { m_prefab = scene.GetPrefab(name), m_biome = biome, m_min = min, m_max = max });
         Veg("Beech1", Heightmap.Biome.Meadows | Heightmap.Biome.BlackForest, 2f, 4f);
         Veg("Bush01", Heightmap.Biome.Meadows, 1f, 3f);
         Veg("Pickable_Mushroom", Heightmap.Biome.Meadows | Heightmap.Biome.BlackForest, 0f, 2f);

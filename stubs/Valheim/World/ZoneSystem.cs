@@ -43,7 +43,6 @@ public class ZoneSystem : MonoBehaviour
 
     public class ZoneVegetation
     {
-        public string m_name = "";
         public GameObject m_prefab;
         public bool m_enable = true;
         public Heightmap.Biome m_biome = Heightmap.Biome.All;
