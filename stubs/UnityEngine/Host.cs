@@ -52,6 +52,7 @@ namespace UnityEngine
             Time.Reset(); Input.Reset(); GUI.Reset(); UI.Graphic.dirty.Clear();
             EventSystem.current = null; GUIUtility.systemCopyBuffer = ""; Application.focused = true;
             press = null;
+            Random.state = default; // each run draws the same sequence
         }
 
         static PointerEventData Data(Vector2 position) => new PointerEventData(EventSystem.current)

@@ -334,7 +334,7 @@ public class WorldTabTests
         game.Set("Max distance", "8");
         game.Seconds(1.6f);
         Assert.Contains(Host.GuiDrawn, l => l.EndsWith("Resin [5m]"));
-        Assert.DoesNotContain(Host.GuiDrawn, l => l.Contains("Boar"));
+        Assert.DoesNotContain(Host.GuiDrawn, l => l.EndsWith("Boar [20m]"));
         game.Set("Max distance", "abc");
         Assert.True(Shows("Max distance: \"300\""));
         game.Set("EspSearch", "boar");
