@@ -320,7 +320,7 @@ public class NetworkTests
             game.Click("Tools");
             game.Click("Ward override");
             Assert.True(AdminWardOverride.Active && PrivateArea.CheckAccess(at));
-            Assert.True(ScreenText.Controls().Any(c => c.Line == "Ward override active. Ward ownership is unchanged."));
+            Assert.Contains(ScreenText.Controls(), c => c.Line == "Ward override active. Ward ownership is unchanged.");
             game.AssertNoErrors();
         }
     }
