@@ -16,9 +16,6 @@ public class ObjectDB : MonoBehaviour
 
     public void Awake() => instance = this;
 
-    // The built-in content fills in after the host has added its own prefabs (same names are kept, not duplicated).
-    public void Start() => LoadDefaultContent();
-
     // Hands every item and scene prefab to ZNetScene (if it exists yet), so spawned copies get ZDOs and remote ones appear.
     public void RegisterPrefabs()
     {
@@ -48,12 +45,8 @@ public class ObjectDB : MonoBehaviour
         return go;
     }
 
-    bool HavePrefab(string name) => m_scenePrefabs.Exists(p => p != null && p.name == name) || (ZNetScene.instance != null && ZNetScene.instance.GetPrefab(name) != null);
-
     public ItemDrop AddItem(string prefab, string token, ItemDrop.ItemData.ItemType type, int stack = 1, int maxQuality = 1, float weight = 1f)
     {
-        GameObject existing = GetItemPrefab(prefab);
-        if (existing != null) return existing.GetComponent<ItemDrop>();
         GameObject go = NewPrefab(prefab);
         go.AddComponent<ZNetView>();
         go.AddComponent<Rigidbody>();
@@ -68,8 +61,6 @@ public class ObjectDB : MonoBehaviour
 
     public Recipe AddRecipe(ItemDrop item, CraftingStation station, int amount, params (ItemDrop item, int amount)[] resources)
     {
-        Recipe existing = GetRecipe(item.m_itemData);
-        if (existing != null) return existing;
         var recipe = new Recipe { name = "Recipe_" + item.gameObject.name, m_item = item, m_amount = amount, m_craftingStation = station, m_repairStation = station };
         recipe.m_resources = Array.ConvertAll(resources, r => new Piece.Requirement { m_resItem = r.item, m_amount = r.amount, m_amountPerLevel = Math.Max(1, r.amount / 2) });
         m_recipes.Add(recipe);
@@ -78,7 +69,6 @@ public class ObjectDB : MonoBehaviour
 
     public T AddScenePrefab<T>(string name, string token) where T : Component
     {
-        if (HavePrefab(name)) return FindPrefab(name).GetComponent<T>();
         GameObject go = NewPrefab(name);
         go.AddComponent<ZNetView>();
         var piece = go.AddComponent<Piece>();
@@ -87,11 +77,8 @@ public class ObjectDB : MonoBehaviour
         return typeof(T) == typeof(Piece) ? piece as T : go.AddComponent<T>();
     }
 
-    GameObject FindPrefab(string name) => m_scenePrefabs.Find(p => p != null && p.name == name) ?? ZNetScene.instance?.GetPrefab(name);
-
     public Character AddCreature(string name, string token, float health, bool tameable = false)
     {
-        if (HavePrefab(name)) return FindPrefab(name).GetComponent<Character>();
         GameObject go = NewPrefab(name);
         go.AddComponent<ZNetView>();
         go.AddComponent<Rigidbody>();
@@ -126,7 +113,7 @@ public class ObjectDB : MonoBehaviour
         AddItem("Torch", "$item_torch", ItemDrop.ItemData.ItemType.Torch, 1, 1, 1f);
         AddItem("TrophyBoar", "$item_trophy_boar", ItemDrop.ItemData.ItemType.Trophy, 20, 1, 2f);
         ItemDrop fish = AddItem("Fish1", "$animal_fish1", ItemDrop.ItemData.ItemType.Fish, 1, 1, 1f);
-        if (fish.GetComponent<Fish>() == null) fish.gameObject.AddComponent<Fish>().m_name = "$animal_fish1";
+        fish.gameObject.AddComponent<Fish>().m_name = "$animal_fish1";
 
         CraftingStation workbench = AddScenePrefab<CraftingStation>("piece_workbench", "$piece_workbench");
         workbench.m_name = "$piece_workbench"; workbench.m_hasCraftTab = true; workbench.m_showBasicRecipies = true;
@@ -143,10 +130,10 @@ public class ObjectDB : MonoBehaviour
         AddCreature("Deer", "$enemy_deer", 10f);
         AddCreature("Greyling", "$enemy_greyling", 20f);
         AddCreature("Neck", "$enemy_neck", 15f);
-        if (!HavePrefab("Lox")) AddCreature("Lox", "$enemy_lox", 1000f, tameable: true).gameObject.AddComponent<Sadle>();
-        if (!HavePrefab("Player")) m_scenePrefabs.Add(Player.AddComponents(NewPrefab("Player")).gameObject);
-        if (!HavePrefab("Crow")) { GameObject crow = NewPrefab("Crow"); crow.AddComponent<ZNetView>(); crow.AddComponent<RandomFlyingBird>(); m_scenePrefabs.Add(crow); }
-        if (!HavePrefab("Leviathan")) { GameObject serpent = NewPrefab("Leviathan"); serpent.AddComponent<ZNetView>(); serpent.AddComponent<Leviathan>(); m_scenePrefabs.Add(serpent); }
+        AddCreature("Lox", "$enemy_lox", 1000f, tameable: true).gameObject.AddComponent<Sadle>();
+        m_scenePrefabs.Add(Player.AddComponents(NewPrefab("Player")).gameObject);
+        GameObject crow = NewPrefab("Crow"); crow.AddComponent<ZNetView>(); crow.AddComponent<RandomFlyingBird>(); m_scenePrefabs.Add(crow);
+        GameObject serpent = NewPrefab("Leviathan"); serpent.AddComponent<ZNetView>(); serpent.AddComponent<Leviathan>(); m_scenePrefabs.Add(serpent);
 
         AddRecipe(club, null, 1, (wood, 6));
         AddRecipe(hammer, null, 1, (wood, 3), (stone, 2));
@@ -162,5 +149,5 @@ public class ObjectDB : MonoBehaviour
         RegisterPrefabs();
     }
 
-    public void AddStatusEffect(StatusEffect se) { if (GetStatusEffect(se.NameHash()) == null) m_StatusEffects.Add(se); }
+    public void AddStatusEffect(StatusEffect se) => m_StatusEffects.Add(se);
 }

@@ -88,7 +88,7 @@ public static class StandInWorld
         return go;
     }
 
-    // Items and creatures beyond ObjectDB's built-in content, then the built-in content itself (which registers all in ZNetScene).
+    // Items and a creature beyond ObjectDB's built-in content, then the built-in content itself (which registers all in ZNetScene).
     static Dictionary<string, GameObject> BuildItemsAndCreatures(ObjectDB db)
     {
         db.AddItem("SwordIron", "$item_sword_iron", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 4, 1.5f);
@@ -99,14 +99,12 @@ public static class StandInWorld
         db.AddItem("CopperOre", "$item_copperore", ItemDrop.ItemData.ItemType.Material, 30, 1, 10f);
         db.AddItem("Mushroom", "$item_mushroomcommon", ItemDrop.ItemData.ItemType.Consumable, 50, 1, 0.1f);
         db.AddItem("BeltStrength", "$item_beltstrength", ItemDrop.ItemData.ItemType.Utility, 1, 1, 1f);
-        var creatures = new Dictionary<string, GameObject>
-        {
-            ["Boar"] = db.AddCreature("Boar", "$enemy_boar", 10f, tameable: true).gameObject,
-            ["Greyling"] = db.AddCreature("Greyling", "$enemy_greyling", 20f).gameObject,
-            ["Troll"] = db.AddCreature("Troll", "$enemy_troll", 600f).gameObject,
-        };
+        GameObject troll = db.AddCreature("Troll", "$enemy_troll", 600f).gameObject;
         db.LoadDefaultContent();
-        return creatures;
+        return new Dictionary<string, GameObject>
+        {
+            ["Boar"] = ZNetScene.instance.GetPrefab("Boar"), ["Greyling"] = ZNetScene.instance.GetPrefab("Greyling"), ["Troll"] = troll,
+        };
     }
 
     static DropTable Drops(ObjectDB db, string item, int min) =>
