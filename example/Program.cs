@@ -18,7 +18,7 @@ namespace Example;
 public static class Program
 {
     private const float FrameTime = 1f / 60f;
-    private static GameObject held;
+    private static Component held;
 
     public static int Main(string[] args)
     {
@@ -108,19 +108,20 @@ public static class Program
                 Frame();
                 break;
             case "hold": // a pointer press on the control, released by "release"
-                held = ScreenText.Find(rest)?.Component.gameObject;
+                held = ScreenText.Find(rest)?.Component;
                 if (held == null) System.Console.WriteLine($"Nothing to hold called \"{rest}\".");
-                else Host.PointerDown(held, Vector2.zero);
+                else Host.PointerDown(held.gameObject, ScreenText.At(held));
                 Frame();
                 break;
             case "release":
-                if (held != null) Host.PointerUp(held, Vector2.zero);
+                if (held != null) Host.PointerUp(held.gameObject, ScreenText.At(held));
                 held = null;
                 Frame();
                 break;
             case "set":
                 int split = rest.LastIndexOf(' ');
-                if (split < 0 || !ScreenText.Set(rest[..split], rest[(split + 1)..])) System.Console.WriteLine($"Nothing to set called \"{(split < 0 ? rest : rest[..split])}\".");
+                string value = split < 0 ? "" : rest[(split + 1)..];
+                if (split < 0 || !ScreenText.Set(rest[..split], value == "\"\"" ? "" : value)) System.Console.WriteLine($"Nothing to set called \"{(split < 0 ? rest : rest[..split])}\".");
                 Frame();
                 break;
             case "mapclick":

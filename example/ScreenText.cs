@@ -72,10 +72,20 @@ public static class ScreenText
     private static Vector3 Center(Transform transform) =>
         transform is RectTransform rect ? rect.TransformPoint(rect.rect.center) : transform.position;
 
-    // An interactable control first, and one whose visible label matches before one matched by its object name.
-    public static Control Find(string label) =>
-        Controls().Where(c => c.Component is Selectable && Matches(c, label))
+    // "LABEL#N" is the N-th control called LABEL in screen order. Otherwise an interactable control first, and one whose
+    // visible label matches before one matched by its object name.
+    public static Control Find(string label)
+    {
+        int hash = label.LastIndexOf('#');
+        if (hash > 0 && int.TryParse(label[(hash + 1)..], out int n))
+            return Controls().Where(c => c.Component is Selectable && Matches(c, label[..hash])).ElementAtOrDefault(n - 1);
+        return Controls().Where(c => c.Component is Selectable && Matches(c, label))
             .OrderBy(c => ((Selectable)c.Component).IsInteractable() ? 0 : 1).ThenBy(c => string.Equals(c.Label, label, StringComparison.OrdinalIgnoreCase) ? 0 : 1).FirstOrDefault();
+    }
+
+    /// <summary>Where a person presses the control: its middle, or a slider's handle.</summary>
+    public static Vector2 At(Component control) =>
+        Center(control is Slider slider && slider.handleRect != null ? slider.handleRect : control.transform);
 
     // By label, by object name, or by the line `screen` prints for it (e.g. "[ ] Creatures" is the toggle, not the tab).
     private static bool Matches(Control control, string label) =>
@@ -86,21 +96,24 @@ public static class ScreenText
     public static bool Click(string label)
     {
         if (Find(label)?.Component is not Selectable control || !control.IsInteractable()) return false;
-        Vector2 at = Center(control.transform);
+        Vector2 at = At(control);
         Host.PointerDown(control.gameObject, at);
         Host.PointerUp(control.gameObject, at);
         return true;
     }
 
-    /// <summary>Sets a slider, dropdown or input field by its label.</summary>
+    /// <summary>Sets a slider, dropdown or input field by its label; a dropdown takes the option that shows the value, or
+    /// else the first that begins with it.</summary>
     public static bool Set(string label, string value)
     {
         switch (Find(label)?.Component)
         {
-            case Slider slider: slider.value = float.Parse(value, CultureInfo.InvariantCulture); return true;
+            case Slider slider when float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out float number): slider.value = number; return true;
             case Dropdown dropdown:
                 int index = dropdown.options.FindIndex(o => string.Equals(o.text, value, StringComparison.OrdinalIgnoreCase));
-                dropdown.value = index >= 0 ? index : int.Parse(value, CultureInfo.InvariantCulture); return true;
+                if (index < 0) index = dropdown.options.FindIndex(o => o.text.StartsWith(value, StringComparison.OrdinalIgnoreCase));
+                if (index < 0) return false;
+                dropdown.value = index; return true;
             case InputField input: input.isFocused = true; input.text = value; input.isFocused = false; return true;
             case TMPro.TMP_InputField input: input.isFocused = true; input.text = value; input.isFocused = false; return true;
             default: return false;

@@ -248,11 +248,18 @@ public class CheatTabTests
     public void SuperKnockbackPushesStruckCreaturesFar()
     {
         using var game = TestGame.Open();
-        game.Click("Super Knockback");
         Character boar = Boar();
         game.Frames();
-        boar.Damage(PlayerHit(boar));
-        Assert.Equal(15f, boar.m_velocity.y, 2);
+        float Thrown()
+        {
+            Vector3 from = boar.transform.position;
+            boar.Damage(PlayerHit(boar));
+            game.Seconds(2f);
+            return boar.transform.position.z - from.z;
+        }
+        float plain = Thrown();
+        game.Click("Super Knockback");
+        Assert.True(plain > 0.5f && Thrown() > plain * 10f);
     }
 
     [Fact]
@@ -303,7 +310,7 @@ public class CheatTabTests
         game.Set("Giant / Tiny", "150");
         Assert.Equal(1.5f, Me.transform.localScale.y, 3);
         Assert.Equal(1.8f * 1.5f, Me.GetHeight(), 3);
-        game.Set("Giant / Tiny", "100");
+        game.Click("Reset#2");
         Assert.Equal(1f, Me.transform.localScale.y, 3);
     }
 
@@ -336,9 +343,10 @@ public class CheatTabTests
         game.Set("Flying", "250");
         Assert.Equal(150, AdminSpeeds.GetPercent(AdminSpeedKind.Walking));
         Assert.Equal(250, AdminSpeeds.GetPercent(AdminSpeedKind.Flying));
-        game.Click("Reset");
-        Assert.Equal(100, AdminSpeeds.GetPercent(AdminSpeedKind.Walking));
-        Assert.Equal(250, AdminSpeeds.GetPercent(AdminSpeedKind.Flying));
+        game.Click("Reset#4");
+        Assert.Equal(150, AdminSpeeds.GetPercent(AdminSpeedKind.Walking));
+        Assert.Equal(100, AdminSpeeds.GetPercent(AdminSpeedKind.Flying));
+        game.Set("Flying", "250");
         game.Click("Reset all to 100%");
         Assert.Equal(100, AdminSpeeds.GetPercent(AdminSpeedKind.Flying));
     }

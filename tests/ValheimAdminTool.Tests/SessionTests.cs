@@ -149,7 +149,7 @@ public class SessionTests
         game.Press(KeyCode.G);
         game.Press(KeyCode.F7);
         game.Click("Inventory");
-        ScreenText.Set("InventoryRows", "4");
+        ScreenText.Set("InventoryRows", "5");
         game.Click("Apply size");
         ScreenText.Set("MaximumCarryWeight", "450");
         game.Click("Apply", "Cheats");

@@ -122,6 +122,20 @@ public class WorldTabTests
     }
 
     [Fact]
+    public void ResetResourcesKeepsTheZonesAroundAPlayersBase()
+    {
+        using var game = TestGame.Open("Tools");
+        ZDO rock = TestGame.Zdos("MineRock_Stone").First();
+        Me.PlacePiece(ZNetScene.instance.GetPrefab("forge").GetComponent<Piece>(), rock.GetPosition() + Vector3.right * 3f, Quaternion.identity);
+        game.Frames();
+        game.Click("Reset resources");
+        game.Seconds(2f);
+        Assert.True(rock.IsValid());
+        Assert.Contains("zone(s) near player bases.", game.Output.ToString());
+        game.AssertNoErrors();
+    }
+
+    [Fact]
     public void RemoveDropsTakesDropsWithin50Metres()
     {
         using var game = TestGame.Open("Tools");
@@ -144,6 +158,7 @@ public class WorldTabTests
         comp.RaiseTerrain(at, 2f, 1.5f);
         game.Frames();
         Assert.True(comp.IsModified(at));
+        Assert.NotNull(Me.PlacePiece(ZNetScene.instance.GetPrefab("forge_ext1").GetComponent<Piece>(), Me.transform.position + new Vector3(-4f, 0f, 0f), Quaternion.identity));
         game.Set("Radius", "60");
         Assert.True(Shows("50 m"));
         game.Set("Radius", "8");
@@ -159,11 +174,13 @@ public class WorldTabTests
     {
         using var game = TestGame.Open("Tools");
         var slider = (Slider)ScreenText.Find("Radius").Component;
-        Host.PointerDown(slider.gameObject, Vector2.zero);
+        float radius = slider.value;
+        Host.PointerDown(slider.gameObject, ScreenText.At(slider));
         game.Frames(2);
         GameObject ring = Host.Objects.FirstOrDefault(go => go.name == "VAT Terrain Radius Preview");
         Assert.True(ring != null && ring.activeSelf);
-        Host.PointerUp(slider.gameObject, Vector2.zero);
+        Assert.Equal(radius, slider.value);
+        Host.PointerUp(slider.gameObject, ScreenText.At(slider));
         game.Frames(2);
         Assert.False(ring.activeSelf);
         game.AssertNoErrors();
@@ -225,7 +242,7 @@ public class WorldTabTests
     public void InventoryRowsResizeAndRefuseToDropItems()
     {
         using var game = TestGame.Open("Inventory");
-        game.Set("InventoryRows", "5");
+        game.Set("InventoryRows", "6");
         game.Click("Apply size");
         Assert.Equal(6, Me.GetInventory().GetHeight());
         Assert.True(Shows("Current: 6 base rows / 48 ordinary slots"));

@@ -62,6 +62,7 @@ public class Character : MonoBehaviour, IWaterInteractable
     public float m_currentHealth, m_maxHealthValue;
     public bool m_dead;
     public Vector3 m_velocity, m_moveDir;
+    Vector3 m_pushForce; // the push of a hit, added to the motion and fading out
     public bool m_run, m_flyUp, m_flyDown;
     public bool m_groundContact;
     public Vector3 m_lastGroundNormal = Vector3.up;
@@ -119,7 +120,8 @@ public class Character : MonoBehaviour, IWaterInteractable
             m_velocity = new Vector3(m_moveDir.x * speed, m_velocity.y, m_moveDir.z * speed);
             if (m_body == null || m_body.useGravity) m_velocity += Physics.gravity * dt;
         }
-        pos += m_velocity * dt;
+        pos += (m_velocity + m_pushForce) * dt;
+        m_pushForce *= 1f - Mathf.Clamp01(5f * dt);
         if (!IsDebugFlying() && pos.y <= ground)
         {
             if (!m_groundContact && m_maxAirAltitude > float.MinValue) OnLanded(m_maxAirAltitude - ground);
@@ -237,7 +239,10 @@ public class Character : MonoBehaviour, IWaterInteractable
         if (hit == null || IsDead() || InGodMode()) return;
         float damage = hit.m_damage.GetTotalDamage();
         if (hit.m_pushForce > 0f)
-            m_velocity += new Vector3(hit.m_dir.x, 0f, hit.m_dir.z).normalized * (hit.m_pushForce / 10f) + Vector3.up * (hit.m_pushForce / 40f);
+        {
+            m_pushForce += new Vector3(hit.m_dir.x, 0f, hit.m_dir.z).normalized * (hit.m_pushForce / 10f);
+            m_velocity += Vector3.up * (hit.m_pushForce / 40f);
+        }
         if (damage <= 0f) return;
         m_currentHealth -= damage;
         if (m_currentHealth <= 0f) { m_currentHealth = 0f; OnDeath(); }

@@ -253,7 +253,7 @@ public class Piece : MonoBehaviour
 
     public string m_name = "";
     public Requirement[] m_resources = new Requirement[0];
-    public long m_creator;
 
-    public void SetCreator(long uid) => m_creator = uid;
+    // The builder is kept in the piece's object data, where everyone reads it.
+    public void SetCreator(long uid) => GetComponent<ZNetView>()?.GetZDO()?.Set(ZDOVars.s_creator, uid);
 }

@@ -67,10 +67,14 @@ public class ObjectDB : MonoBehaviour
         return recipe;
     }
 
-    public T AddScenePrefab<T>(string name, string token) where T : Component
+    // A piece stands on a box collider of its size, resting on the ground.
+    public T AddScenePrefab<T>(string name, string token, Vector3 size) where T : Component
     {
         GameObject go = NewPrefab(name);
         go.AddComponent<ZNetView>();
+        var box = go.AddComponent<BoxCollider>();
+        box.size = size;
+        box.center = Vector3.up * (size.y / 2f);
         var piece = go.AddComponent<Piece>();
         piece.m_name = token;
         m_scenePrefabs.Add(go);
@@ -115,16 +119,16 @@ public class ObjectDB : MonoBehaviour
         ItemDrop fish = AddItem("Fish1", "$animal_fish1", ItemDrop.ItemData.ItemType.Fish, 1, 1, 1f);
         fish.gameObject.AddComponent<Fish>().m_name = "$animal_fish1";
 
-        CraftingStation workbench = AddScenePrefab<CraftingStation>("piece_workbench", "$piece_workbench");
+        CraftingStation workbench = AddScenePrefab<CraftingStation>("piece_workbench", "$piece_workbench", new Vector3(2f, 1f, 1f));
         workbench.m_name = "$piece_workbench"; workbench.m_hasCraftTab = true; workbench.m_showBasicRecipies = true;
-        CraftingStation forge = AddScenePrefab<CraftingStation>("forge", "$piece_forge");
+        CraftingStation forge = AddScenePrefab<CraftingStation>("forge", "$piece_forge", new Vector3(2f, 2f, 2f));
         forge.m_name = "$piece_forge"; forge.m_upgrader = true; forge.m_craftingSkill = Skills.SkillType.Crafting;
-        AddScenePrefab<StationExtension>("piece_workbench_ext1", "$piece_workbench_ext1").m_craftingStation = workbench;
-        AddScenePrefab<StationExtension>("forge_ext1", "$piece_forge_ext1").m_craftingStation = forge;
-        Piece wall = AddScenePrefab<Piece>("wood_wall", "$piece_woodwall");
+        AddScenePrefab<StationExtension>("piece_workbench_ext1", "$piece_workbench_ext1", new Vector3(1f, 1f, 1f)).m_craftingStation = workbench;
+        AddScenePrefab<StationExtension>("forge_ext1", "$piece_forge_ext1", new Vector3(1f, 1f, 1f)).m_craftingStation = forge;
+        Piece wall = AddScenePrefab<Piece>("wood_wall", "$piece_woodwall", new Vector3(2f, 2f, 0.2f));
         wall.m_resources = new[] { new Piece.Requirement { m_resItem = wood, m_amount = 2 } };
-        AddScenePrefab<Container>("piece_chest_wood", "$piece_chestwood").m_name = "$piece_chestwood";
-        AddScenePrefab<PrivateArea>("guard_stone", "$piece_guardstone");
+        AddScenePrefab<Container>("piece_chest_wood", "$piece_chestwood", new Vector3(1.5f, 1f, 1f)).m_name = "$piece_chestwood";
+        AddScenePrefab<PrivateArea>("guard_stone", "$piece_guardstone", new Vector3(1f, 2f, 1f));
 
         AddCreature("Boar", "$enemy_boar", 10f, tameable: true);
         AddCreature("Deer", "$enemy_deer", 10f);
