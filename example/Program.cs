@@ -120,7 +120,7 @@ public static class Program
                 break;
             case "set":
                 int split = rest.LastIndexOf(' ');
-                string value = split < 0 ? "" : rest[(split + 1)..];
+                string value = rest[(split + 1)..];
                 if (split < 0 || !ScreenText.Set(rest[..split], value == "\"\"" ? "" : value)) System.Console.WriteLine($"Nothing to set called \"{(split < 0 ? rest : rest[..split])}\".");
                 Frame();
                 break;

@@ -76,10 +76,11 @@ public static class ScreenText
     // visible label matches before one matched by its object name.
     public static Control Find(string label)
     {
-        int hash = label.LastIndexOf('#');
-        if (hash > 0 && int.TryParse(label[(hash + 1)..], out int n))
-            return Controls().Where(c => c.Component is Selectable && Matches(c, label[..hash])).ElementAtOrDefault(n - 1);
-        return Controls().Where(c => c.Component is Selectable && Matches(c, label))
+        int hash = label.LastIndexOf('#'), n = 0;
+        bool numbered = hash > 0 && int.TryParse(label[(hash + 1)..], out n);
+        var found = Controls().Where(c => c.Component is Selectable && Matches(c, numbered ? label[..hash] : label));
+        if (numbered) return found.ElementAtOrDefault(n - 1);
+        return found
             .OrderBy(c => ((Selectable)c.Component).IsInteractable() ? 0 : 1).ThenBy(c => string.Equals(c.Label, label, StringComparison.OrdinalIgnoreCase) ? 0 : 1).FirstOrDefault();
     }
 
