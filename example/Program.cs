@@ -120,6 +120,8 @@ public static class Program
                 break;
             case "set":
                 int split = rest.LastIndexOf(' ');
+                for (int at = split; at > 0; at = rest.LastIndexOf(' ', at - 1))
+                    if (ScreenText.Find(rest[..at]) != null) { split = at; break; }
                 string value = rest[(split + 1)..];
                 if (split < 0 || !ScreenText.Set(rest[..split], value == "\"\"" ? "" : value)) System.Console.WriteLine($"Nothing to set called \"{(split < 0 ? rest : rest[..split])}\".");
                 Frame();
