@@ -197,8 +197,8 @@ namespace ValheimAdminTool
             // The text is compared so an unchanged status doesn't rebuild the tab.
             if (accessStatus == next) return;
             accessStatus = next;
-            // Only the Tools tab shows this status.
-            if (isVisible && currentTab == AdminTab.Tools) RenderCurrentTab();
+            // Only the Tools tab shows this status, and not while the hotkey view replaces it.
+            if (isVisible && currentTab == AdminTab.Tools && !showingHotkeys) RenderCurrentTab();
         }
 
         public void Toggle()

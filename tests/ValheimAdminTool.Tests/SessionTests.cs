@@ -124,6 +124,19 @@ public class SessionTests
     }
 
     [Fact]
+    public void ToolsStatusChangeLeavesTheHotkeyListWhereItWas()
+    {
+        using var game = TestGame.Open("Tools");
+        game.Click("Hotkeys");
+        var list = Host.Objects.First(go => go.name == "ContentViewport").GetComponent<UnityEngine.UI.ScrollRect>();
+        list.verticalNormalizedPosition = 0f;
+        // Dying changes the spawn protection status that the Tools tab shows.
+        Player.m_localPlayer.SetHealth(0f);
+        game.Frames();
+        Assert.Equal(0f, list.verticalNormalizedPosition);
+    }
+
+    [Fact]
     public void HotkeyConflictRunsNeitherAndEscapeIsNeverAKey()
     {
         using var game = new TestGame(beforeLoad: Config("[Hotkeys]\nGodMode = G\nGhostMode = G\nDebugMode = Escape\nFlyMode = K + Escape\n"));
