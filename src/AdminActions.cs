@@ -504,11 +504,11 @@ internal static class AdminActions
         }
 
         EnableShipSpeedHack = enabled;
-        // Disabling restores the local ship's sail force immediately. Enabling leaves the force to
-        // the patch.
+        // Disabling restores every raised ship's sail force immediately, also one the player has
+        // left. Enabling leaves the force to the patch.
         if (!enabled)
         {
-            EnvManSetTargetWindPatch.RestoreLocalShipSailForce();
+            EnvManSetTargetWindPatch.RestoreAllShipForces();
         }
     }
 

@@ -198,6 +198,24 @@ public class CheatPatchTests
     }
 
     [Fact]
+    public void SpeedHackOffRestoresAShipLeftBeforehand()
+    {
+        using var game = TestGame.Open();
+        var ship = new GameObject("Karve").AddComponent<Ship>();
+        var chair = new GameObject("helm").AddComponent<Chair>();
+        chair.transform.SetParent(ship.transform, false);
+        chair.m_inShip = true;
+        float force = ship.m_sailForceFactor;
+        Assert.True(chair.Interact(Player.m_localPlayer));
+        game.Click("Speed hack");
+        game.Frames(2);
+        Assert.Equal(force * 3f, ship.m_sailForceFactor);
+        Player.m_localPlayer.AttachStop();
+        game.Click("Speed hack");
+        Assert.Equal(force, ship.m_sailForceFactor);
+    }
+
+    [Fact]
     public void SpeedSlidersScaleWalkingAndTheRiddenMount()
     {
         using var game = TestGame.Open("Speeds");
