@@ -597,9 +597,9 @@ namespace ValheimAdminTool
             for (;;)
             {
                 object step;
-                // ResetAllowed is checked before each step, so a lost connection or admin right
-                // stops the operation at the next yield.
-                try { if (!ResetAllowed || !operation.MoveNext()) break; step = operation.Current; }
+                // The operation checks ResetAllowed after each yield, so a lost connection or admin
+                // right stops it there and it releases the zone it was loading.
+                try { if (!operation.MoveNext()) break; step = operation.Current; }
                 catch (Exception error) { result = "World reset failed: " + error.GetBaseException().Message; Plugin.Instance.Log.LogError(error); break; }
                 yield return step;
             }

@@ -131,6 +131,34 @@ public class NetworkTests
     }
 
     [Fact]
+    public void AResetStoppedWhileLoadingAZoneNeverUnloadsItUnderAPlayerLater()
+    {
+        using var game = TestGame.Open("Tools");
+        // The host visits zones six zones east, so they are generated, and comes back.
+        Vector3 home = Player.m_localPlayer.transform.position;
+        Player.m_localPlayer.transform.position = home + new Vector3(64f * 6, 0f, 0f);
+        game.Frames(3);
+        Player.m_localPlayer.transform.position = home;
+        game.Seconds(5f);
+        ZNet.instance.AddAdmin("Alice");
+        var alice = new Peer("Alice", 11, ZNet.instance.GetListenPort());
+        Pump(game, () => ZNet.instance.GetPeers().Any(p => p.IsReady()), alice);
+        // Alice leaves while her resource reset is loading a zone far from everybody.
+        alice.Tool(ServerToolAction.ResetResources);
+        Pump(game, () => ZoneSystem.instance.m_pokedZones.Count > 0, alice);
+        Vector2s zone = ZoneSystem.instance.m_pokedZones.Single();
+        ZNet.instance.Kick("Alice");
+        Pump(game, () => game.Output.ToString().Contains("World reset stopped"));
+        // Later the host stands in that zone and resets resources: the zone and the host stay.
+        Player.m_localPlayer.transform.position = ZoneSystem.GetZonePos(zone) + Vector3.up * home.y;
+        game.Seconds(1f);
+        game.Click("Reset resources");
+        Pump(game, () => game.Output.ToString().Contains("resources reset complete"));
+        Assert.True(Player.m_localPlayer != null);
+        game.AssertNoErrors();
+    }
+
+    [Fact]
     public void AdminClientTeleportsKicksAndBansOtherPlayers()
     {
         using var game = Server(out Peer alice, out Peer bob);
