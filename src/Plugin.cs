@@ -34,8 +34,8 @@ namespace ValheimAdminTool
         private bool hadAccess;
         private bool hadToolsAccess;
         private int accessGeneration = -1;
-        private float dungeonResetTimerSeconds;
-        private float resourceResetTimerSeconds;
+        private double dungeonResetTimerSeconds;
+        private double resourceResetTimerSeconds;
         /// <summary>
         /// Saved cheats are restored only for a live local player it owns, outside intro, cutscene
         /// and teleport, with HUD and camera up.
@@ -290,7 +290,7 @@ namespace ValheimAdminTool
                 && ZRoutedRpc.instance != null;
         }
 
-        private static bool UpdateAutomaticResetTimer(bool enabled, float intervalHours, ref float timerSeconds)
+        private static bool UpdateAutomaticResetTimer(bool enabled, float intervalHours, ref double timerSeconds)
         {
             if (!enabled)
             {

@@ -227,6 +227,19 @@ public class SessionTests
     }
 
     [Fact]
+    public void WeeklyAutomaticResetStartsAfterAWeek()
+    {
+        using var game = new TestGame(beforeLoad: Config("[Automatic resets]\nReset dungeons automatically = true\nDungeon reset interval hours = 168\n"));
+        // All but the last second of the week pass in one frame (the game clock paused), then frames of 1/60 s.
+        Time.timeScale = 0f;
+        game.Frames(1, 604799f);
+        Time.timeScale = 1f;
+        Assert.DoesNotContain(game.Log, line => line.Contains("Automatic"));
+        game.Seconds(2f);
+        Assert.Contains("[Info] Automatic dungeon reset: starting Dungeons reset.", game.Log);
+    }
+
+    [Fact]
     public void LosingTheSessionDropsEveryCheatAndClosesThePanel()
     {
         using var game = new TestGame(beforeLoad: Config("[Hotkeys]\nGodMode = G\nGhostMode = H\n"));
