@@ -6,7 +6,7 @@ using UnityEngine;
 namespace ValheimAdminTool;
 
 /// <summary>
-/// Shift-double-click on the large map teleports the local player using the
+/// Shift + left-click on the large map teleports the local player using the
 /// exact world point under the cursor.
 /// </summary>
 internal static class AdminMapTeleport
