@@ -979,9 +979,10 @@ namespace ValheimAdminTool
                 foreach (var zdo in zdos) zdosToRemove.Add(zdo);
 
             // Cached and currently listed ZDOs are merged so that each is removed at most once.
+            // Objects above y 1000 are kept: the dungeon layer is not placed again here.
             foreach (var zdo in zdosToRemove.ToList())
             {
-                if (zdo == null || !prefabHashes.Contains(zdo.GetPrefab())) continue;
+                if (zdo == null || !prefabHashes.Contains(zdo.GetPrefab()) || GetZdoPosition(zdo).y > DungeonLayerMinY) continue;
                 RemoveZdo(zdo);
                 removed++;
             }
@@ -1018,6 +1019,10 @@ namespace ValheimAdminTool
             foreach (var zdo in zdos.ToList())
             {
                 if (zdo == null) continue;
+                // The zone controller and the terrain compiler stand at the zone centre and serve the
+                // whole zone, so they stay even when the location lies that close to the centre.
+                var prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(zdo.GetPrefab()) : null;
+                if (prefab != null && (prefab == ZoneSystem.instance.m_zoneCtrlPrefab || prefab.GetComponent<TerrainComp>() != null)) continue;
                 var position = GetZdoPosition(zdo);
                 var offset = center - position;
                 offset.y = 0f;

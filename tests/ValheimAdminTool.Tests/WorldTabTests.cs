@@ -102,6 +102,54 @@ public class WorldTabTests
         game.AssertNoErrors();
     }
 
+    [Fact]
+    public void ResetDungeonsKeepsTheZoneControllerAndTerrainOfACryptNearTheZoneCentre()
+    {
+        using var game = new TestGame();
+        var (zone, crypt) = ZoneSystem.instance.m_locationInstances.Where(p => p.Value.m_location.m_prefabName == "Crypt2")
+            .OrderBy(p => p.Value.m_position.magnitude).Select(p => (p.Key, p.Value)).First();
+        // This crypt stands 5 m from its zone's centre, where the zone controller and the terrain compiler are.
+        Vector3 centre = ZoneSystem.GetZonePos(zone);
+        crypt.m_position = new Vector3(centre.x + 5f, Heightmap.GetBaseHeight(centre.x + 5f, centre.z), centre.z);
+        ZoneSystem.instance.m_locationInstances[zone] = crypt;
+        Vector3 home = Me.transform.position;
+        Me.transform.position = crypt.m_position;
+        game.Frames(3);
+        Vector3 dug = crypt.m_position + new Vector3(-25f, 0f, -20f);
+        TerrainComp.FindOrCreate(dug).RaiseTerrain(dug, 2f, 1.5f);
+        List<ZDO> zoneObjects = ZDOMan.instance.GetAllZDOs().Where(z => z.GetPosition() == centre).ToList();
+        Assert.Equal(2, zoneObjects.Count);
+        Me.transform.position = home;
+        game.Seconds(5f);
+        game.Press(KeyCode.F7);
+        game.Click("Tools", "Reset dungeons");
+        game.Seconds(3f);
+        Assert.Contains("Dungeon reset complete. Reset 1 dungeon location(s).", game.Output.ToString());
+        Assert.All(zoneObjects, z => Assert.True(z.IsValid()));
+        game.AssertNoErrors();
+    }
+
+    [Fact]
+    public void RegenerateNatureLeavesTheInsideOfAVisitedCrypt()
+    {
+        using var game = new TestGame();
+        Vector3 crypt = ZoneSystem.instance.m_locationInstances.Values.Where(l => l.m_location.m_prefabName == "Crypt2")
+            .OrderBy(l => l.m_position.magnitude).First().m_position;
+        Vector3 home = Me.transform.position;
+        Me.transform.position = crypt;
+        game.Frames(3);
+        List<ZDO> inside = ZDOMan.instance.GetAllZDOs().Where(z => z.GetPosition().y > 1000f).ToList();
+        Assert.Contains(inside, z => z.GetPrefab() == "Pickable_Mushroom".GetStableHashCode());
+        Me.transform.position = home;
+        game.Seconds(5f);
+        game.Press(KeyCode.F7);
+        game.Click("Tools", "Regenerate nature");
+        game.Seconds(4f);
+        Assert.Contains("nature reset complete", game.Output.ToString());
+        Assert.All(inside, z => Assert.True(z.IsValid()));
+        game.AssertNoErrors();
+    }
+
     [Theory]
     [InlineData("Reset resources", "MineRock_Stone", "Beech1", "resources reset complete")]
     [InlineData("Regenerate nature", "Beech1", "SwordIron", "nature reset complete")]
