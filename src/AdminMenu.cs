@@ -121,6 +121,7 @@ namespace ValheimAdminTool
         private Button saveCheatsButton;
         private Text saveCheatsMessage;
         private int terrainRadius = 10;
+        private string selectedPlayer = string.Empty;
         private string selectedWorkbench = string.Empty;
         private int workbenchLevel = 1;
         private bool showingLog;
@@ -1762,9 +1763,14 @@ namespace ValheimAdminTool
             return buttonObject.GetComponent<Button>();
         }
 
-        private static Dropdown CreatePlayerDropdown(Transform parent)
+        private Dropdown CreatePlayerDropdown(Transform parent)
         {
-            return CreateDropdown("OnlinePlayersDropdown", parent, new Vector2(130f, -62f), ToolsButtonWidth, CreatePlayerOptions(), 0);
+            // The chosen name is kept when the tab is drawn again; a player who left falls back to
+            // the first entry.
+            List<Dropdown.OptionData> options = CreatePlayerOptions();
+            Dropdown dropdown = CreateDropdown("OnlinePlayersDropdown", parent, new Vector2(130f, -62f), ToolsButtonWidth, options, Math.Max(0, options.FindIndex(option => option.text == selectedPlayer)));
+            dropdown.onValueChanged.AddListener(index => selectedPlayer = options[index].text);
+            return dropdown;
         }
 
         /// <summary>

@@ -1021,7 +1021,7 @@ namespace ValheimAdminTool
                 if (zdo == null) continue;
                 // The zone controller and the terrain compiler stand at the zone centre and serve the
                 // whole zone, so they stay even when the location lies that close to the centre.
-                var prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(zdo.GetPrefab()) : null;
+                var prefab = ZNetScene.instance.GetPrefab(zdo.GetPrefab());
                 if (prefab != null && (prefab == ZoneSystem.instance.m_zoneCtrlPrefab || prefab.GetComponent<TerrainComp>() != null)) continue;
                 var position = GetZdoPosition(zdo);
                 var offset = center - position;

@@ -159,6 +159,22 @@ public class NetworkTests
     }
 
     [Fact]
+    public void TheChosenPlayerStaysChosenWhenTheToolsTabIsDrawnAgain()
+    {
+        using var game = TestGame.Open("Tools");
+        var bob = new Peer("Bob", 12, ZNet.instance.GetListenPort());
+        var carl = new Peer("Carl", 13, ZNet.instance.GetListenPort());
+        Pump(game, () => ZNet.instance.GetPlayerList().Count == 3, bob, carl);
+        game.Click("Cheats", "Tools");
+        Assert.True(ScreenText.Set("OnlinePlayersDropdown", "Carl"));
+        // Showing spawn protection changes the status the Tools tab shows, so the tab is drawn again.
+        game.Click("Show spawn protection");
+        game.Click("Kick player");
+        Pump(game, () => ZNet.instance.GetPlayerList().Count == 2, bob, carl);
+        Assert.Equal(new[] { "Bob", "Player" }, ZNet.instance.GetPlayerList().Select(p => p.m_name).OrderBy(n => n));
+    }
+
+    [Fact]
     public void AdminClientTeleportsKicksAndBansOtherPlayers()
     {
         using var game = Server(out Peer alice, out Peer bob);
