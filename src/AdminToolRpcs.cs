@@ -210,11 +210,15 @@ namespace ValheimAdminTool
 #pragma warning disable CA1031
                     try
                     {
+                        var locations = UnityEngine.Object.FindObjectsByType<Location>(FindObjectsSortMode.None).Where(location => location.m_clearArea).ToArray();
                         foreach (var zdo in GetZoneZdos(zone).ToArray())
                         {
                             // Objects carrying a creator id were placed by a player and are kept,
                             // as are objects above y 1000 and objects without a loaded view.
                             if (zdo == null || !zdo.IsValid() || !hashes.Contains(zdo.GetPrefab()) || zdo.GetLong(CreatorHash, 0L) != 0L || zdo.GetPosition().y > DungeonLayerMinY || !GetNetSceneInstances().TryGetValue(zdo, out ZNetView view) || view == null) continue;
+                            // Objects inside a location's clear area belong to the location and are
+                            // kept too: new vegetation is never placed there.
+                            if (locations.Any(location => new Vector2(zdo.GetPosition().x - location.transform.position.x, zdo.GetPosition().z - location.transform.position.z).magnitude < location.m_exteriorRadius)) continue;
                             view.ClaimOwnership();
                             // The object is deactivated before Destroy so it stops acting at once.
                             view.gameObject.SetActive(false);
