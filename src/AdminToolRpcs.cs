@@ -983,10 +983,13 @@ namespace ValheimAdminTool
                 foreach (var zdo in zdos) zdosToRemove.Add(zdo);
 
             // Cached and currently listed ZDOs are merged so that each is removed at most once.
-            // Objects above y 1000 are kept: the dungeon layer is not placed again here.
+            // Objects above y 1000 and inside the location's clear area are kept: neither is placed
+            // again here.
+            var clearAreas = GetClearAreas(zone);
             foreach (var zdo in zdosToRemove.ToList())
             {
                 if (zdo == null || !prefabHashes.Contains(zdo.GetPrefab()) || GetZdoPosition(zdo).y > DungeonLayerMinY) continue;
+                if (clearAreas.Any(area => new Vector2(GetZdoPosition(zdo).x - area.m_center.x, GetZdoPosition(zdo).z - area.m_center.z).magnitude < area.m_radius)) continue;
                 RemoveZdo(zdo);
                 removed++;
             }

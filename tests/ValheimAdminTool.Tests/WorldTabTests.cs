@@ -170,6 +170,27 @@ public class WorldTabTests
     }
 
     [Fact]
+    public void ResetResourcesKeepsTheRocksOfAVisitedLocation()
+    {
+        using var game = TestGame.Open("Tools");
+        Vector3 at = ZoneSystem.instance.m_locationInstances.Values.Where(l => l.m_location.m_prefabName == "Crypt2")
+            .OrderBy(l => l.m_position.magnitude).First().m_position;
+        Vector3 home = Me.transform.position;
+        Me.transform.position = at;
+        game.Frames(3);
+        // The crypt's own copper stands inside its clear area, where no vegetation is placed again.
+        List<ZDO> own = TestGame.Zdos("MineRock_Copper").Where(z => z.GetPosition().y < 1000f && (new Vector2(z.GetPosition().x - at.x, z.GetPosition().z - at.z)).magnitude < 10f).ToList();
+        Assert.NotEmpty(own);
+        Me.transform.position = home;
+        game.Seconds(5f);
+        game.Click("Reset resources");
+        game.Seconds(4f);
+        Assert.Contains("reset complete", game.Output.ToString());
+        Assert.All(own, z => Assert.True(z.IsValid()));
+        game.AssertNoErrors();
+    }
+
+    [Fact]
     public void ResetResourcesKeepsTheZonesAroundAPlayersBase()
     {
         using var game = TestGame.Open("Tools");
