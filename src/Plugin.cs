@@ -161,7 +161,9 @@ namespace ValheimAdminTool
                 AdminSpawnOverlay.Reset();
                 adminMenu?.ResetCheatStates();
             }
-            // Stored only after both checks above have compared against the previous value.
+            // A new session, as in another world, counts the automatic reset intervals afresh.
+            if (accessGeneration != AdminNetworkAccess.Generation) dungeonResetTimerSeconds = resourceResetTimerSeconds = 0;
+            // Stored only after the checks above have compared against the previous value.
             accessGeneration = AdminNetworkAccess.Generation;
             hadAccess = allowed;
             AdminVirtualWorkbenches.Update();

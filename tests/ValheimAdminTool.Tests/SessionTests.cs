@@ -227,6 +227,20 @@ public class SessionTests
     }
 
     [Fact]
+    public void AnotherWorldCountsTheResetIntervalAfresh()
+    {
+        using var game = new TestGame(beforeLoad: Config("[Automatic resets]\nReset dungeons automatically = true\nDungeon reset interval hours = 0.25\n"));
+        game.Frames(85, 10f);
+        StandInWorld.Destroy();
+        game.Frames(2);
+        StandInWorld.Create("Player", false, null, 0, Path.Combine(game.ConfigDir, "world2"));
+        game.Frames(10, 10f);
+        Assert.DoesNotContain(game.Log, line => line.Contains("Automatic"));
+        game.Frames(80, 10f);
+        Assert.Contains("[Info] Automatic dungeon reset: starting Dungeons reset.", game.Log);
+    }
+
+    [Fact]
     public void WeeklyAutomaticResetStartsAfterAWeek()
     {
         using var game = new TestGame(beforeLoad: Config("[Automatic resets]\nReset dungeons automatically = true\nDungeon reset interval hours = 168\n"));
