@@ -988,7 +988,7 @@ namespace ValheimAdminTool
             var clearAreas = GetClearAreas(zone);
             foreach (var zdo in zdosToRemove.ToList())
             {
-                if (zdo == null || !prefabHashes.Contains(zdo.GetPrefab()) || GetZdoPosition(zdo).y > DungeonLayerMinY) continue;
+                if (zdo == null || !zdo.IsValid() || !prefabHashes.Contains(zdo.GetPrefab()) || GetZdoPosition(zdo).y > DungeonLayerMinY) continue;
                 if (clearAreas.Any(area => new Vector2(GetZdoPosition(zdo).x - area.m_center.x, GetZdoPosition(zdo).z - area.m_center.z).magnitude < area.m_radius)) continue;
                 RemoveZdo(zdo);
                 removed++;

@@ -191,6 +191,20 @@ public class WorldTabTests
     }
 
     [Fact]
+    public void ResetResourcesCountsOnlyTheNodesItRemoves()
+    {
+        using var game = TestGame.Open("Tools");
+        List<ZDO> nodes = new[] { "MineRock_Stone", "MineRock_Copper", "rock4_copper", "mudpile" }.SelectMany(TestGame.Zdos).ToList();
+        game.Click("Reset resources");
+        // A player mines a node in the zone the reset reaches last.
+        List<Vector2s> order = ZoneSystem.instance.m_generatedZones.ToList();
+        ZDOMan.instance.DestroyZDO(nodes.OrderBy(z => order.IndexOf(ZoneSystem.GetZone(z.GetPosition()))).Last());
+        game.Seconds(2f);
+        Assert.Contains("removed " + (nodes.Count(z => !z.IsValid()) - 1) + " object(s)", game.Output.ToString());
+        game.AssertNoErrors();
+    }
+
+    [Fact]
     public void ResetResourcesKeepsTheZonesAroundAPlayersBase()
     {
         using var game = TestGame.Open("Tools");
