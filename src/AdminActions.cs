@@ -1484,9 +1484,10 @@ internal static class AdminActions
             {
                 spawnedItemDrop.SetQuality(clampedQuality);
                 spawnedItemDrop.SetStack(stackAmount);
+                spawnedItemDrop.m_itemData.m_worldLevel = (byte)Game.m_worldLevel;
                 RepairItem(spawnedItemDrop.m_itemData);
-                // Save runs after quality, stack and durability are set, so it sees the final
-                // values.
+                // Save runs after quality, stack, world level and durability are set, so it sees
+                // the final values.
                 spawnedItemDrop.Save();
             }
 

@@ -378,6 +378,26 @@ public class WorldTabTests
     }
 
     [Fact]
+    public void SpawnInWorldAndInInventoryGiveTheWorldLevel()
+    {
+        using var game = TestGame.Open("Items");
+        Game.m_worldLevel = 2;
+        try
+        {
+            game.Set("ItemSearch", "resin");
+            game.Click("Resin");
+            game.Click("Spawn in world");
+            game.Click("Spawn in inventory");
+            ItemDrop drop = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Single(d => d.name.StartsWith("Resin"));
+            Assert.Equal(2, drop.m_itemData.m_worldLevel);
+            Assert.True(Me.Pickup(drop));
+            Assert.Single(Me.GetInventory().GetAllItems());
+        }
+        finally { Game.m_worldLevel = 0; }
+        game.AssertNoErrors();
+    }
+
+    [Fact]
     public void SpawnInInventoryAddsFoundItems()
     {
         using var game = TestGame.Open("Items");
