@@ -30,12 +30,6 @@ namespace ValheimAdminTool.Patches
             }
         }
 
-        internal static void RestoreLocalShipSailForce()
-        {
-            Ship ship = Ship.GetLocalShip();
-            if (ship != null && SavedSailForces.Remove(ship, out float force)) ship.m_sailForceFactor = force;
-        }
-
         internal static void RestoreAllShipForces()
         {
             // Ships destroyed meanwhile compare equal to null and are only forgotten.
