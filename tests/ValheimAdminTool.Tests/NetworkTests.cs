@@ -97,8 +97,7 @@ public class NetworkTests
     {
         using var game = Server(out Peer alice, out Peer bob);
         // Alice walks to the nearest crypt, so the server places it, and back.
-        Vector3 crypt = ZoneSystem.instance.m_locationInstances.Values.Where(l => l.m_location.m_prefabName == "Crypt2")
-            .OrderBy(l => l.m_position.magnitude).First().m_position;
+        Vector3 crypt = TestGame.NearestCrypt.Crypt.m_position;
         alice.Rpc.Invoke("RefPos", crypt);
         Pump(game, () => Zdos(z => z.GetPosition().y > 1000f).Count > 0, alice);
         alice.Rpc.Invoke("RefPos", Vector3.zero);

@@ -66,6 +66,11 @@ internal sealed class TestGame : IDisposable, ILogListener
 
     internal static List<ZDO> Zdos(string prefab) => ZDOMan.instance.GetAllZDOs().Where(z => z.GetPrefab() == prefab.GetStableHashCode()).ToList();
 
+    /// <summary>The crypt (Crypt2) nearest the world's origin: its zone and its location instance.</summary>
+    internal static (Vector2s Zone, ZoneSystem.LocationInstance Crypt) NearestCrypt =>
+        ZoneSystem.instance.m_locationInstances.Where(p => p.Value.m_location.m_prefabName == "Crypt2")
+            .OrderBy(p => p.Value.m_position.magnitude).Select(p => (p.Key, p.Value)).First();
+
     internal void Frames(int count = 1, float deltaTime = 1f / 60f)
     {
         for (int i = 0; i < count; i++) Host.Frame(deltaTime);

@@ -79,8 +79,7 @@ public class WorldTabTests
     {
         using var game = new TestGame();
         // Locations are placed when a player first visits their zone.
-        var (zone, crypt) = ZoneSystem.instance.m_locationInstances.Where(p => p.Value.m_location.m_prefabName == "Crypt2")
-            .OrderBy(p => p.Value.m_position.magnitude).Select(p => (p.Key, p.Value)).First();
+        var (zone, crypt) = TestGame.NearestCrypt;
         Vector3 home = Me.transform.position;
         Me.transform.position = crypt.m_position;
         game.Frames(3);
@@ -106,8 +105,7 @@ public class WorldTabTests
     public void ResetDungeonsKeepsTheZoneControllerAndTerrainOfACryptNearTheZoneCentre()
     {
         using var game = new TestGame();
-        var (zone, crypt) = ZoneSystem.instance.m_locationInstances.Where(p => p.Value.m_location.m_prefabName == "Crypt2")
-            .OrderBy(p => p.Value.m_position.magnitude).Select(p => (p.Key, p.Value)).First();
+        var (zone, crypt) = TestGame.NearestCrypt;
         // This crypt stands 5 m from its zone's centre, where the zone controller and the terrain compiler are.
         Vector3 centre = ZoneSystem.GetZonePos(zone);
         crypt.m_position = new Vector3(centre.x + 5f, Heightmap.GetBaseHeight(centre.x + 5f, centre.z), centre.z);
@@ -133,8 +131,7 @@ public class WorldTabTests
     public void RegenerateNatureLeavesTheInsideOfAVisitedCrypt()
     {
         using var game = new TestGame();
-        Vector3 crypt = ZoneSystem.instance.m_locationInstances.Values.Where(l => l.m_location.m_prefabName == "Crypt2")
-            .OrderBy(l => l.m_position.magnitude).First().m_position;
+        Vector3 crypt = TestGame.NearestCrypt.Crypt.m_position;
         Vector3 home = Me.transform.position;
         Me.transform.position = crypt;
         game.Frames(3);
@@ -173,8 +170,7 @@ public class WorldTabTests
     public void ResetResourcesKeepsTheRocksOfAVisitedLocation()
     {
         using var game = TestGame.Open("Tools");
-        Vector3 at = ZoneSystem.instance.m_locationInstances.Values.Where(l => l.m_location.m_prefabName == "Crypt2")
-            .OrderBy(l => l.m_position.magnitude).First().m_position;
+        Vector3 at = TestGame.NearestCrypt.Crypt.m_position;
         Vector3 home = Me.transform.position;
         Me.transform.position = at;
         game.Frames(3);
@@ -435,7 +431,7 @@ public class WorldTabTests
     {
         using var game = new TestGame();
         // Beside the nearest crypt (its proxy is placed when the zone is first visited), with one target of each other kind.
-        Vector3 at = ZoneSystem.instance.m_locationInstances.Values.Where(l => l.m_location.m_prefabName == "Crypt2").OrderBy(l => l.m_position.magnitude).First().m_position;
+        Vector3 at = TestGame.NearestCrypt.Crypt.m_position;
         Me.transform.position = at += new Vector3(10f, 0f, 0f);
         Player.Create("Other", at + new Vector3(0f, 0f, 12f), false, 77L);
         foreach (var (prefab, x) in new[] { ("Boar", 0f), ("MineRock_Copper", 4f), ("Pickable_Mushroom", -4f) })
