@@ -988,8 +988,9 @@ namespace ValheimAdminTool
             var clearAreas = GetClearAreas(zone);
             foreach (var zdo in zdosToRemove.ToList())
             {
-                if (zdo == null || !zdo.IsValid() || !prefabHashes.Contains(zdo.GetPrefab()) || GetZdoPosition(zdo).y > DungeonLayerMinY) continue;
-                if (clearAreas.Any(area => new Vector2(GetZdoPosition(zdo).x - area.m_center.x, GetZdoPosition(zdo).z - area.m_center.z).magnitude < area.m_radius)) continue;
+                if (zdo == null || !zdo.IsValid() || !prefabHashes.Contains(zdo.GetPrefab())) continue;
+                var position = GetZdoPosition(zdo);
+                if (position.y > DungeonLayerMinY || clearAreas.Any(area => new Vector2(position.x - area.m_center.x, position.z - area.m_center.z).magnitude < area.m_radius)) continue;
                 RemoveZdo(zdo);
                 removed++;
             }
