@@ -1734,10 +1734,10 @@ namespace ValheimAdminTool
         {
             // Indices 0 to 3 fill the left column from top to bottom, and 4 to 7 fill the right
             // column, 44 apart. Seven powers leave the last right-hand slot empty.
-            int row = index / 4;
-            int column = index % 4;
-            float x = row == 0 ? 140f : 390f;
-            float y = -58f - column * 44f;
+            int column = index / 4;
+            int row = index % 4;
+            float x = column == 0 ? 140f : 390f;
+            float y = -58f - row * 44f;
             GameObject buttonObject = AdminGui.Instance.CreateButton(
                 label,
                 parent,
