@@ -918,7 +918,7 @@ namespace ValheimAdminTool
             InputField searchInput = CreateTextInput(
                 "CreatureSearch",
                 contentRoot.transform,
-                new Vector2(280f, -32f),
+                new Vector2(280f, ItemSearchY),
                 ItemSearchWidth,
                 ToolsButtonHeight,
                 creatureSearchText,
@@ -937,7 +937,7 @@ namespace ValheimAdminTool
                 contentRoot.transform,
                 new Vector2(0f, 1f),
                 new Vector2(0f, 1f),
-                new Vector2(521f, -32f),
+                new Vector2(521f, ItemSearchY),
                 30f,
                 30f).GetComponent<Button>();
             // A full render rebuilds the input field so it shows the emptied search text.
@@ -1171,7 +1171,7 @@ namespace ValheimAdminTool
             InputField searchInput = CreateTextInput(
                 "ItemSearch",
                 contentRoot.transform,
-                new Vector2(280f, -32f),
+                new Vector2(280f, ItemSearchY),
                 ItemSearchWidth,
                 ToolsButtonHeight,
                 itemSearchText,
@@ -1190,7 +1190,7 @@ namespace ValheimAdminTool
                 contentRoot.transform,
                 new Vector2(0f, 1f),
                 new Vector2(0f, 1f),
-                new Vector2(521f, -32f),
+                new Vector2(521f, ItemSearchY),
                 30f,
                 30f).GetComponent<Button>();
             // The clear button does a full render so the input field itself is rebuilt, now
