@@ -1249,7 +1249,7 @@ namespace ValheimAdminTool
             rect.anchorMax = new Vector2(0f, 1f);
             rect.pivot = new Vector2(0f, 1f);
             rect.anchoredPosition = position;
-            rect.sizeDelta = new Vector2(42f, 42f);
+            rect.sizeDelta = new Vector2(ItemCategoryButtonSize, ItemCategoryButtonSize);
 
             Image image = buttonObject.GetComponent<Image>();
             image.color = selectedItemCategory == category ? AdminGui.Instance.ValheimOrange : new Color(0f, 0f, 0f, 0.55f);
