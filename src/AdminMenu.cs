@@ -3004,7 +3004,7 @@ namespace ValheimAdminTool
             // This copies a fresh snapshot, not the one being displayed.
             AboutButton("Copy to clipboard", 135f, -80f, 230f, () => CopyLogMessages(Plugin.Instance.MessageLog.Snapshot()));
             logCopyStatus = CreatePlainText("Copies all captured messages.", contentRoot.transform, new Vector2(405f, -80f), 270f, 44f, 14, TextAnchor.MiddleLeft);
-            CreatePlainText($"Player & BepInEx messages since mod startup\nLatest {LogPageSize * 10} messages · Page {logPage + 1}/{pageCount}", contentRoot.transform, new Vector2(280f, -132f), ItemSearchWidth, 48f, 15, TextAnchor.MiddleLeft);
+            CreatePlainText($"Player & BepInEx messages since mod startup\nLatest {AdminLog.Capacity} messages · Page {logPage + 1}/{pageCount}", contentRoot.transform, new Vector2(280f, -132f), ItemSearchWidth, 48f, 15, TextAnchor.MiddleLeft);
             float y = -170f;
             int start = logPage * LogPageSize, end = Math.Min(logSnapshot.Length, start + LogPageSize);
             for (int i = start; i < end; i++)
