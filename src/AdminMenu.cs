@@ -1120,7 +1120,7 @@ namespace ValheimAdminTool
             toggleRect.anchorMin = new Vector2(0f, 1f);
             toggleRect.anchorMax = new Vector2(0f, 1f);
             toggleRect.pivot = new Vector2(0f, 1f);
-            toggleRect.anchoredPosition = new Vector2(CheatsButtonGroupHeight, 15f);
+            toggleRect.anchoredPosition = new Vector2(318f, 15f);
             // Tamed is offered only for a selected creature that allows it. The stored choice is
             // shown only while the toggle is usable.
             tamedToggle.interactable = selectedCreature?.CanSpawnTamed == true;
@@ -1650,7 +1650,7 @@ namespace ValheimAdminTool
             toggleRect.anchorMin = new Vector2(0f, 1f);
             toggleRect.anchorMax = new Vector2(0f, 1f);
             toggleRect.pivot = new Vector2(0f, 1f);
-            toggleRect.anchoredPosition = new Vector2(22f, y + ContentScrollbarWidth);
+            toggleRect.anchoredPosition = new Vector2(22f, y + 14f);
 
             Toggle toggle = toggleObject.GetComponent<Toggle>();
             // The label doubles as the hotkey command name. FindCommand looks the command up by
@@ -1687,7 +1687,7 @@ namespace ValheimAdminTool
             // Indices 0 to 2 fill the left column and 3 to 5 the right, with rows 42 apart.
             int column = index / 3;
             int row = index % 3;
-            float x = column == 0 ? SkillsSliderHandleWidth : 292f;
+            float x = column == 0 ? 24f : 292f;
             float y = EspToggleStartY - row * EspToggleRowHeight;
             GameObject toggleObject = AdminGui.Instance.CreateToggle(contentRoot.transform, 32f, 32f);
             RectTransform toggleRect = toggleObject.GetComponent<RectTransform>();
@@ -2094,7 +2094,7 @@ namespace ValheimAdminTool
                 contentRoot.transform,
                 new Vector2(0f, 1f),
                 new Vector2(0f, 1f),
-                new Vector2(ItemSearchWidth, y),
+                new Vector2(520f, y),
                 AdminGui.Instance.AveriaSerif,
                 17,
                 Color.white,
@@ -2271,7 +2271,7 @@ namespace ValheimAdminTool
         private float GetSkillsContentHeight()
         {
             // 38 plus 42 per skill plus 40 of padding. For example, 20 skills give 918.
-            return ToolsButtonHeight + skillTypes.Count * SkillsSliderRowHeight + SkillsContentBottomPadding;
+            return -SkillsSliderStartY + skillTypes.Count * SkillsSliderRowHeight + SkillsContentBottomPadding;
         }
 
         private float GetItemsContentHeight()
@@ -2530,7 +2530,7 @@ namespace ValheimAdminTool
                 y -= 44f;
                 foreach (AdminHotkeyBinding binding in group)
                 {
-                    CreatePlainText(binding.Name, contentRoot.transform, new Vector2(139f, y), 236, ItemIconSize, 16, TextAnchor.MiddleLeft);
+                    CreatePlainText(binding.Name, contentRoot.transform, new Vector2(139f, y), 236, 48, 16, TextAnchor.MiddleLeft);
                     AboutButton(AdminHotkeyRules.Format(binding.Shortcut), 373f, y, 196f, () =>
                     {
                         // The list position is saved before editing because every render scrolls
@@ -2566,7 +2566,7 @@ namespace ValheimAdminTool
                     }
                     y -= 62f;
                 }
-                y -= ContentScrollbarWidth;
+                y -= 14f;
             }
             // Worked example: one group of three bindings without conflicts ends at y = -232 - 44
             // - 3 * 62 - 14 = -476. That gives a content height of 476 + 25 = 501.
@@ -2589,8 +2589,8 @@ namespace ValheimAdminTool
             AdminHotkeyBinding binding = editedHotkey;
             SetContentHeight(560f);
             AboutButton("Cancel", 80f, -28f, 120f, ReturnToHotkeyList);
-            CreatePlainText(binding.Name, contentRoot.transform, new Vector2(355f, -28f), 390f, ItemIconSize, 22, TextAnchor.MiddleLeft);
-            CreatePlainText("Current: " + AdminHotkeyRules.Format(binding.Shortcut), contentRoot.transform, new Vector2(280f, -70f), ItemSearchWidth, CreatureBiomeButtonWidth, 16, TextAnchor.MiddleLeft);
+            CreatePlainText(binding.Name, contentRoot.transform, new Vector2(355f, -28f), 390f, 48f, 22, TextAnchor.MiddleLeft);
+            CreatePlainText("Current: " + AdminHotkeyRules.Format(binding.Shortcut), contentRoot.transform, new Vector2(280f, -70f), ItemSearchWidth, 44f, 16, TextAnchor.MiddleLeft);
             CreatePlainText("Main key", contentRoot.transform, new Vector2(85f, -115f), 130f, ToolsButtonHeight, 17, TextAnchor.MiddleLeft);
             Text preview = null;
             List<ValueTuple<KeyCode, Toggle>> modifierControls = new List<ValueTuple<KeyCode, Toggle>>();
@@ -2667,7 +2667,7 @@ namespace ValheimAdminTool
             Button clear = AboutButton("Clear", 414f, -252f, 250f, () => { draftHotkey = KeyboardShortcut.Empty; dropdown.SetValueWithoutNotify(0); RefreshPreview(); });
             clear.interactable = !binding.IsMenu && !hotkeyCapture.Recording;
             hotkeyRecordingText = CreatePlainText(hotkeyCapture.Recording ? "Release the recording button/key first..." : "Or choose the key and modifiers above using only your mouse.\nMouse 1/2 and a modifier on its own can be selected from the key list.", contentRoot.transform, new Vector2(282f, -309f), 524, 70, 15, TextAnchor.UpperLeft);
-            preview = CreatePlainText("New: " + AdminHotkeyRules.Format(draftHotkey), contentRoot.transform, new Vector2(282f, -368f), 524, ItemIconSize, 18, TextAnchor.MiddleLeft);
+            preview = CreatePlainText("New: " + AdminHotkeyRules.Format(draftHotkey), contentRoot.transform, new Vector2(282f, -368f), 524, 48, 18, TextAnchor.MiddleLeft);
             Button save = AboutButton("Save", 282f, -421f, 250f, () =>
             {
                 // TrySave fills hotkeyMessage whether or not it succeeds. On failure the editor is
@@ -2975,7 +2975,7 @@ namespace ValheimAdminTool
             SetContentHeight(480f);
             CreateCurrentTabTitle();
             AboutButton("Show version", 280f, -90f, 440f, () => { aboutMessage = "Valheim Admin Tool 0.5.8\nmade by dorbetro"; logger.LogInfo(aboutMessage); RenderCurrentTab(); });
-            AboutButton("Open log messages", 280f, ItemGridY, 440f, () => { showingLog = true; RefreshLog(); });
+            AboutButton("Open log messages", 280f, -142f, 440f, () => { showingLog = true; RefreshLog(); });
             AboutButton("Reload configuration", 280f, -194f, 440f, () => { aboutMessage = Plugin.Instance.ReloadConfiguration(); RenderCurrentTab(); });
             Text messageText = CreatePlainText(aboutMessage, contentRoot.transform, new Vector2(280f, -316f), 500f, 170f, 18, TextAnchor.UpperLeft);
             // Rich text is off so messages containing angle brackets show literally.
