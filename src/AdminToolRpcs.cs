@@ -410,24 +410,24 @@ namespace ValheimAdminTool
         }
         private static TerrainRequest CreateTerrainRequest(ZRpc rpc, string nonce)
         {
-            var q = new TerrainRequest { Network = ZNet.instance, Rpc = rpc, Nonce = nonce, Generation = AdminNetworkAccess.Generation };
+            var request = new TerrainRequest { Network = ZNet.instance, Rpc = rpc, Nonce = nonce, Generation = AdminNetworkAccess.Generation };
             if (rpc == null)
             {
-                q.Player = Player.m_localPlayer ?? throw new InvalidOperationException("Your character is not ready yet.");
-                q.CharacterId = q.Player.GetPlayerID(); q.Center = q.Player.transform.position;
-                q.Local = !ZNet.instance.IsServer();
-                q.Admin = !q.Local && AdminNetworkAccess.ServerTools;
+                request.Player = Player.m_localPlayer ?? throw new InvalidOperationException("Your character is not ready yet.");
+                request.CharacterId = request.Player.GetPlayerID(); request.Center = request.Player.transform.position;
+                request.Local = !ZNet.instance.IsServer();
+                request.Admin = !request.Local && AdminNetworkAccess.ServerTools;
             }
             else
             {
                 var peer = ZNet.instance.GetPeers().FirstOrDefault(p => ReferenceEquals(p.m_rpc, rpc) && p.IsReady());
-                q.CharacterZdo = peer?.m_characterID ?? ZDOID.None;
-                q.Character = q.CharacterZdo == ZDOID.None ? null : ZDOMan.instance.GetZDO(q.CharacterZdo);
-                if (q.Character == null) throw new InvalidOperationException("Your character is not ready yet.");
-                q.CharacterId = q.Character.GetLong(ZDOVars.s_playerID, 0L); q.Center = q.Character.GetPosition();
-                q.Admin = ServerPolicyEndpoint.IsAdmin(rpc);
+                request.CharacterZdo = peer?.m_characterID ?? ZDOID.None;
+                request.Character = request.CharacterZdo == ZDOID.None ? null : ZDOMan.instance.GetZDO(request.CharacterZdo);
+                if (request.Character == null) throw new InvalidOperationException("Your character is not ready yet.");
+                request.CharacterId = request.Character.GetLong(ZDOVars.s_playerID, 0L); request.Center = request.Character.GetPosition();
+                request.Admin = ServerPolicyEndpoint.IsAdmin(rpc);
             }
-            return q;
+            return request;
         }
         private static void ValidateTerrainRequest(TerrainRequest request)
         {
