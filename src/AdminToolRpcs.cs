@@ -388,18 +388,18 @@ namespace ValheimAdminTool
             try
             {
                 // Capture the terrain grid before the first yield.
-                var vertex = ZoneSystem.instance.m_zonePrefab?.GetComponentInChildren<Heightmap>();
+                var heightmap = ZoneSystem.instance.m_zonePrefab?.GetComponentInChildren<Heightmap>();
                 // Widths outside 2..256, or a scale that is not finite and positive, are rejected
                 // before any state is claimed; the catch below then ends the reset and reports the
                 // message.
-                if (vertex == null || vertex.m_width < 2 || vertex.m_width > 256 || !AdminTerrainData.Finite(vertex.m_scale) || vertex.m_scale <= 0f)
+                if (heightmap == null || heightmap.m_width < 2 || heightmap.m_width > 256 || !AdminTerrainData.Finite(heightmap.m_scale) || heightmap.m_scale <= 0f)
                     throw new InvalidOperationException("Unsupported terrain grid; reset cancelled.");
                 var request = CreateTerrainRequest(requester, nonce); ValidateTerrainRequest(request);
                 resetNetwork = ZNet.instance; resetRequester = requester; resetIsLocal = request.Local; worldResetInProgress = true;
                 Reply(requester, "Checking terrain and building ownership within " + radius + " m...");
                 // The tile size passed on is the world span of one heightmap tile, for example 64
                 // samples at a scale of 1 gives 64 m.
-                var coroutine = Plugin.Instance.StartCoroutine(RunTerrainReset(request, radius, vertex.m_width, vertex.m_width * vertex.m_scale));
+                var coroutine = Plugin.Instance.StartCoroutine(RunTerrainReset(request, radius, heightmap.m_width, heightmap.m_width * heightmap.m_scale));
                 // The coroutine may finish synchronously and clear the reset state before
                 // StartCoroutine returns; storing it only while the flag is still set keeps a
                 // finished coroutine from being left as the current reset.
