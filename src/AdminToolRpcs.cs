@@ -798,7 +798,6 @@ namespace ValheimAdminTool
 
         private static void ResetLocation(Vector2s zone, ZoneSystem.LocationInstance location)
         {
-            var zoneSystem = ZoneSystem.instance;
             var locationData = LocationInstanceLocationField.GetValue(location);
             if (locationData == null) return;
 
