@@ -66,7 +66,7 @@ namespace ValheimAdminTool
             // A server has no server connection of its own and never sends
             // this request; clients retain their local prediction.
             if (AdminNetworkAccess.Allowed && server != null && server.IsConnected())
-                server.Invoke(RequestName, 1, nonce);
+                server.Invoke(RequestName, Version, nonce);
         }
 
         private static void ReceiveRequest(ZRpc rpc, int version, string token)
@@ -76,7 +76,7 @@ namespace ValheimAdminTool
             if (!network || network != ZNet.instance || !network.IsServer() || !rpc.IsConnected() ||
                 !network.GetPeers().Any(p => p.m_rpc == rpc && p.IsReady()) ||
                 !Peers.TryGetValue(rpc, out var last) || Time.unscaledTime - last < 2f ||
-                version != 1 || token == null || token.Length != 32 || !Guid.TryParseExact(token, "N", out _))
+                version != Version || token == null || token.Length != 32 || !Guid.TryParseExact(token, "N", out _))
                 return;
             // The timestamp is recorded before the response is built, so a dropped oversize reply
             // still counts against the limit.
@@ -111,7 +111,7 @@ namespace ValheimAdminTool
             // this peer right before sending.
             if (network == ZNet.instance && rpc.IsConnected() &&
                 (!allowed || AdminTerrainServer.GuardAllows(rpc)))
-                rpc.Invoke(ResponseName, 1, token, response);
+                rpc.Invoke(ResponseName, Version, token, response);
         }
 
         private static void Receive(ZRpc rpc, int version, string token, ZPackage data)
@@ -119,7 +119,7 @@ namespace ValheimAdminTool
             // Accepts only the current server connection, the latest nonce and at most 262144
             // bytes (256 KiB).
             if (!AdminNetworkAccess.Allowed || !network || network != ZNet.instance || network.IsServer() || !ReferenceEquals(rpc, server) || !ReferenceEquals(rpc, network.GetServerRPC()) ||
-                !rpc.IsConnected() || nonce.Length == 0 || token != nonce || version != 1 || data == null || data.Size() > 262144) return;
+                !rpc.IsConnected() || nonce.Length == 0 || token != nonce || version != Version || data == null || data.Size() > 262144) return;
             try
             {
                 if (!data.ReadBool())
