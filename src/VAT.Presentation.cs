@@ -45,7 +45,7 @@ internal sealed class AdminSavedCheats
             if (version >= 2)
             {
                 int rows = config.Bind("Inventory", "Rows", 0).Value;
-                if (rows >= 1 && rows <= 9) snapshot.Rows = rows;
+                if (rows >= AdminInventory.MinimumRows && rows <= AdminInventory.MaximumRows) snapshot.Rows = rows;
                 else log.LogWarning("Invalid saved inventory rows; keeping the character's current size.");
                 float carry = config.Bind("Inventory", "CarryWeight", 0f).Value;
                 // 0 means "use the game's own calculation". Any other value must lie in 1 to
@@ -78,7 +78,7 @@ internal sealed class AdminSavedCheats
                 Rows = AdminInventory.GetRows(player!),
                 CarryWeight = AdminCarryWeight.GetCustom(player!) ?? 0f
             };
-            if (snapshot.Rows < 1 || snapshot.Rows > 9)
+            if (snapshot.Rows < AdminInventory.MinimumRows || snapshot.Rows > AdminInventory.MaximumRows)
             {
                 message = "Inventory size is unsupported.\nChoose 1–9 rows before saving."; return false;
             }
