@@ -193,7 +193,7 @@ internal sealed class AdminSavedCheats
     /// <summary>
     /// Keeps a percentage between 25 and the slider's maximum.
     /// </summary>
-    private static int Clamp(int value, AdminFunSlider kind) => System.Math.Max(25, System.Math.Min(AdminFun.MaximumPercent(kind), value));
+    private static int Clamp(int value, AdminFunSlider kind) => System.Math.Max(AdminFun.MinimumPercent, System.Math.Min(AdminFun.MaximumPercent(kind), value));
 
     private sealed class Snapshot
     {
