@@ -399,7 +399,7 @@ internal static class AdminSpawnGeometry
                 // Max(-1) keeps Acos defined when capRadius is below half of ChordError. The
                 // minimum is 16 sides.
                 int sides = System.Math.Max(16, (int)System.Math.Ceiling(System.Math.PI / System.Math.Acos(System.Math.Max(-1f, 1f - ChordError / capRadius))));
-                float halfApothem = capRadius * UnityEngine.Mathf.Cos(UnityEngine.Mathf.PI / sides);
+                float apothem = capRadius * UnityEngine.Mathf.Cos(UnityEngine.Mathf.PI / sides);
                 // Each side cuts away the part beyond that edge, which goes on to face the later
                 // spheres. What is left shrinks to the polygon inside the cap.
                 System.Collections.Generic.List<UnityEngine.Vector3> remaining = triangle;
@@ -407,9 +407,9 @@ internal static class AdminSpawnGeometry
                 {
                     float angle = (side + .5f) * UnityEngine.Mathf.PI * 2f / sides;
                     UnityEngine.Vector3 outward = primaryAxis * UnityEngine.Mathf.Cos(angle) + secondaryAxis * UnityEngine.Mathf.Sin(angle);
-                    System.Collections.Generic.List<UnityEngine.Vector3> overlap = Clip(remaining, capCenter, outward, halfApothem, false);
+                    System.Collections.Generic.List<UnityEngine.Vector3> overlap = Clip(remaining, capCenter, outward, apothem, false);
                     if (overlap.Count >= 3) nextPending.Add(overlap);
-                    remaining = Clip(remaining, capCenter, outward, halfApothem, true);
+                    remaining = Clip(remaining, capCenter, outward, apothem, true);
                 }
                 // Pieces may have more than three vertices.
                 if (remaining.Count >= 3) emit(remaining, true);
