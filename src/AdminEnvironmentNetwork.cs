@@ -205,10 +205,10 @@ internal static class AdminEnvironmentNetwork
         if (version != Version || !SessionCurrent(rpc, token) ||
             !ServerPolicyEndpoint.IsAdmin(rpc) ||
             data == null || data.Size() > 64) return;
-        var s = Peers[rpc];
+        var session = Peers[rpc];
         // At most one command per peer is accepted each quarter second. LastCommand is set only
         // once a command is accepted.
-        if (Time.unscaledTime - s.LastCommand < 0.25f) return;
+        if (Time.unscaledTime - session.LastCommand < 0.25f) return;
         try
         {
             var seq = data.ReadInt();
@@ -217,9 +217,9 @@ internal static class AdminEnvironmentNetwork
             var freeze = data.ReadBool();
             // Replayed or older sequence numbers and invalid minutes are dropped before any state
             // changes.
-            if (seq <= s.Sequence || !AdminEnvironment.ValidMinute(minute)) return;
-            s.Sequence = seq;
-            s.LastCommand = Time.unscaledTime;
+            if (seq <= session.Sequence || !AdminEnvironment.ValidMinute(minute)) return;
+            session.Sequence = seq;
+            session.LastCommand = Time.unscaledTime;
             Apply(rpc, token, resume, minute, freeze);
         }
         catch (System.Exception e)
