@@ -9,7 +9,7 @@ namespace ValheimAdminTool {
     internal static void SetRadius (int? radius) {
       if (!AdminNetworkAccess.ServerTools) return;
       // Clamped to 1 to 10; example: 0 becomes 1, 25 becomes 10, null clears the override.
-      SelectedRadius = radius.HasValue ? Math.Max(1, Math.Min(10, radius.Value)) : (int?)null;
+      SelectedRadius = radius.HasValue ? Math.Max(1, Math.Min(10, radius.Value)) : null;
     }
 
     internal static void Reset () => SelectedRadius = null;
