@@ -28,7 +28,7 @@ internal static class AdminCatalog
         return (playerSkills != null
             ? playerSkills.m_skills.Select(def => def.m_skill)
             : Enum.GetValues(typeof(Skills.SkillType)).Cast<Skills.SkillType>())
-            .Where(type => type != Skills.SkillType.None && (int)type != 999)
+            .Where(type => type != Skills.SkillType.None && type != Skills.SkillType.All)
             .Distinct().ToList();
     }
 
