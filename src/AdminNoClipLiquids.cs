@@ -40,20 +40,20 @@ namespace ValheimAdminTool {
       : collider.GetComponentInParent<Character>();
 
     internal static bool Enter (Collider collider) {
-      var player = CharacterFor(collider);
+      var character = CharacterFor(collider);
       // Returning false skips the game's enter handler, so a no-clip character never joins a
       // liquid.
-      return player == null || !AdminActions.NoClipActiveFor(player);
+      return character == null || !AdminActions.NoClipActiveFor(character);
     }
 
     internal static bool Exit (Component surface, Collider collider) {
-      var player = CharacterFor(collider);
+      var character = CharacterFor(collider);
       // Any character other than the detached local player keeps the normal exit path.
-      if (player == null || !ReferenceEquals(player, Player.m_localPlayer) || !ReferenceEquals(player, detachedPlayer)) return true;
+      if (character == null || !ReferenceEquals(character, Player.m_localPlayer) || !ReferenceEquals(character, detachedPlayer)) return true;
       // The game's exit only runs if the player is still listed, so removing an already-removed
       // member is skipped.
-      return surface is LiquidSurface tar ? TarMembers(tar).Contains(player)
-        : WaterMembers((WaterVolume)surface).Contains(player);
+      return surface is LiquidSurface tar ? TarMembers(tar).Contains(character)
+        : WaterMembers((WaterVolume)surface).Contains(character);
     }
   }
 
