@@ -47,9 +47,9 @@ namespace ValheimAdminTool {
         if (info == null) continue;
         // Only patches owned by this Harmony id and declared in the failed type are removed,
         // leaving other features and other add-ons intact.
-        foreach (var replacement in info.Transpilers.Concat(info.Prefixes).Concat(info.Postfixes).Concat(info.Finalizers)
+        foreach (var patchMethod in info.Transpilers.Concat(info.Prefixes).Concat(info.Postfixes).Concat(info.Finalizers)
           .Where(p => p.owner == harmony.Id && p.PatchMethod.DeclaringType == type).Select(p => p.PatchMethod).Distinct().ToArray())
-          harmony.Unpatch(method, replacement);
+          harmony.Unpatch(method, patchMethod);
       }
     }
   }
