@@ -81,7 +81,7 @@ namespace ValheimAdminTool {
       // Host and local-only terrain never go over the network; those cases and any unavailable
       // case only show the status text.
       if (!TerrainAvailable || State.Host || LocalTerrain || serverRpc is null) ShowMessage(TerrainStatus);
-      else serverRpc.Invoke("VAT_TerrainReset_v1", 1, nonce, radius);
+      else serverRpc.Invoke(AdminTerrainCapability.Request, AdminTerrainCapability.Version, nonce, radius);
     }
 
     internal static string Status {
@@ -122,7 +122,7 @@ namespace ValheimAdminTool {
             rpc.Register<int, string, bool>("VAT_ToolsPolicy_v1", OnToolsPolicy);
             rpc.Register<int, string, bool>("VAT_GuardPolicy_v1", OnGuardPolicy);
             rpc.Register<string>("VAT_Message_v1", OnMessage);
-            rpc.Register<int, string, bool>("VAT_TerrainPolicy_v1", OnTerrainPolicy);
+            rpc.Register<int, string, bool>(AdminTerrainCapability.Policy, OnTerrainPolicy);
           }
         }
       }
@@ -135,7 +135,7 @@ namespace ValheimAdminTool {
         nextHello = Time.unscaledTime + (State.Discovering ? 1f : 3f);
         serverRpc.Invoke("VAT_ToolsHello_v1", 1, nonce);
         serverRpc.Invoke("VAT_GuardHello_v1", 1, nonce);
-        serverRpc.Invoke("VAT_TerrainHello_v1", 1, nonce);
+        serverRpc.Invoke(AdminTerrainCapability.Hello, AdminTerrainCapability.Version, nonce);
       }
     }
 
@@ -184,7 +184,7 @@ namespace ValheimAdminTool {
         serverRpc.Unregister("VAT_ToolsPolicy_v1");
         serverRpc.Unregister("VAT_GuardPolicy_v1");
         serverRpc.Unregister("VAT_Message_v1");
-        serverRpc.Unregister("VAT_TerrainPolicy_v1");
+        serverRpc.Unregister(AdminTerrainCapability.Policy);
       }
       State.Reset();
       Terrain.Reset();

@@ -64,8 +64,8 @@ internal static class AdminTerrainServer
             {
                 // Handlers are registered only once per connection, together with its session.
                 Sessions.Add(rpc, session = new Session());
-                rpc.Register<int, string>("VAT_TerrainHello_v1", Hello);
-                rpc.Register<int, string, int>("VAT_TerrainReset_v1", Request);
+                rpc.Register<int, string>(AdminTerrainCapability.Hello, Hello);
+                rpc.Register<int, string, int>(AdminTerrainCapability.Request, Request);
             }
             // The policy is re-sent every 2 seconds once a nonce exists, so the client sees
             // permission changes and session expiry.
@@ -84,18 +84,18 @@ internal static class AdminTerrainServer
         session.Nonce = nonce;
         // A wrong version stores the nonce but marks the session incompatible, so the reply
         // reports denial.
-        session.Compatible = version == 1;
+        session.Compatible = version == AdminTerrainCapability.Version;
         session.Seen = Time.unscaledTime;
         Reply(rpc, session);
     }
     private static void Reply(ZRpc rpc, Session session)
     {
         session.NextReply = Time.unscaledTime + 2f;
-        rpc.Invoke("VAT_TerrainPolicy_v1", 1, session.Nonce, Allows(rpc, session.Nonce));
+        rpc.Invoke(AdminTerrainCapability.Policy, AdminTerrainCapability.Version, session.Nonce, Allows(rpc, session.Nonce));
     }
     private static void Request(ZRpc rpc, int version, string nonce, int radius)
     {
-        if (version != 1 || !Allows(rpc, nonce))
+        if (version != AdminTerrainCapability.Version || !Allows(rpc, nonce))
         {
             rpc.Invoke("VAT_Message_v1", "Terrain reset denied: server permission or session is no longer valid.");
             return;
@@ -110,8 +110,8 @@ internal static class AdminTerrainServer
     }
     private static void Unregister(ZRpc rpc)
     {
-        rpc.Unregister("VAT_TerrainHello_v1");
-        rpc.Unregister("VAT_TerrainReset_v1");
+        rpc.Unregister(AdminTerrainCapability.Hello);
+        rpc.Unregister(AdminTerrainCapability.Request);
         Sessions.Remove(rpc);
     }
     internal static void Dispose()
