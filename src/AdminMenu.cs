@@ -2901,7 +2901,7 @@ namespace ValheimAdminTool
             Slider radius = CreateStyledSlider(terrainGroup, new Vector2(286f, -62f), 300f, 32f);
             // terrainRadius lives on the menu, so it survives re-renders. ResetCheatStates puts it
             // back to 10.
-            radius.minValue = 1f; radius.maxValue = 50f; radius.wholeNumbers = true; radius.SetValueWithoutNotify(terrainRadius);
+            radius.minValue = 1f; radius.maxValue = AdminTerrainData.MaximumRadius; radius.wholeNumbers = true; radius.SetValueWithoutNotify(terrainRadius);
             radius.interactable = AdminNetworkAccess.TerrainAvailable;
             // The cast relies on CreateStyledSlider adding AdminSkillSlider as the slider
             // component; any other slider type would make this cast throw.
@@ -2909,7 +2909,7 @@ namespace ValheimAdminTool
             Text radiusText = CreatePlainText(terrainRadius + " m", terrainGroup, new Vector2(490f, -62f), 80f, 30f, 17, TextAnchor.MiddleCenter);
             // Changes are ignored while terrain tools are unavailable, and the radius is held to
             // 1–50.
-            radius.onValueChanged.AddListener(value => { if (!AdminNetworkAccess.TerrainAvailable) return; terrainRadius = Mathf.Clamp(Mathf.RoundToInt(value), 1, 50); radiusText.text = terrainRadius + " m"; });
+            radius.onValueChanged.AddListener(value => { if (!AdminNetworkAccess.TerrainAvailable) return; terrainRadius = Mathf.Clamp(Mathf.RoundToInt(value), 1, AdminTerrainData.MaximumRadius); radiusText.text = terrainRadius + " m"; });
             Button reset = AdminGui.Instance.CreateButton("Reset terrain", terrainGroup, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(275f, -116f), 230f, ToolsButtonHeight).GetComponent<Button>();
             reset.interactable = AdminNetworkAccess.TerrainAvailable; reset.onClick.AddListener(() => AdminToolRpcs.RequestTerrainReset(terrainRadius));
             CreatePlainText("Hold the radius slider to preview the area in yellow.\n" + AdminNetworkAccess.TerrainStatus, terrainGroup, new Vector2(275f, -168f), ItemSearchWidth, 48f, 14, TextAnchor.MiddleCenter);

@@ -40,7 +40,7 @@ namespace ValheimAdminTool
       }
       ring.gameObject.SetActive(true);
       // Clamped to 1–50, the same bounds AdminTerrainData.Reset accepts.
-      float radius=Mathf.Clamp(Slider.value,1,50);
+      float radius=Mathf.Clamp(Slider.value,1,AdminTerrainData.MaximumRadius);
       // Width is 1.2% of radius within 0.07–0.35: radius 10 gives 0.12, and radius 50 is capped at
       // 0.35.
       ring.startWidth=ring.endWidth=Mathf.Clamp(radius*.012f,.07f,.35f);

@@ -365,7 +365,7 @@ namespace ValheimAdminTool
         {
             // Radii outside 1..50 are dropped silently here; the server path replies with the same
             // range instead.
-            if (radius < 1 || radius > 50) return;
+            if (radius < 1 || radius > AdminTerrainData.MaximumRadius) return;
             if (!AdminNetworkAccess.TerrainAvailable) { ShowLocalMessage(AdminNetworkAccess.TerrainStatus); return; }
             if (ZNet.instance.IsServer() || AdminNetworkAccess.LocalTerrain) StartCheckedTerrainReset(null, null, radius);
             else AdminNetworkAccess.SendTerrainRequest(radius);
@@ -382,7 +382,7 @@ namespace ValheimAdminTool
         }
         internal static void StartCheckedTerrainReset(ZRpc requester, string nonce, int radius)
         {
-            if (radius < 1 || radius > 50) { Reply(requester, "Terrain radius must be a whole number from 1 to 50 metres."); return; }
+            if (radius < 1 || radius > AdminTerrainData.MaximumRadius) { Reply(requester, "Terrain radius must be a whole number from 1 to 50 metres."); return; }
             if (worldResetInProgress || ZNet.instance == null || ZoneSystem.instance == null || ZDOMan.instance == null || ZNetScene.instance == null)
             { Reply(requester, "A reset is already running or world data is not ready."); return; }
             try
