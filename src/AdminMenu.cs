@@ -2423,7 +2423,7 @@ namespace ValheimAdminTool
             CreatePlainText(label, group, new Vector2(92f, y), 160f, 30f, 17, TextAnchor.MiddleCenter);
             Slider slider = CreateStyledSlider(group, new Vector2(284f, y), 214f, 32f);
             // The floor is fixed at 25%, while the ceiling depends on the kind.
-            slider.minValue = 25f; slider.maxValue = AdminFun.MaximumPercent(kind); slider.wholeNumbers = true;
+            slider.minValue = AdminFun.MinimumPercent; slider.maxValue = AdminFun.MaximumPercent(kind); slider.wholeNumbers = true;
             slider.SetValueWithoutNotify(AdminFun.GetPercent(kind));
             Text valueText = CreatePlainText(AdminFun.GetPercent(kind) + "%", group, new Vector2(421f, y), 54f, 28f, 16, TextAnchor.MiddleCenter);
             // The slider and label are set back to what AdminFun stores, so any adjustment
