@@ -2859,11 +2859,11 @@ namespace ValheimAdminTool
             CreatePlainText(kind.ToString(), contentRoot.transform, new Vector2(75f, y), 130f, 28f, 17, TextAnchor.MiddleCenter);
             Text valueText = CreatePlainText(AdminSpeeds.GetPercent(kind) + "%", contentRoot.transform, new Vector2(457f, y), 72f, 28f, 17, TextAnchor.MiddleCenter);
             Slider slider = CreateStyledSlider(contentRoot.transform, new Vector2(284f, y), 268f, 32f);
-            slider.minValue = 10f; slider.maxValue = 300f; slider.wholeNumbers = true; slider.SetValueWithoutNotify(AdminSpeeds.GetPercent(kind));
+            slider.minValue = AdminSpeeds.MinimumPercent; slider.maxValue = AdminSpeeds.MaximumPercent; slider.wholeNumbers = true; slider.SetValueWithoutNotify(AdminSpeeds.GetPercent(kind));
             // The stored percentage is read back after setting, so the slider and label show what
             // AdminSpeeds actually kept.
             slider.onValueChanged.AddListener(value => { AdminSpeeds.SetPercent(kind, Mathf.RoundToInt(value)); int percent = AdminSpeeds.GetPercent(kind); slider.SetValueWithoutNotify(percent); valueText.text = percent + "%"; });
-            AdminGui.Instance.CreateButton("Reset", contentRoot.transform, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(525f, y), 68f, 32f).GetComponent<Button>().onClick.AddListener(() => { AdminSpeeds.SetPercent(kind, 100); slider.SetValueWithoutNotify(AdminSpeeds.GetPercent(kind)); valueText.text = AdminSpeeds.GetPercent(kind) + "%"; });
+            AdminGui.Instance.CreateButton("Reset", contentRoot.transform, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(525f, y), 68f, 32f).GetComponent<Button>().onClick.AddListener(() => { AdminSpeeds.SetPercent(kind, AdminSpeeds.DefaultPercent); slider.SetValueWithoutNotify(AdminSpeeds.GetPercent(kind)); valueText.text = AdminSpeeds.GetPercent(kind) + "%"; });
         }
 
         private void CreateInvisibilityControls(Transform parent, float x = 0f)
