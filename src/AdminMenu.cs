@@ -2720,11 +2720,11 @@ namespace ValheimAdminTool
             CreatePlainText("Choose the number of rows", group, new Vector2(275f, -112f), 500f, 28f, 17, TextAnchor.MiddleLeft);
             // The dropdown offers 1–9 rows, so the current count is held to that range to give a
             // valid index.
-            int selected = Mathf.Clamp(AdminInventory.GetRows(player), 1, 9);
+            int selected = Mathf.Clamp(AdminInventory.GetRows(player), AdminInventory.MinimumRows, AdminInventory.MaximumRows);
             // Each option shows ordinary slots as (rows + extraRows) × width. For example, with a
             // width of 8 and no extra rows, 4 rows read 32.
             Dropdown dropdown = CreateDropdown("InventoryRows", group, new Vector2(275f, -154f), 480f,
-                Enumerable.Range(1, 9).Select(rows => new Dropdown.OptionData($"{rows} base row(s) / {(rows + extraRows) * inventory.GetWidth()} ordinary slots" + (rows == 4 ? " (default)" : ""))).ToList(),
+                Enumerable.Range(1, 9).Select(rows => new Dropdown.OptionData($"{rows} base row(s) / {(rows + extraRows) * inventory.GetWidth()} ordinary slots" + (rows == AdminInventory.DefaultRows ? " (default)" : ""))).ToList(),
                 selected - 1);
             // The handler updates the captured local, which Apply reads when a button is clicked.
             dropdown.onValueChanged.AddListener(index => selected = index + 1);
@@ -2751,7 +2751,7 @@ namespace ValheimAdminTool
                 }
             }
             AdminGui.Instance.CreateButton("Apply size", group, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(145f, -218f), 230f, 40f).GetComponent<Button>().onClick.AddListener(() => Apply(selected));
-            AdminGui.Instance.CreateButton("Reset to 4 rows", group, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(405f, -218f), 230f, 40f).GetComponent<Button>().onClick.AddListener(() => Apply(4));
+            AdminGui.Instance.CreateButton("Reset to 4 rows", group, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(405f, -218f), 230f, 40f).GetComponent<Button>().onClick.AddListener(() => Apply(AdminInventory.DefaultRows));
             CreatePlainText("Only changes your own inventory. No server admin required.\n1–9 base rows; normal size is 4. Carry weight stays the same.\nEquipmentAndQuickSlots adds its own rows and keeps its slots.\nEmpty ordinary rows before shrinking. Size saves with this character.\nSave cheats includes your base rows and carry limit.", group, new Vector2(275f, -392f), 500f, 120f, 15, TextAnchor.MiddleLeft);
             // This is a local function, declared after its first use, which C# allows.
             string Label() => $"Current: {AdminInventory.GetRows(player)} base rows / {inventory.GetWidth() * AdminInventory.GetVisibleRows(player)} ordinary slots";
