@@ -2974,7 +2974,7 @@ namespace ValheimAdminTool
             if (showingLog) { CreateLogContent(); return; }
             SetContentHeight(480f);
             CreateCurrentTabTitle();
-            AboutButton("Show version", 280f, -90f, 440f, () => { aboutMessage = "Valheim Admin Tool 0.5.8\nmade by dorbetro"; logger.LogInfo(aboutMessage); RenderCurrentTab(); });
+            AboutButton("Show version", 280f, -90f, 440f, () => { aboutMessage = "Valheim Admin Tool " + Plugin.PluginVersion + "\nmade by dorbetro"; logger.LogInfo(aboutMessage); RenderCurrentTab(); });
             AboutButton("Open log messages", 280f, -142f, 440f, () => { showingLog = true; RefreshLog(); });
             AboutButton("Reload configuration", 280f, -194f, 440f, () => { aboutMessage = Plugin.Instance.ReloadConfiguration(); RenderCurrentTab(); });
             Text messageText = CreatePlainText(aboutMessage, contentRoot.transform, new Vector2(280f, -316f), 500f, 170f, 18, TextAnchor.UpperLeft);

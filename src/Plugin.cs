@@ -94,7 +94,7 @@ namespace ValheimAdminTool
             // These handlers are static and are unsubscribed in OnDestroy.
             Localization.OnLanguageChange += AdminEsp.InvalidateTargets;
             Localization.OnLanguageChange += AdminPoi.InvalidateLabels;
-            this.Logger.LogInfo("Valheim Admin Tool 0.5.8 loaded.");
+            this.Logger.LogInfo("Valheim Admin Tool " + PluginVersion + " loaded.");
         }
         private void OnDestroy()
         {
