@@ -34,7 +34,7 @@ namespace ValheimAdminTool.Patches
             // station.
             if (player == null ||
                 player != Player.m_localPlayer ||
-                !((Character)player).IsOwner() ||
+                !player.IsOwner() ||
                 !AdminActions.ForgeAlwaysSucceed ||
                 player.GetCurrentCraftingStation()?.m_upgrader != true)
                 return original;
